@@ -1,0 +1,34 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Data.Core.Plugins;
+using Avalonia.Markup.Xaml;
+using VelleRen.Views;
+using VelleRen.ViewModels;
+
+
+namespace VelleRen;
+
+public partial class App :Avalonia.Application
+{
+    public static bool IsDemo;
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime  ClassicLifetime)
+        {
+            ClassicLifetime.MainWindow = new MainWindow
+            {
+                DataContext = new MainWindowViewModel(),
+            };
+        }
+
+        BindingPlugins.DataValidators.RemoveAt(0);
+
+        base.OnFrameworkInitializationCompleted();
+    }
+}
