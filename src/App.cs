@@ -12,6 +12,8 @@ namespace VelleRen;
 public partial class App :Avalonia.Application
 {
     public static bool IsDemo;
+    public static bool IsPersonalLicense;
+    public static TopLevel? TopLevel { get; set; }
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -26,8 +28,6 @@ public partial class App :Avalonia.Application
                 DataContext = new MainWindowViewModel(),
             };
         }
-
-        BindingPlugins.DataValidators.RemoveAt(0);
 
         base.OnFrameworkInitializationCompleted();
     }

@@ -9,7 +9,7 @@ using VelleRen.Views;
 using System;
 using System.IO;
 using Html2OpenRtf;
-using static VelleRen.Helpers.Enums;
+using Enums = VelleRen.Helpers.Enums;
 
 namespace VelleRen
 {

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Path = System.IO.Path;
 using Aspose.Email;
-using Aspose.Email.Tools.Converters;
 using static System.Net.WebRequestMethods;
 using Aspose.Email.Clients.Exchange;
 using Aspose.Email.Clients;
@@ -25,13 +24,11 @@ using PF = Aspose.Email.Storage.Pst.PersonalStorageFormatSpecification;
 using CM = Aspose.Email.Storage.Pst.ConflictResolution;
 using Avalonia.Threading;
 using System.Net;
-using VelleRen.Views.Export;
 using Avalonia.Controls.Shapes;
 using System.Threading;
 using System.Text.RegularExpressions;
 using Avalonia.Animation;
 using Aspose.Email.Storage.Mbox;
-using System.Windows.Forms.Design;
 using Microsoft.Playwright;
 
 namespace VelleRen
@@ -613,222 +610,6 @@ namespace VelleRen
             }
         }
 
-        public async Task ExportFolderToMbox(Models.TreeNode node, NSFUtility nSFUtility, NotesDatabase nsfDatabase, string parentFolder, ExportProgressViewModel viewModel, CancellationToken token)
-        {
-            // The whole folder walk runs on a pool thread. Each UI update is sent back through the
-            // Dispatcher.
-            await System.Threading.Tasks.Task.Run(async () =>
-            {
-                int msgCount = 0, skipped = 0, failed = 0;
-
-                NotesView folderView;
-                try { folderView = nsfDatabase.GetView(node.EntryIdString); }
-                catch (Exception ex)
-                {
-                    using (var sw = new StreamWriter(LogFilePath, true))
-                        sw.WriteLine(DateTime.Now + "::  Folder : " + node.Name + ", Error : " + ex.Message);
-                    // If the view cannot be opened, the folder and all its children are skipped
-                    // after the error is logged.
-                    return;
-                }
-
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    viewModel.ProgressValue = 0;
-                    viewModel.CurrentFolderName = "[ Exporting Items Inside : " + node.Name + " ]";
-                    // AllEntries counts every entry in the view, including non-Memo items that are
-                    // never exported, so the bar may not reach its maximum.
-                    viewModel.ProgressMaximum = App.IsDemo && folderView.AllEntries.Count > 20
-                        ? 20 : folderView.AllEntries.Count;
-                });
-
-                ViewEntry folderEntry = folderView.GetFirstEntry();
-
-                while (folderEntry != null)
-                {
-                    // The demo cap counts only exported memos, not items that were skipped.
-                    if (App.IsDemo && msgCount >= 20) break;
-                    token.ThrowIfCancellationRequested();
-
-                    // Takes the first value of the Form item, which selects the date field and
-                    // decides whether the item is exported.
-                    string itemType = folderEntry.Document.GetItemValue("Form")[0].ToString();
-
-                    using (var sw = new StreamWriter(LogFilePath, true))
-                        sw.WriteLine(DateTime.Now + ":: [ Processing Item: " + itemType + " ]");
-
-                    if (viewModel.IsDateFilterChecked)
-                    {
-                        // Appointments are filtered by their calendar date, tasks by due date, and
-                        // everything else by posted date.
-                        string dateKey = itemType switch
-                        {
-                            "Appointment" => "CalendarDateTime",
-                            "Task" => "DueDate",
-                            _ => "PostedDate"
-                        };
-                        var dateVal = folderEntry.Document.GetItemValue(dateKey);
-                        // When the filter is on, an item without the chosen date field is always
-                        // left out. The entry must be advanced before continue, or the loop would
-                        // never move on.
-                        if (dateVal.Count == 0) { folderEntry = folderView.GetNextEntry(folderEntry); continue; }
-
-                        var entryDate = ((DateTime)dateVal[0]).Date;
-                        // A null bound makes its comparison false, so a missing StartDate or
-                        // EndDate leaves that side of the range open.
-                        if (entryDate < viewModel.StartDate?.Date || entryDate > viewModel.EndDate?.Date)
-                        { folderEntry = folderView.GetNextEntry(folderEntry); continue; }
-                    }
-
-                    Document message = folderEntry.Document;
-                    // Only Memo documents become files. Other forms are passed over without being
-                    // counted as exported or failed.
-                    if (itemType == "Memo" && message != null)
-                    {
-                        try
-                        {
-                            string subject = message.GetItemValue("Subject")[0].ToString();
-                            await Dispatcher.UIThread.InvokeAsync(() =>
-                                viewModel.CurrentFolderName = "[ Exporting : " + node.Name + " / " + subject + " ]");
-
-                            // ToMapiMessage is CPU/IO-bound — run off the UI thread
-                            var mapiItem = await System.Threading.Tasks.Task.Run(() => nSFUtility.ToMapiMessage(message));
-
-                            // The subject is cut to 30 characters with invalid characters
-                            // replaced. The counter suffix keeps equal subjects apart, for example
-                            // "Re_ Budget (0).eml" and "Re_ Budget (1).eml".
-                            string safeSubject = SanitizeFileName(subject);
-                            string outFile = Path.Combine(parentFolder, safeSubject + " (" + msgCount + ").eml");
-
-                            mapiItem.Save(outFile, SaveOptions.DefaultEml);
-                            msgCount++;
-
-                            await Dispatcher.UIThread.InvokeAsync(() => viewModel.ProgressValue++);
-                        }
-                        catch (Exception ex)
-                        {
-                            failed++;
-                            using (var sw = new StreamWriter(LogFilePath, true))
-                                sw.WriteLine(DateTime.Now + "::  Message: " + folderEntry.Document.GetItemValue("Subject")[0] + ", Error : " + ex.Message);
-                        }
-                    }
-
-                    folderEntry = folderView.GetNextEntry(folderEntry);
-                }
-
-                using (var sw = new StreamWriter(LogFilePath, true))
-                    sw.WriteLine(DateTime.Now + "::  Folder : " + node.Name + ", Exported: " + msgCount + ", Failed: " + failed);
-
-                await Dispatcher.UIThread.InvokeAsync(() => viewModel.ProgressValue = 0);
-
-                // Recurse into child folders
-                foreach (var child in node.Nodes)
-                {
-                    token.ThrowIfCancellationRequested();
-                    if (IsNodeChecked(child) && child.Type == Models.FolderType.Mail)
-                        await ExportFolderToMbox(child, nSFUtility, nsfDatabase, parentFolder, viewModel, token);
-                }
-            });
-        }
-
-        // Append all checked folders into a single open MboxrdStorageWriter
-        public async System.Threading.Tasks.Task AppendFolderToSingleMbox(Models.TreeNode node, NSFUtility nSFUtility, NotesDatabase nsfDatabase, MboxrdStorageWriter writer, ExportProgressViewModel viewModel, CancellationToken token)
-        {
-            await System.Threading.Tasks.Task.Run(async () =>
-            {
-                int msgCount = 0, skipped = 0, failed = 0;
-
-                NotesView folderView;
-                try { folderView = nsfDatabase.GetView(node.EntryIdString); }
-                catch (Exception ex)
-                {
-                    using (var sw = new StreamWriter(LogFilePath, true))
-                        sw.WriteLine(DateTime.Now + "::  Folder : " + node.Name + ", Error : " + ex.Message);
-                    return;
-                }
-
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    viewModel.ProgressValue = 0;
-                    viewModel.CurrentFolderName = "[ Exporting Items Inside : " + node.Name + " ]";
-                    viewModel.ProgressMaximum = App.IsDemo && folderView.AllEntries.Count > 20
-                        ? 20 : folderView.AllEntries.Count;
-                });
-
-                ViewEntry folderEntry = folderView.GetFirstEntry();
-
-                while (folderEntry != null)
-                {
-                    if (App.IsDemo && msgCount >= 20) break;
-                    token.ThrowIfCancellationRequested();
-
-                    string itemType = folderEntry.Document.GetItemValue("Form")[0].ToString();
-
-                    using (var sw = new StreamWriter(LogFilePath, true))
-                        sw.WriteLine(DateTime.Now + ":: [ Processing Item: " + itemType + " ]");
-
-                    if (viewModel.IsDateFilterChecked)
-                    {
-                        string dateKey = itemType switch
-                        {
-                            "Appointment" => "CalendarDateTime",
-                            "Task" => "DueDate",
-                            _ => "PostedDate"
-                        };
-                        var dateVal = folderEntry.Document.GetItemValue(dateKey);
-                        if (dateVal.Count == 0) { folderEntry = folderView.GetNextEntry(folderEntry); continue; }
-
-                        var entryDate = ((DateTime)dateVal[0]).Date;
-                        if (entryDate < viewModel.StartDate?.Date || entryDate > viewModel.EndDate?.Date)
-                        { folderEntry = folderView.GetNextEntry(folderEntry); continue; }
-                    }
-
-                    Document message = folderEntry.Document;
-                    if (itemType == "Memo" && message != null)
-                    {
-                        try
-                        {
-                            string subject = message.GetItemValue("Subject")[0].ToString();
-                            await Dispatcher.UIThread.InvokeAsync(() =>
-                                viewModel.CurrentFolderName = "[ Exporting : " + node.Name + " / " + subject + " ]");
-
-                            // ToMapiMessage is CPU/IO-bound — run off the UI thread
-                            var mapiItem = await System.Threading.Tasks.Task.Run(() => nSFUtility.ToMapiMessage(message));
-                            var mailMsg = mapiItem.ToMailMessage(new MailConversionOptions() { ConvertAsTnef = true });
-                            // The writer is shared by the whole tree. Messages appear in the order
-                            // the folders are visited: this folder's memos first, then its
-                            // children's.
-                            writer.WriteMessage(mailMsg);
-
-                            msgCount++;
-                            await Dispatcher.UIThread.InvokeAsync(() => viewModel.ProgressValue++);
-                        }
-                        catch (Exception ex)
-                        {
-                            failed++;
-                            using (var sw = new StreamWriter(LogFilePath, true))
-                                sw.WriteLine(DateTime.Now + "::  Message: " + folderEntry.Document.GetItemValue("Subject")[0] + ", Error : " + ex.Message);
-                        }
-                    }
-
-                    folderEntry = folderView.GetNextEntry(folderEntry);
-                }
-
-                using (var sw = new StreamWriter(LogFilePath, true))
-                    sw.WriteLine(DateTime.Now + "::  Folder : " + node.Name + ", Exported: " + msgCount + ", Failed: " + failed);
-
-                await Dispatcher.UIThread.InvokeAsync(() => viewModel.ProgressValue = 0);
-
-                // Recurse into child folders
-                foreach (var child in node.Nodes)
-                {
-                    token.ThrowIfCancellationRequested();
-                    if (IsNodeChecked(child) && child.Type == Models.FolderType.Mail)
-                        await AppendFolderToSingleMbox(child, nSFUtility, nsfDatabase, writer, viewModel, token);
-                }
-            });
-        }
-
         /// <summary>
         /// Returns the path unchanged if no file exists there. Otherwise it returns the first
         /// numbered name that is free. For example, "Report.pdf" becomes "Report (1).pdf", and
@@ -988,7 +769,7 @@ namespace VelleRen
                             var dateVal = doc.GetItemValue(dateKey);
                             // Same date rules as the MBOX export: items without the date field are
                             // left out, and a null bound leaves that side open.
-                            if (dateVal.Count == 0) continue;
+                            if (dateVal.Length == 0) continue;
                             var d = ((DateTime)dateVal[0]).Date;
                             if (d < viewModel.StartDate?.Date || d > viewModel.EndDate?.Date) continue;
                         }
@@ -1058,11 +839,13 @@ namespace VelleRen
                     int failed = 0;
 
                     // Creates a new Unicode PST at this path for this run.
-                    var pst = new PersonalStorage(exportFilePath,PF.Unicode,true,"Operations","",CM.DoNothing);
+                    using var pst = new PersonalStorage(exportFilePath,PF.Unicode,true,"Operations","",CM.DoNothing);
+                    var searchFolder = pst.RootFolder.AddSubFolder("Search Result");
 
                     foreach (var meta in viewModel.SelectedMessages)
                     {
                         token.ThrowIfCancellationRequested();
+                        pst.AddMessage(searchFolder, meta);
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
                             // The bar is reset to the full flat list for every selected message,
@@ -1105,7 +888,7 @@ namespace VelleRen
                                 var dateVal = doc.GetItemValue(dateKey);
                                 // Items that have no date field or fall outside the range are
                                 // skipped without moving the bar.
-                                if (dateVal.Count == 0) continue;
+                                if (dateVal.Length == 0) continue;
                                 var date = ((DateTime)dateVal[0]).Date;
                                 if (date < viewModel.StartDate?.Date || date > viewModel.EndDate?.Date) continue;
                             }

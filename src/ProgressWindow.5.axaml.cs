@@ -156,7 +156,7 @@ namespace VelleRen
                         {
                             // Children are exported into a subdirectory of this node, so the
                             // folder tree is mirrored on disk.
-                            await this.ExportMessagesFromFolder(item, nSFUtility, nsfDatabase, newPath, viewModel, token);
+                            await this.ExportMessagesFromFolder(item, nSFUtility, nsfDatabase, newPath, viewModel, token, count: 0);
                         }
                     }
                 }

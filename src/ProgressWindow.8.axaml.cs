@@ -11,7 +11,7 @@ namespace VelleRen;
 
 public partial class ProgressWindow : Avalonia.Controls.Window
 {
-	private async Task ExportMessagesAsync(MapiMessage message, string exportFormat, string namingConvention, string folderPath)
+	private async Task ExportMessage(MapiMessage message, string folderPath, string exportFormat, string namingConvention)
 	{
 		string name = SanitizeFileName(message.Subject, 30);
 		// A missing sender becomes an empty part, which gives "[]" in the From patterns.

@@ -181,7 +181,7 @@ namespace VelleRen
 
                 // Creates the Notes session through its COM class id. Initialize("") uses an empty
                 // password, and each database gets its own session.
-                NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")));
+                NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession));
                 session.Initialize("");
 
                 var nSFUtility = new NSFUtility(session);
@@ -197,7 +197,7 @@ namespace VelleRen
                     }
 
                     if (IsNodeChecked(node))
-                        await ExportMessagesFromFolder(subNode, nSFUtility, nsfDatabase, exportPath, viewModel, token);
+                        await ExportMessagesFromFolder(subNode, nSFUtility, nsfDatabase, exportPath, viewModel, token, count: 0);
                 }
             }
         }
@@ -364,7 +364,7 @@ namespace VelleRen
                 string filePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
                 Directory.CreateDirectory(filePath);
 
-                NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")));
+                NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession));
                 session.Initialize("");
 
                 var nSFUtility = new NSFUtility(session);
@@ -517,7 +517,7 @@ namespace VelleRen
                 string filePath = Path.Combine(NordeLixDir, $"{Path.GetFileNameWithoutExtension(node.File)}");
                 Directory.CreateDirectory(filePath);
 
-                NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")));
+                NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession));
                 session.Initialize("");
 
                 var nSFUtility = new NSFUtility(session);
@@ -670,7 +670,7 @@ namespace VelleRen
                     }
                     try
                     {
-                        NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")));
+                        NotesSession session = (NotesSession)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession));
                         session.Initialize("");
 
                         var nSFUtility = new NSFUtility(session);

@@ -49,7 +49,7 @@ namespace VelleRen.Helpers
 
         public XmlAttributeCollection Attributes { get; set; }
 
-        public NotesCIDImage(string type, string cid, string image, XmlNode node, XmlAttributeCollection xmlAttributes)
+        public NotesCIDImage(string type, string cid, string image, XmlNode node = null, XmlAttributeCollection xmlAttributes = null)
         {
             Type = type;
             CID = cid;

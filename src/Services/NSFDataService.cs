@@ -35,7 +35,7 @@ namespace VelleRen.Services
         {
             var Folders = new List<NotesFolderInfo>();
 
-            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
             ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
             // An empty string asks the Notes client for the current user's password from its own
             // ID file or prompt; this must run before GetDatabase or the session cannot open any
@@ -68,7 +68,7 @@ namespace VelleRen.Services
         {
             var Folders = new List<NotesFolderInfo>();
 
-            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
             ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
             notesSession.Initialize("");
 
@@ -99,7 +99,7 @@ namespace VelleRen.Services
         {
             var Folders = new List<NotesFolderInfo>();
 
-            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
             ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
             notesSession.Initialize("");
 
@@ -120,7 +120,7 @@ namespace VelleRen.Services
         {
             var Folders = new List<NotesFolderInfo>();
 
-            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
             ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
             notesSession.Initialize("");
 
@@ -153,7 +153,7 @@ namespace VelleRen.Services
         {
             var Folders = new List<NotesFolderInfo>();
 
-            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
             ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
             notesSession.Initialize("");
 
@@ -181,7 +181,7 @@ namespace VelleRen.Services
             string notesFile = Path.Combine(nsfFolderPath, "notebook.nsf");
             if (File.Exists(notesFile))
             {
-                Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+                Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
                 ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
                 notesSession.Initialize("");
                 object[]? views = notesSession.GetDatabase("", notesFile).Views as object[];
@@ -197,7 +197,7 @@ namespace VelleRen.Services
         {
             var Folders = new List<NotesFolderInfo>();
 
-            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+            Type? notesSessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
             ISession notesSession = (ISession)Activator.CreateInstance(notesSessionType!)!;
             notesSession.Initialize("");
 

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using VelleRen.Extensions;
 using VelleRen.Helpers;
 using VelleRen.Models;
 using VelleRen.Services;
@@ -111,5 +110,14 @@ namespace VelleRen.ViewModels
         /// list, which may be null.
         /// </summary>
         public List<MapiMessage> Messages = new List<MapiMessage>();
+
+        /// <summary>The export goes to an archive rather than a primary mailbox.</summary>
+        public bool IsArchive { get; set; }
+
+        /// <summary>The Notes documents behind the chosen messages (search results).</summary>
+        public List<NotesEntry> AllEntriesFlat { get; set; } = new();
+
+        /// <summary>The chosen messages to put into a PST.</summary>
+        public List<MapiMessage> SelectedMessages => Messages;
     }
 }

@@ -17,8 +17,6 @@ using Avalonia;
 using VelleRen.Helpers;
 using System.Collections.Generic;
 using Avalonia.Collections;
-using VelleRen_Class;
-using VelleRen.State;
 using System.Threading;
 
 namespace VelleRen.ViewModels

@@ -104,7 +104,7 @@ namespace VelleRen.ViewModels
                     // A new Notes session is created and initialised for every top-level node, and
                     // each node's File is opened as a database through it. The empty server name
                     // passed to GetDatabase is used for every node.
-                    Type sessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7"));
+                    Type sessionType = Type.GetTypeFromCLSID(new Guid("29131539-2EED-1069-BF5D-00DD011186B7")) ?? typeof(NotesSession);
                     var session = (NotesSession)Activator.CreateInstance(sessionType);
                     session.Initialize("");
                     NSFUtility nsf = new NSFUtility(session);
@@ -170,7 +170,7 @@ namespace VelleRen.ViewModels
                                 {
                                     await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                                     {
-                                        FilteredMessages.Add(new SearchMessageInfo(msg));
+                                        FilteredMessages.Add(new SearchMessageInfo(msg) { Database = nsfDatabase, Unid = doc.UniversalID });
                                     }, Avalonia.Threading.DispatcherPriority.Background);
 
                                     // count only grows on a match, so the "count/node.Count" label

@@ -1,0 +1,8 @@
+namespace VelleRen.Helpers.Enums;
+
+public enum DialogResult
+{
+    Ok,
+    Cancel,
+    Error
+}

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using VelleRen.Helpers;
+using VelleRen.Models;
+using VelleRen.Services;
+
+namespace VelleRen.ViewModels
+{
+    /// <summary>
+    /// Notes tab: the views of the notebook.nsf beside each opened mailbox (its nodes carry
+    /// notebook.nsf as their file); selecting a view lists its notes.
+    /// </summary>
+    public partial class NoteViewModel : ViewModelBase
+    {
+        [ObservableProperty]
+        private TreeNode? _selectedNode;
+
+        [ObservableProperty]
+        private bool _isLoading;
+
+        [ObservableProperty]
+        private ObservableCollection<NoteInfo> _notes = new();
+
+        public ObservableCollection<TreeNode> Nodes { get; } = new();
+
+        public async Task PopulateTree(string nsfPath)
+        {
+            var notebookPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(nsfPath)) ?? "", "notebook.nsf");
+            // Two mailboxes in one folder share the notebook: it is listed once.
+            if (Nodes.Any(n => string.Equals(n.File, notebookPath, StringComparison.OrdinalIgnoreCase)))
+                return;
+
+            var folders = (await Task.Run(() => new NSFDataService().GetNoteFoldersAsync(nsfPath))).ToList();
+            if (folders.Count == 0)
+                return;
+            var root = await NSFHelper.PopulateTreeAsync(notebookPath, folders.Where(f => f.Name.StartsWith("(") || !f.Name.Contains('\\')));
+            foreach (var node in root.Nodes)
+                if (node.IconName == "FolderRegular")
+                    node.IconName = "NoteRegular";
+            root.IconName = "NotebookRegular";
+            Nodes.Add(root);
+        }
+
+        partial void OnSelectedNodeChanged(TreeNode? value) => _ = LoadNotes(value);
+
+        private async Task LoadNotes(TreeNode? node)
+        {
+            Notes = new ObservableCollection<NoteInfo>();
+            if (node == null || string.IsNullOrEmpty(node.EntryIdString))
+            {
+                IsLoading = false;
+                return;
+            }
+
+            IsLoading = true;
+            var notes = await Task.Run(() =>
+            {
+                var list = new List<NoteInfo>();
+                try
+                {
+                    var session = new Domino.NotesSession();
+                    session.Initialize("");
+                    var utility = new NSFUtility(session);
+                    var db = session.GetDatabase("", node.File, false);
+                    var view = db.GetView(node.EntryIdString);
+                    var doc = view?.GetFirstDocument();
+                    while (doc != null)
+                    {
+                        try
+                        {
+                            list.Add(NoteInfo.FromMapiMessage(utility.ToMapiNote(doc)));
+                        }
+                        catch (Exception)
+                        {
+                            // A document that is not a readable note is skipped.
+                        }
+                        finally
+                        {
+                            doc = view.GetNextDocument(doc);
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                return list;
+            });
+
+            if (node != SelectedNode)
+                return;
+            Notes = new ObservableCollection<NoteInfo>(notes);
+            IsLoading = false;
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+using Aspose.Email.Mapi;
+using CommunityToolkit.Mvvm.ComponentModel;
+using VelleRen.Helpers;
+using VelleRen.Models;
+using VelleRen.Services;
+
+namespace VelleRen.ViewModels
+{
+    /// <summary>
+    /// Tasks tab: per opened file a "To Do's" node holding its ($Alarms) and "To do's" views;
+    /// selecting a view lists its documents as tasks (NSFUtility.ToMapiTaskItem).
+    /// </summary>
+    public partial class TaskViewModel : ViewModelBase
+    {
+        [ObservableProperty]
+        private TreeNode? _selectedNode;
+
+        [ObservableProperty]
+        private bool _isLoading;
+
+        [ObservableProperty]
+        private ObservableCollection<MapiTask> _tasks = new();
+
+        public ObservableCollection<TreeNode> Nodes { get; } = new();
+
+        public async Task PopulateTree(string nsfPath)
+        {
+            var folders = (await Task.Run(() => new NSFDataService().GetTaskFoldersAsync(nsfPath))).ToList();
+            var root = await NSFHelper.PopulateTreeAsync(nsfPath, Array.Empty<NotesFolderInfo>());
+            root.Nodes.Add(await NSFHelper.PopulateToDosFoldersAsync(nsfPath, folders));
+            Nodes.Add(root);
+        }
+
+        partial void OnSelectedNodeChanged(TreeNode? value) => _ = LoadTasks(value);
+
+        private async Task LoadTasks(TreeNode? node)
+        {
+            Tasks = new ObservableCollection<MapiTask>();
+            if (node == null || string.IsNullOrEmpty(node.EntryIdString))
+            {
+                IsLoading = false;
+                return;
+            }
+
+            IsLoading = true;
+            var tasks = await Task.Run(() =>
+            {
+                var list = new List<MapiTask>();
+                try
+                {
+                    var session = new Domino.NotesSession();
+                    session.Initialize("");
+                    var utility = new NSFUtility(session);
+                    var db = session.GetDatabase("", node.File, false);
+                    var view = db.GetView(node.EntryIdString);
+                    var doc = view?.GetFirstDocument();
+                    while (doc != null)
+                    {
+                        try
+                        {
+                            list.Add(utility.ToMapiTaskItem(doc));
+                        }
+                        catch (Exception)
+                        {
+                            // A document that is not a readable task is skipped.
+                        }
+                        finally
+                        {
+                            doc = view.GetNextDocument(doc);
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                return list;
+            });
+
+            // Only the latest selection fills the list.
+            if (node != SelectedNode)
+                return;
+            Tasks = new ObservableCollection<MapiTask>(tasks);
+            IsLoading = false;
+        }
+    }
+}

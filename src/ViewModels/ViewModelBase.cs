@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace VelleRen.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}

@@ -1,0 +1,25 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using VelleRen.ViewModels;
+using VelleRen.Views;
+
+namespace VelleRen.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public void MainWindow_opens_in_demo_mode_with_the_five_views()
+    {
+        var window = new MainWindow { DataContext = new MainWindowViewModel() };
+        window.Show();
+
+        Assert.True(window.IsDemo);
+        Assert.True(App.IsDemo);
+        Assert.Same(window, App.TopLevel);
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        var contents = tabs.Items.Cast<TabItem>().Select(t => t.Content!.GetType()).ToList();
+        Assert.Equal([typeof(MailView), typeof(CalendarView), typeof(ContactView), typeof(TaskView), typeof(NoteView)], contents);
+        window.Close();
+    }
+}
