@@ -282,7 +282,7 @@ namespace VelleRen.Helpers
             }
             if (item.Name == "Category")
                                          {
-                            note.Categories[1] = DisplayString(item.Text);
+                            note.Categories[1] = DisplayString(item.Values);
             }
            
             } //end of for loop
@@ -345,7 +345,7 @@ namespace VelleRen.Helpers
             }
             if (item.Name == "Category")
                                          {
-                            note.Categories[1] = DisplayString(item.Text);
+                            note.Categories[1] = DisplayString(item.Values);
             }
            
             } //end of for loop
