@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Data.Converters;
 using Avalonia.Styling;
@@ -52,12 +53,28 @@ public class MailBodyThemeConverter : IValueConverter
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
 
-    /// <summary>The HTML body as it is; a plain-text body escaped and kept with its line breaks.</summary>
+    /// <summary>cid: references to the message's attachments become data URIs, so inline images show.</summary>
+    private static string EmbedInlineImages(string html, MessageInfo message)
+    {
+        if (message.Attachments == null || !html.Contains("cid:", StringComparison.OrdinalIgnoreCase))
+            return html;
+        foreach (var a in message.Attachments)
+        {
+            var id = a?.ContentId?.Trim('<', '>');
+            if (string.IsNullOrEmpty(id) || a!.Content is not { Length: > 0 } data)
+                continue;
+            var type = string.IsNullOrEmpty(a.MimeTag) ? MimeKit.MimeTypes.GetMimeType(a.LongFileName ?? "") : a.MimeTag;
+            html = Regex.Replace(html, "cid:" + Regex.Escape(id), $"data:{type};base64,{System.Convert.ToBase64String(data)}", RegexOptions.IgnoreCase);
+        }
+        return html;
+    }
+
+    /// <summary>The HTML body (inline images embedded); a plain-text body escaped and kept with its line breaks.</summary>
     public static string ToHtml(MessageInfo message)
     {
         var body = message.DisplayBody;
         if (!string.IsNullOrEmpty(message.BodyHtml))
-            return body;
+            return EmbedInlineImages(body, message);
         return "<html><head><meta charset=\"utf-8\"></head><body><div style=\"white-space:pre-wrap;font-family:sans-serif;font-size:14px\">"
             + WebUtility.HtmlEncode(body) + "</div></body></html>";
     }

@@ -29,7 +29,8 @@ namespace VelleRen.Services
         {
             if (string.IsNullOrEmpty(filePath))
             {
-                File.Delete(_settingsFile);
+                if (File.Exists(_settingsFile))
+                    File.Delete(_settingsFile);
                 return;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(_settingsFile)!);

@@ -29,6 +29,10 @@ namespace VelleRen.ViewModels
         [ObservableProperty]
         private ContactInfo? _selectedContact;
 
+        /// <summary>The chosen folder; ContactView's selection handler loads its contacts.</summary>
+        [ObservableProperty]
+        private TreeNode? _selectedNode;
+
         /// <summary>Text typed in the search box; contacts whose name, e-mail or company contain it are listed.</summary>
         [ObservableProperty]
         private string _filterText = "";
@@ -91,7 +95,16 @@ namespace VelleRen.ViewModels
             }
 
             Nodes.Add(root);
+
+            // The first file's own ($Contacts) view (else its first view) is shown to begin with.
+            if (SelectedNode == null || !Nodes.SelectMany(Flatten).Contains(SelectedNode))
+            {
+                SelectedNode = Flatten(root).FirstOrDefault(n => n.EntryIdString == "($Contacts)")
+                               ?? Flatten(root).FirstOrDefault(n => !string.IsNullOrEmpty(n.EntryIdString));
+            }
         }
+
+        private static IEnumerable<TreeNode> Flatten(TreeNode node) => new[] { node }.Concat(node.Nodes.SelectMany(Flatten));
 
         private static int CountViews(string nsfPath)
         {

@@ -44,6 +44,9 @@ namespace VelleRen.ViewModels
                     node.IconName = "NoteRegular";
             root.IconName = "NotebookRegular";
             Nodes.Add(root);
+
+            if (SelectedNode == null)
+                SelectedNode = root.Nodes.FirstOrDefault();
         }
 
         partial void OnSelectedNodeChanged(TreeNode? value) => _ = LoadNotes(value);

@@ -32,8 +32,15 @@ namespace VelleRen.ViewModels
         {
             var folders = (await Task.Run(() => new NSFDataService().GetTaskFoldersAsync(nsfPath))).ToList();
             var root = await NSFHelper.PopulateTreeAsync(nsfPath, Array.Empty<NotesFolderInfo>());
-            root.Nodes.Add(await NSFHelper.PopulateToDosFoldersAsync(nsfPath, folders));
+            var toDos = await NSFHelper.PopulateToDosFoldersAsync(nsfPath, folders);
+            foreach (var node in toDos.Nodes)
+                node.IconName = "TaskListRegular";
+            root.Nodes.Add(toDos);
             Nodes.Add(root);
+
+            // The first file's To do's view is shown to begin with.
+            if (SelectedNode == null)
+                SelectedNode = toDos.Nodes.FirstOrDefault(n => n.EntryIdString.Contains("To do's")) ?? toDos.Nodes.FirstOrDefault();
         }
 
         partial void OnSelectedNodeChanged(TreeNode? value) => _ = LoadTasks(value);

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using VelleRen;
@@ -12,13 +13,8 @@ public static class TestApp
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     /// <summary>The repository's sample databases (stubs/data).</summary>
-    public static string Sample(string name)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir!.FullName, "VelleRen.sln")))
-            dir = dir.Parent;
-        return Path.Combine(dir.FullName, "stubs", "data", name);
-    }
+    public static string Sample(string name, [CallerFilePath] string thisFile = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile)!, "..", "..", "stubs", "data", name));
 
     /// <summary>A fresh empty folder under the temp directory.</summary>
     public static string TempDir()
