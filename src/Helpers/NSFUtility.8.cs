@@ -115,6 +115,10 @@ public partial class NSFUtility
         {
             return null;
         }
+        if (value is DateTime date)
+        {
+            return date.ToUniversalTime();
+        }
         string text = value.ToString();
         if (string.IsNullOrWhiteSpace(text))
         {

@@ -135,7 +135,7 @@ namespace VelleRen.ViewModels
             {
                 var day = start.AddDays(i);
                 var (appointments, events) = day == date ? (dayAppointments, dayEvents) : await BuildDayAsync(items, day);
-                week.Add(new CalendarDay(day, appointments, events));
+                week.Add(new CalendarDay(day, appointments, events) { IsSelected = day == date });
             }
 
             if (node != SelectedNode || date != Date)
@@ -230,5 +230,7 @@ namespace VelleRen.ViewModels
         public ObservableCollection<EventInfo> Events { get; }
         public string Header => Date.ToString("ddd d");
         public bool IsToday => Date == DateTime.Today;
+        /// <summary>The day chosen in the date selector.</summary>
+        public bool IsSelected { get; init; }
     }
 }

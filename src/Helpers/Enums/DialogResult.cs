@@ -1,8 +1,9 @@
 namespace VelleRen.Helpers.Enums;
 
+/// <summary>How a dialog ended. Cancel comes first so that a window's Result starts as Cancel.</summary>
 public enum DialogResult
 {
-    Ok,
     Cancel,
+    Ok,
     Error
 }
