@@ -49,7 +49,7 @@ namespace VelleRen.Models
             var mapiContact = (MapiContact)mapiMessage.ToMapiMessageItem();
             return new ContactInfo
             {
-                FullName = mapiContact.NameInfo.GivenName + " " + mapiContact.NameInfo.MiddleName + " " + mapiContact.NameInfo.Surname,
+                FullName = string.Join(" ", new[] { mapiContact.NameInfo.GivenName, mapiContact.NameInfo.MiddleName, mapiContact.NameInfo.Surname }.Where(s => !string.IsNullOrEmpty(s))),
                 Company = mapiContact.ProfessionalInfo.CompanyName,
                 Title = mapiContact.ProfessionalInfo.Title,
                 PersonalHomePage = mapiContact.PersonalInfo.PersonalHomePage,

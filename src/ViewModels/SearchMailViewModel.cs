@@ -178,6 +178,7 @@ namespace VelleRen.ViewModels
                                     count++;
                                 }
                             }
+                            catch (Exception) when (!token.IsCancellationRequested) { } // skip a message that fails to convert
                             finally
                             {
                                 // Advancing in finally moves the cursor past a message even when

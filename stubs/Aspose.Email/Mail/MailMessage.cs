@@ -26,8 +26,11 @@ public class MailMessage : IDisposable
     public MailAddressCollection Bcc { get; } = new();
     public MailAddressCollection ReplyToList { get; } = new();
     public DateTime Date { get; set; }
-    public string Body { get; set; }
-    public string HtmlBody { get; set; }
+    /// <summary>"" when the message has no plain (HTML) body, never null, as Aspose answers: the program's callers
+    /// (NSFUtility.FinalizeHtmlBody) use the value without a null check.</summary>
+    public string Body { get => body ?? ""; set => body = value; }
+    public string HtmlBody { get => htmlBody ?? ""; set => htmlBody = value; }
+    private string body, htmlBody;
     public string MessageId { get; set; }
     public HeaderCollection Headers { get; } = new();
     public AttachmentCollection Attachments { get; } = new();
@@ -77,7 +80,7 @@ public class MailMessage : IDisposable
         if (Date != default) m.Date = new DateTimeOffset(Date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(Date, DateTimeKind.Local) : Date);
         if (!string.IsNullOrEmpty(MessageId)) m.MessageId = MessageId.Trim('<', '>');
 
-        var bb = new BodyBuilder { TextBody = Body, HtmlBody = HtmlBody };
+        var bb = new BodyBuilder { TextBody = body is "" ? null : body, HtmlBody = htmlBody is "" ? null : htmlBody };
         var resources = new List<LinkedResource>(LinkedResources);
         foreach (var view in AlternateViews)
         {
