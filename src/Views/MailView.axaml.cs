@@ -206,7 +206,7 @@ public partial class MailView : UserControl
                     await viewModel.LoadMoreCommandInternal();
                     // Preselects the first loaded message, or null when the folder is empty, and
                     // HasMessages follows the same count.
-                    viewModel.SelectedMessage = viewModel.FilteredMessages.Count > 0 ? viewModel.FilteredMessages[0] as MessageInfo : null;
+                    viewModel.SelectedMessage = viewModel.FilteredMessages.OfType<MessageInfo>().FirstOrDefault();
                     viewModel.HasMessages = viewModel.FilteredMessages.Count > 0;
                 }
 
