@@ -61,38 +61,7 @@ namespace VelleRen.ViewModels
             }
 
             IsLoading = true;
-            var notes = await Task.Run(() =>
-            {
-                var list = new List<NoteInfo>();
-                try
-                {
-                    var session = new Domino.NotesSession();
-                    session.Initialize("");
-                    var utility = new NSFUtility(session);
-                    var db = session.GetDatabase("", node.File, false);
-                    var view = db.GetView(node.EntryIdString);
-                    var doc = view?.GetFirstDocument();
-                    while (doc != null)
-                    {
-                        try
-                        {
-                            list.Add(NoteInfo.FromMapiMessage(utility.ToMapiNote(doc)));
-                        }
-                        catch (Exception)
-                        {
-                            // A document that is not a readable note is skipped.
-                        }
-                        finally
-                        {
-                            doc = view.GetNextDocument(doc);
-                        }
-                    }
-                }
-                catch (Exception)
-                {
-                }
-                return list;
-            });
+            var notes = await ReadViewAsync(node, (utility, doc) => NoteInfo.FromMapiMessage(utility.ToMapiNote(doc)));
 
             if (node != SelectedNode)
                 return;

@@ -55,38 +55,7 @@ namespace VelleRen.ViewModels
             }
 
             IsLoading = true;
-            var tasks = await Task.Run(() =>
-            {
-                var list = new List<MapiTask>();
-                try
-                {
-                    var session = new Domino.NotesSession();
-                    session.Initialize("");
-                    var utility = new NSFUtility(session);
-                    var db = session.GetDatabase("", node.File, false);
-                    var view = db.GetView(node.EntryIdString);
-                    var doc = view?.GetFirstDocument();
-                    while (doc != null)
-                    {
-                        try
-                        {
-                            list.Add(utility.ToMapiTaskItem(doc));
-                        }
-                        catch (Exception)
-                        {
-                            // A document that is not a readable task is skipped.
-                        }
-                        finally
-                        {
-                            doc = view.GetNextDocument(doc);
-                        }
-                    }
-                }
-                catch (Exception)
-                {
-                }
-                return list;
-            });
+            var tasks = await ReadViewAsync(node, (utility, doc) => utility.ToMapiTaskItem(doc));
 
             // Only the latest selection fills the list.
             if (node != SelectedNode)
