@@ -195,6 +195,7 @@ public partial class MailView : UserControl
                 viewModel.Messages.Clear();
                 viewModel.FilteredMessages.Clear();
 
+                viewModel.IsReadChecked = false;
                 viewModel.IsUnreadChecked = false;
                 viewModel.IsHasAttachmentsChecked = false;
                 viewModel.FilterText = "";
@@ -539,9 +540,7 @@ public partial class MailView : UserControl
 
             // Clearing the quick filters reloads from page 1, so the list is rebuilt without
             // filters instead of being filtered after the fact.
-            viewModel.LoadIndex = 1;
-            viewModel.FilteredMessages.Clear();
-            await viewModel.LoadMoreCommand();
+            await viewModel.FilterMessages();
         }
     }
 

@@ -1,0 +1,194 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using VelleRen.Helpers;
+using VelleRen.Models;
+using VelleRen.Services;
+using VelleRen.ViewModels;
+using VelleRen.Views;
+
+namespace VelleRen.Tests;
+
+/// <summary>The mail list, its filters, the demo gate on Save message and the PDF of a mail (issue 6).</summary>
+public class MailTests
+{
+    private static readonly string[] InboxNewestFirst =
+        ["Portal is live", "Logo draft", "Lunch tomorrow?", "Site visit notes", "Velle newsletter: November", "Q3 figures", "Welcome to the team"];
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++)
+            await Task.Delay(20);
+        Assert.True(done(), "timed out");
+    }
+
+    /// <summary>Opens the sample in the view as the app does: PopulateTree selects Inbox and the view loads its first page.</summary>
+    private static async Task<MailViewModel> OpenInbox(MailView view)
+    {
+        var vm = new MailViewModel(new NSFDataService(), new SettingsService(Path.Combine(TestApp.TempDir(), "lastfile.txt")));
+        view.DataContext = vm;
+        await vm.PopulateTree(TestApp.Sample("mail.nsf"));
+        await Until(() => vm.HasMessages && !vm.IsLoading);
+        return vm;
+    }
+
+    /// <summary>Runs a change that reloads the list (possibly later, as the text filter does) and waits for the load to end.</summary>
+    private static async Task Reload(MailViewModel vm, Action change)
+    {
+        var started = false;
+        PropertyChangedEventHandler loading = (_, e) => started |= e.PropertyName == nameof(vm.IsLoading) && vm.IsLoading;
+        vm.PropertyChanged += loading;
+        change();
+        await Until(() => started && !vm.IsLoading);
+        vm.PropertyChanged -= loading;
+    }
+
+    private static List<MessageInfo> Rows(MailViewModel vm) => vm.FilteredMessages.OfType<MessageInfo>().ToList();
+
+    private static string[] Subjects(MailViewModel vm) => Rows(vm).Select(m => m.Subject).ToArray();
+
+    /// <summary>The list as shown: "# title" for a date header, the subject for a mail.</summary>
+    private static string[] Shown(MailViewModel vm) =>
+        vm.FilteredMessages.Select(o => o is GroupHeaderItem h ? "# " + h.Title : ((MessageInfo)o).Subject).ToArray();
+
+    /// <summary>What the list should show for these rows: a header before each run of mails in the same date group.</summary>
+    private static string[] Grouped(IEnumerable<MessageInfo> rows)
+    {
+        var today = DateTime.Today;
+        string Group(DateTime d) => (today - d.Date).Days switch
+        {
+            0 => "Today",
+            1 => "Yesterday",
+            <= 7 => "Last Week",
+            _ when d.Month == today.Month && d.Year == today.Year => "This Month",
+            _ when d >= today.AddMonths(-1) => "Last Month",
+            _ => d.ToString("MMMM yyyy"),
+        };
+        var shown = new List<string>();
+        string? header = null;
+        foreach (var m in rows)
+        {
+            if ("# " + Group(m.DateTime) != header)
+                shown.Add(header = "# " + Group(m.DateTime));
+            shown.Add(m.Subject);
+        }
+        return shown.ToArray();
+    }
+
+    [AvaloniaFact]
+    public async Task Inbox_lists_its_mails_newest_first_under_date_headers_and_the_sort_button_reverses_them()
+    {
+        var view = new MailView();
+        var window = new Window { Content = view };
+        window.Show();
+        var vm = await OpenInbox(view);
+
+        Assert.Equal(InboxNewestFirst, Subjects(vm));
+        Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+        Assert.Equal("# June 2025", Shown(vm)[^2]);
+        Assert.Same(Rows(vm)[0], vm.SelectedMessage);
+
+        await vm.ToggleSortCommand.ExecuteAsync(null);
+
+        Assert.Equal(InboxNewestFirst.Reverse(), Subjects(vm));
+        Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+        Assert.Equal("# June 2025", Shown(vm)[0]);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Text_and_quick_filters_narrow_the_list_and_clearing_them_restores_it()
+    {
+        var view = new MailView();
+        var window = new Window { Content = view };
+        window.Show();
+        var vm = await OpenInbox(view);
+        var all = Shown(vm);
+        // The quick filters' Clear button, in the flyout of the filter icon.
+        var flyout = (Flyout)view.GetLogicalDescendants().OfType<Border>().Select(FlyoutBase.GetAttachedFlyout).Single(f => f != null)!;
+        var clear = ((StackPanel)flyout.Content!).Children.OfType<Button>().Single(b => "Clear".Equals(b.Content));
+        void ClickClear() => clear.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // Every Inbox mail is read; two have (non-inline) attachments.
+        foreach (var (tick, expected) in new (Action, string[])[]
+                 {
+                     (() => vm.IsReadChecked = true, InboxNewestFirst),
+                     (() => vm.IsUnreadChecked = true, []),
+                     (() => vm.IsHasAttachmentsChecked = true, ["Site visit notes", "Q3 figures"]),
+                 })
+        {
+            tick();
+            await vm.FilterMessagesCommand.ExecuteAsync(null);
+            Assert.Equal(expected, Subjects(vm));
+            Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+            Assert.Equal(expected.Length > 0, vm.HasMessages);
+
+            await Reload(vm, ClickClear);
+            Assert.Equal(all, Shown(vm));
+            Assert.True(vm.HasMessages);
+        }
+
+        // The text matches the sender's name or address and the To and Cc lines as well as the subject.
+        await Reload(vm, () => vm.FilterText = "anna");
+        string[] anna = ["Portal is live", "Logo draft", "Site visit notes", "Q3 figures", "Welcome to the team"];
+        Assert.Equal(anna, Subjects(vm));
+        Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+        var annaShown = Shown(vm);
+
+        // A quick filter narrows within the text filter, and its Clear leaves the text filter on.
+        vm.IsHasAttachmentsChecked = true;
+        await vm.FilterMessagesCommand.ExecuteAsync(null);
+        Assert.Equal(["Site visit notes", "Q3 figures"], Subjects(vm));
+        await Reload(vm, ClickClear);
+        Assert.Equal(annaShown, Shown(vm));
+
+        await Reload(vm, () => vm.FilterText = "");
+        Assert.Equal(all, Shown(vm));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Save_message_in_demo_mode_asks_for_a_licence_and_goes_no_further()
+    {
+        // No main view model: the mail view gets one with a temporary settings file, so the user's are not read.
+        var window = new MainWindow();
+        window.Show();
+        var view = window.GetVisualDescendants().OfType<MailView>().Single();
+        var vm = await OpenInbox(view);
+        var save = view.GetVisualDescendants().OfType<MenuItem>().Single(m => "Save message…".Equals(m.Header));
+        Assert.True(App.IsDemo);
+        Assert.Same(vm.SelectedMessage, save.CommandParameter);
+
+        save.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => window.OwnedWindows.Count > 0);
+
+        var box = Assert.IsType<MessageBox>(Assert.Single(window.OwnedWindows));
+        Assert.Equal("Please purchase a suitable license to use this feature.", box.FindControl<SelectableTextBlock>("MessageText")!.Text);
+        box.FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows.Count == 0);
+        // The handler ends at the box: no save dialog or other window follows.
+        await Task.Delay(300);
+        Assert.Empty(window.OwnedWindows);
+        window.Close();
+    }
+
+    [Fact]
+    public async Task Pdf_of_a_mail_holds_its_subject()
+    {
+        var message = await NSFHelper.FetchMessageAsync(TestApp.Sample("mail.nsf"), "($Inbox)", 4);
+        var pdf = Path.Combine(TestApp.TempDir(), "mail.pdf");
+
+        await PdfHelper.SaveAsPdfAsync(message, pdf, true, true);
+
+        using var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", [pdf, "-"]) { RedirectStandardOutput = true })!;
+        var text = await pdftotext.StandardOutput.ReadToEndAsync(TestContext.Current.CancellationToken);
+        await pdftotext.WaitForExitAsync(TestContext.Current.CancellationToken);
+        Assert.Equal("Site visit notes", message.Subject);
+        Assert.Contains("Site visit notes", text);
+    }
+}
