@@ -191,15 +191,17 @@ namespace VelleRen
                         {
                             // In demo mode the bar is capped at 20, matching the 20-document limit
                             // in the loop below.
-                            viewModel.ProgressMaximum = (App.IsDemo) && viewToExport.EntryCount > 20 ? 20 : viewToExport.EntryCount;
+                            viewModel.ProgressMaximum = (App.IsDemo) && viewToExport?.EntryCount > 20 ? 20 : viewToExport?.EntryCount ?? 0;
                             viewModel.ProgressValue = 0;
                             viewModel.ExportCompleted = "[ Exporting Items Inside : " + folderName + " ]";
                         });
                         using (StreamWriter sw = new StreamWriter(LogFilePath, true, Encoding.GetEncoding("Unicode")))
                         {
-                           await sw.WriteLineAsync(DateTime.Now.ToString() + ":: [ Scanning Folder Items : " + folderName + " ] : " + "Ex : " + viewToExport.EntryCount);
+                           await sw.WriteLineAsync(DateTime.Now.ToString() + ":: [ Scanning Folder Items : " + folderName + " ] : " + "Ex : " + viewToExport?.EntryCount);
                         }
-                        NotesDocument Message = viewToExport.GetFirstDocument();
+                        // Only a ticked folder's own items are copied; a grouping node (no view) or a
+                        // parent that is only on the way to ticked subfolders adds just its folder.
+                        NotesDocument Message = node.IsChecked ? viewToExport?.GetFirstDocument() : null;
                         while (Message != null)
                         {
                             try
@@ -348,15 +350,14 @@ namespace VelleRen
                                 if (IsNodeChecked(item))
                                 {
                                     // A new Notes session is opened for each checked folder node,
-                                    // and the whole file node is passed on, so ExportToOffice365
-                                    // walks its checked children itself.
+                                    // and that folder (with its checked children) is exported.
                                     Domino.NotesSession nSFSession = new Domino.NotesSession();
                                     nSFSession.Initialize("");
                                     NSFUtility nSFUtility = new NSFUtility(nSFSession);
                                     Domino.NotesDatabase nsfDatabase = nSFSession.GetDatabase("", node.File, false);
                                     // Without an archive name, the folders are created directly
                                     // under the primary mailbox root.
-                                    await ExportToOffice365Primary(nSFUtility, nsfDatabase, node, viewModel.Client.GetFolderInfo(viewModel.Client.MailboxInfo.RootUri));
+                                    await ExportToOffice365Primary(nSFUtility, nsfDatabase, item, viewModel.Client.GetFolderInfo(viewModel.Client.MailboxInfo.RootUri));
                                 }
                             }
                         }
@@ -392,7 +393,7 @@ namespace VelleRen
                                         nSFSession.Initialize("");
                                         NSFUtility nSFUtility = new NSFUtility(nSFSession);
                                         Domino.NotesDatabase nsfDatabase = nSFSession.GetDatabase("", node.File, false);
-                                        await ExportToOffice365(nSFUtility, nsfDatabase, node, PSTFolder);
+                                        await ExportToOffice365(nSFUtility, nsfDatabase, item, PSTFolder);
                                     }
                                 }
                             }
@@ -427,7 +428,7 @@ namespace VelleRen
                                             nSFSession.Initialize("");
                                             NSFUtility nSFUtility = new NSFUtility(nSFSession);
                                             Domino.NotesDatabase nsfDatabase = nSFSession.GetDatabase("", node.File, false);
-                                            await ExportToOffice365(nSFUtility, nsfDatabase, node, parentFolder);
+                                            await ExportToOffice365(nSFUtility, nsfDatabase, item, parentFolder);
                                         }
                                     }
                                 }
@@ -436,6 +437,7 @@ namespace VelleRen
                             // archive root was found.
                             return;
                         }
+                        await InPA.ShowDialog(this);
                     }
                     catch (Exception)
                     {
@@ -475,7 +477,7 @@ namespace VelleRen
                                             nSFSession.Initialize("");
                                             NSFUtility nSFUtility = new NSFUtility(nSFSession);
                                             Domino.NotesDatabase nsfDatabase = nSFSession.GetDatabase("", node.File, false);
-                                            await ExportToOffice365(nSFUtility, nsfDatabase, node, PSTFolder);
+                                            await ExportToOffice365(nSFUtility, nsfDatabase, item, PSTFolder);
                                         }
                                     }
                                 }

@@ -94,9 +94,9 @@ namespace VelleRen
                                 /* Start | Added to support date filter for NSF to PST conversion. */
                                 if (viewModel.IsDateFilterChecked && viewModel.StartDate != null && viewModel.EndDate != null)
                                 {
-                                    // Both ends of the range are inclusive. A message delivered
-                                    // exactly at StartDate or EndDate is exported.
-                                    if (emailMessage.DeliveryTime >= viewModel.StartDate && emailMessage.DeliveryTime <= viewModel.EndDate)
+                                    // Both ends of the range are whole days and inclusive, as in
+                                    // the MBOX and PST exports.
+                                    if (emailMessage.DeliveryTime.Date >= viewModel.StartDate.Value.Date && emailMessage.DeliveryTime.Date <= viewModel.EndDate.Value.Date)
                                     {
                                         await ExportMessage(emailMessage, curExportPath, viewModel.ExportFormat, viewModel.NamingConvention); // Pass ExportFormat
                                     }

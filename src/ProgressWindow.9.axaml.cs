@@ -70,9 +70,10 @@ public partial class ProgressWindow : Avalonia.Controls.Window
     {
         Dispatcher.UIThread.Post(() =>
         {
-            if (DataContext is ExportProgressViewModel viewModel)
-                viewModel.CurrentFolderName = "Created " + Path.GetFileName(e.FileName);
-            SplitProgress.Value = e.PartIndex;
+            if (DataContext is not ExportProgressViewModel viewModel)
+                return;
+            viewModel.CurrentFolderName = "Created " + Path.GetFileName(e.FileName);
+            viewModel.ProgressValue = e.PartIndex;
         });
         using var sw = new StreamWriter(LogFilePath, true);
         sw.WriteLine($"{DateTime.Now} :: Created {Path.GetFileName(e.FileName)}");

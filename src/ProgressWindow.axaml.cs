@@ -104,7 +104,7 @@ namespace VelleRen
                 {
                     // LiveServer has no destination chosen by the user, so the Desktop is used so
                     // the NordeLix folder and its log still have a place to go.
-                    viewModel.DestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                    viewModel.DestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.Create);
                 }
 
                 var NordeLixDir = Path.Combine(viewModel.DestinationPath, "NordeLix");

@@ -117,7 +117,7 @@ namespace VelleRen
             // A checked folder's subfolders go into a sibling "Name.sbd" directory, the mbox
             // layout for nested folders. The directory is made even when this folder itself is
             // unchecked, so the tree below keeps its path.
-            if (node.Nodes.Any(n => n.IsChecked))
+            if (node.Nodes.Any(IsNodeChecked))
             {
                 // Define the folder path for subfolders
                 var sbdFolder = Path.Combine(parentFolder, $"{node.Name}.sbd");

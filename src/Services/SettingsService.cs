@@ -14,7 +14,7 @@ namespace VelleRen.Services
         public SettingsService(string? settingsFile = null)
         {
             _settingsFile = settingsFile ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelleRen", "lastfile.txt");
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "VelleRen", "lastfile.txt");
         }
 
         public async Task<string?> GetLastOpenedFilePathAsync()

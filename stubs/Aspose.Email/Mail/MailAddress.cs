@@ -18,7 +18,12 @@ public class MailAddress
     public static implicit operator MailAddress(string address) => address == null ? null : new MailAddress(address);
     public override string ToString() => string.IsNullOrEmpty(DisplayName) ? Address : $"\"{DisplayName}\" <{Address}>";
 
-    internal MimeKit.MailboxAddress ToMimeKit() => new(DisplayName ?? "", Address ?? "");
+    internal MimeKit.MailboxAddress ToMimeKit()
+    {
+        try { return new(DisplayName ?? "", Address ?? ""); }
+        // An address kept leniently (e.g. a Notes name such as "Anna Berg@Velle") is written as a name with no address.
+        catch (MimeKit.ParseException) { return new(string.IsNullOrEmpty(DisplayName) ? Address : DisplayName, ""); }
+    }
     internal static MailAddress FromMimeKit(MimeKit.MailboxAddress mb) => new(mb.Address ?? "") { DisplayName = mb.Name ?? "" };
 }
 

@@ -1,0 +1,178 @@
+using System.Collections.ObjectModel;
+using Aspose.Email.Storage.Pst;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using MimeKit;
+using VelleRen.Helpers;
+using VelleRen.Helpers.Enums;
+using VelleRen.Models;
+using VelleRen.Services;
+using VelleRen.ViewModels;
+
+namespace VelleRen.Tests;
+
+/// <summary>The export job through ProgressWindow's own export code, on the sample mailbox (demo mode).</summary>
+public class ExportTests
+{
+    /// <summary>The export tree as ExportWindowViewModel builds it, with the named folders ticked.</summary>
+    private static async Task<ObservableCollection<TreeNode>> Tree(params string[] ticked)
+    {
+        string path = TestApp.Sample("mail.nsf");
+        var service = new NSFDataService();
+        var root = await NSFHelper.PopulateTreeAsync(path, await service.GetExportFoldersAsync(path));
+        root.Nodes.Add(await NSFHelper.PopulateUserFoldersAsync(path, await service.GetUserFoldersAsync(path)));
+        root.Nodes.Add(await NSFHelper.PopulateToDosFoldersAsync(path, await service.GetTaskFoldersAsync(path, true)));
+        void Tick(TreeNode n) { n.IsChecked = ticked.Contains(n.Name); foreach (var c in n.Nodes) Tick(c); }
+        Tick(root);
+        return [root];
+    }
+
+    /// <summary>Opens the progress window on the view model, as ExportWindow does, and waits until it closes.</summary>
+    private static async Task<ProgressWindow> Run(ExportProgressViewModel viewModel, Action<ProgressWindow>? whenShown = null)
+    {
+        App.IsDemo = true;
+        var window = new ProgressWindow { DataContext = viewModel };
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Show();
+        whenShown?.Invoke(window);
+        await closed.Task.WaitAsync(TimeSpan.FromMinutes(2));
+        return window;
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task Msg_export_writes_one_outlook_message_per_mail_named_by_the_template()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Inbox"), "msg", dest, false, null, null, "Date(YYYY-MM-DD)+Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        var files = Directory.GetFiles(Path.Combine(dest, "NordeLix", "mail", "Inbox"));
+        Assert.Equal(7, files.Length);
+        Assert.Contains(files, f => Path.GetFileName(f) == "(2026-09-03) Q3 figures.msg");
+        foreach (var file in files)
+        {
+            using var msg = new MsgReader.Outlook.Storage.Message(file);
+            Assert.Equal($"({msg.SentOn:yyyy-MM-dd}) {msg.Subject}.msg", Path.GetFileName(file));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Split_single_pst_leaves_parts_under_the_limit_holding_every_item()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Inbox", "Sent", "2024"), "pst", dest, false, null, null, "Subject")
+        { IsSeparatePst = false, IsSplitPSTChecked = true, FileSize = 1, SizeUnit = "MB" };
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        string nordeLix = Path.Combine(dest, "NordeLix");
+        Assert.Empty(Directory.GetFiles(nordeLix, "*.pst"));
+        var parts = Directory.GetFiles(Directory.GetDirectories(nordeLix, "Single_PST_Split_*").Single(), "*.pst");
+        Assert.NotEmpty(parts);
+        Assert.All(parts, p => Assert.True(new FileInfo(p).Length <= 1024 * 1024));
+        int items = 0;
+        foreach (var part in parts)
+        {
+            using var pst = PersonalStorage.FromFile(part);
+            var mail = pst.RootFolder.GetSubFolders().Single(f => f.DisplayName == "mail");
+            items += Count(mail);
+        }
+        Assert.Equal(7 + 2 + 1, items);
+
+        static int Count(FolderInfo f) => f.ContentCount + f.GetSubFolders().Sum(Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Single_mbox_holds_every_mail_of_the_ticked_folders()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Inbox", "Sent", "Projects"), "SingleMBOX", dest, false, null, null, "Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        using var stream = File.OpenRead(Path.Combine(dest, "NordeLix", "mail_MBOX_Export", "mail.mbox"));
+        var parser = new MimeParser(stream, MimeFormat.Mbox);
+        var subjects = new List<string>();
+        while (!parser.IsEndOfStream)
+            subjects.Add(parser.ParseMessage().Subject);
+        Assert.Equal(7 + 2 + 1, subjects.Count);
+        Assert.Contains("Q3 figures", subjects);
+        Assert.Contains("Re: Lunch tomorrow?", subjects);
+        Assert.Contains("Project plan status", subjects);
+    }
+
+    [AvaloniaFact]
+    public async Task Contacts_only_writes_a_vcard_per_contact()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Contacts"), "vcf", dest, false, null, null, "Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        string folder = Path.Combine(dest, "NordeLix", "mail", "Contacts");
+        Assert.Equal(["Anna Berg.vcf", "Lena Fischer.vcf"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        var lines = File.ReadAllLines(Path.Combine(folder, "Anna Berg.vcf"));
+        Assert.Equal("BEGIN:VCARD", lines.First());
+        Assert.Equal("END:VCARD", lines.Last());
+        Assert.Contains("VERSION:3.0", lines);
+        Assert.Contains("N:Berg;Anna;;;", lines);
+        Assert.Contains("FN:Anna Berg", lines);
+        Assert.Contains(lines, l => l.StartsWith("EMAIL") && l.EndsWith(":anna.berg@velle.example"));
+    }
+
+    [AvaloniaFact]
+    public async Task Calendar_only_writes_an_icalendar_file_per_entry()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Calendar"), "ics", dest, false, null, null, "Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        var files = Directory.GetFiles(Path.Combine(dest, "NordeLix", "mail", "Calendar"), "*.ics");
+        Assert.Equal(6, files.Length);
+        var dentist = Ical.Net.Calendar.Load(File.ReadAllText(files.Single(f => Path.GetFileName(f) == "Dentist.ics")));
+        var entry = Assert.Single(dentist.Events);
+        Assert.Equal("Dentist", entry.Summary);
+        Assert.Equal(new DateTime(2026, 12, 15, 10, 0, 0, DateTimeKind.Utc), entry.DtStart!.AsUtc);
+        Assert.Equal(new DateTime(2026, 12, 15, 11, 0, 0, DateTimeKind.Utc), entry.DtEnd!.AsUtc);
+    }
+
+    [AvaloniaFact]
+    public async Task Date_filter_exports_only_the_mails_of_the_range_both_days_included()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Inbox"), "eml", dest, true,
+            new DateTimeOffset(2026, 12, 12, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2026, 12, 13, 0, 0, 0, TimeSpan.Zero), "Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        var names = Directory.GetFiles(Path.Combine(dest, "NordeLix", "mail", "Inbox")).Select(Path.GetFileName).Order();
+        Assert.Equal(["Logo draft.eml", "Lunch tomorrow?.eml", "Portal is live.eml"], names);
+    }
+
+    [AvaloniaFact]
+    public async Task Abort_confirmed_at_once_stops_the_export_with_the_cancel_result()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Inbox", "Sent", "Drafts", "Trash"), "eml", dest, false, null, null, "Subject");
+
+        var window = await Run(vm, w =>
+        {
+            Click(w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Abort")));
+            var confirm = w.OwnedWindows.OfType<Views.MessageBox>().Single();
+            Click(confirm.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "OkButton"));
+        });
+
+        Assert.Equal(DialogResult.Error, window.Result);
+        Assert.Equal("Cancelled by the User!", window.Error);
+        string nordeLix = Path.Combine(dest, "NordeLix");
+        Assert.EndsWith("[ Cancelled By User! ]", File.ReadAllLines(Directory.GetFiles(nordeLix, "*.log").Single()).Last());
+        Assert.Empty(Directory.GetFiles(nordeLix, "*.eml", SearchOption.AllDirectories));
+    }
+}
