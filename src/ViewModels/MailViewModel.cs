@@ -112,6 +112,7 @@ namespace VelleRen.ViewModels
             // Settings are copied into locals before the background task runs, so the worker never
             // reads view-model properties while the user changes them mid-load.
             var loadIndex = LoadIndex;
+            var firstPage = FilteredMessages.Count == 0;
             var sortDescending = IsSortDescending;
             var isReadChecked = IsReadChecked;
             var isUnreadChecked = IsUnreadChecked;
@@ -137,7 +138,7 @@ namespace VelleRen.ViewModels
                     int idx = loadIndex;
                     // When loading the first page newest first, start from the last entry in the
                     // view (1-based), so a view of 500 entries starts at 500 and walks backwards.
-                    if (idx == 1 && sortDescending)
+                    if (firstPage && sortDescending)
                         idx = nView.AllEntries.Count;
 
                     int loaded = 0;

@@ -178,7 +178,6 @@ namespace VelleRen.ViewModels
                                     count++;
                                 }
                             }
-                            catch (Exception) when (!token.IsCancellationRequested) { } // skip a message that fails to convert
                             finally
                             {
                                 // Advancing in finally moves the cursor past a message even when
@@ -340,14 +339,13 @@ namespace VelleRen.ViewModels
             // Date
             if (StartDate != null)
             {
-                // Both bounds are inclusive and compare the full delivery time. An end date picked
-                // at midnight therefore excludes later mail from that same day.
+                // Both bounds are inclusive; the end date counts its whole day.
                 if (message.DeliveryTime < StartDate.Value)
                     return false;
             }
             if (EndDate != null)
             {
-                if (message.DeliveryTime > EndDate.Value)
+                if (message.DeliveryTime.Date > EndDate.Value.Date)
                     return false;
             }
 

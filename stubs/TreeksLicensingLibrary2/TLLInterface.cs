@@ -27,9 +27,6 @@ public sealed class TLLInterface
         _initChunk = initChunk is null ? [] : (byte[])initChunk.Clone();
     }
 
-    /// <summary>Always <see cref="LicenseStatus.NotActivated"/>.</summary>
-    public LicenseStatus Status => LicenseStatus.NotActivated;
-
     /// <summary>Whether the product is activated: always false.</summary>
     public bool IsActivated() => false;
 

@@ -28,11 +28,11 @@ public class MailTests
     }
 
     /// <summary>Opens the sample in the view as the app does: PopulateTree selects Inbox and the view loads its first page.</summary>
-    private static async Task<MailViewModel> OpenInbox(MailView view)
+    private static async Task<MailViewModel> OpenInbox(MailView view, string? file = null)
     {
         var vm = new MailViewModel(new NSFDataService(), new SettingsService(Path.Combine(TestApp.TempDir(), "lastfile.txt")));
         view.DataContext = vm;
-        await vm.PopulateTree(TestApp.Sample("mail.nsf"));
+        await vm.PopulateTree(file ?? TestApp.Sample("mail.nsf"));
         await Until(() => vm.HasMessages && !vm.IsLoading);
         return vm;
     }
@@ -98,6 +98,31 @@ public class MailTests
         Assert.Equal(InboxNewestFirst.Reverse(), Subjects(vm));
         Assert.Equal(Grouped(Rows(vm)), Shown(vm));
         Assert.Equal("# June 2025", Shown(vm)[0]);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Scrolling_to_the_end_of_a_21_mail_folder_lists_every_mail_once_in_either_order()
+    {
+        var memos = string.Concat(Enumerable.Range(1, 21).Select(i =>
+            $"<document form='Memo'><item name='Subject'><text>Mail {i:00}</text></item>" +
+            $"<item name='DeliveredDate'><datetime>202601{i:00}T090000,00+00</datetime></item></document>"));
+        var file = Path.Combine(TestApp.TempDir(), "paging.nsf");
+        File.WriteAllText(file, $"<database xmlns='http://www.lotus.com/dxl'><view name='($Inbox)'>{memos}</view></database>");
+        var view = new MailView();
+        var window = new Window { Content = view };
+        window.Show();
+        var vm = await OpenInbox(view, file);
+        var oldestFirst = Enumerable.Range(1, 21).Select(i => $"Mail {i:00}").ToArray();
+
+        for (int i = 0; i < 3; i++)
+            await vm.LoadMoreCommandCommand.ExecuteAsync(null);
+        Assert.Equal(oldestFirst.Reverse(), Subjects(vm));
+
+        await vm.ToggleSortCommand.ExecuteAsync(null);
+        for (int i = 0; i < 3; i++)
+            await vm.LoadMoreCommandCommand.ExecuteAsync(null);
+        Assert.Equal(oldestFirst, Subjects(vm));
         window.Close();
     }
 

@@ -72,6 +72,8 @@ public class SearchTests
                 s.StartDate = new DateTimeOffset(2026, 12, 8, 16, 20, 0, TimeSpan.Zero);
                 s.EndDate = new DateTimeOffset(2026, 12, 10, 11, 0, 0, TimeSpan.Zero);
             }));
+        // A search from a day to the same day finds that day's mail.
+        Assert.Equal(["Site visit notes"], await Subjects(nodes, MailFolders, s => s.StartDate = s.EndDate = new DateTimeOffset(2026, 12, 8, 0, 0, 0, TimeSpan.Zero)));
     }
 
     [AvaloniaFact]

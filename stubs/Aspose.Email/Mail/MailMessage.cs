@@ -17,7 +17,6 @@ public class HeaderCollection : NameValueCollection
 public class MailMessage : IDisposable
 {
     public MailMessage() { }
-    public MailMessage(string from, string to, string subject, string body) { From = from; To.Add(to); Subject = subject; Body = body; }
 
     public string Subject { get; set; } = "";
     public MailAddress From { get; set; }

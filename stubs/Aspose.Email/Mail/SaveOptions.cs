@@ -27,11 +27,7 @@ public class SaveOptions
     public static SaveOptions DefaultMsg => new(SaveKind.Msg);
     public static SaveOptions DefaultMsgUnicode => new(SaveKind.MsgUnicode);
     public static SaveOptions DefaultOft => new(SaveKind.Oft);
-    public static HtmlSaveOptions DefaultHtml => new();
-    public static MhtSaveOptions DefaultMhtml => new();
 }
-
-public class EmlSaveOptions : SaveOptions { public EmlSaveOptions() : base(SaveKind.Eml) { } }
 
 public class HtmlSaveOptions : SaveOptions
 {

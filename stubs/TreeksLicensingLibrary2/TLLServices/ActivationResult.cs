@@ -1,15 +1,8 @@
-// Stand-in for the result and status types of the commercial TreeksLicensingLibrary2 licensing
+// Stand-in for the result type of the commercial TreeksLicensingLibrary2 licensing
 // library, which can't be had. The stand-in ALWAYS refuses, so every result it hands out is a
 // refusal.
 
 namespace TreeksLicensingLibrary2.TLLServices;
-
-/// <summary>The licence state of the product. The stand-in is always NotActivated.</summary>
-public enum LicenseStatus
-{
-    NotActivated,
-    Activated,
-}
 
 /// <summary>The outcome of an activation attempt.</summary>
 public sealed class ActivationResult

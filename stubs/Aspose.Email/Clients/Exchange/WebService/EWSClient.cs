@@ -26,7 +26,6 @@ public interface IEWSClient : IDisposable
 
 public class ExchangeMailboxInfo
 {
-    public string MailboxUri { get; internal set; }
     public string RootUri { get; internal set; }
     public string InboxUri { get; internal set; }
     public string DraftsUri { get; internal set; }
@@ -69,7 +68,7 @@ internal sealed class LocalMailboxClient : IEWSClient
         Directory.CreateDirectory(root);
         MailboxInfo = new ExchangeMailboxInfo
         {
-            MailboxUri = serviceUrl, RootUri = root, InboxUri = F("Inbox"), DraftsUri = F("Drafts"), OutboxUri = F("Outbox"),
+            RootUri = root, InboxUri = F("Inbox"), DraftsUri = F("Drafts"), OutboxUri = F("Outbox"),
             SentItemsUri = F("Sent Items"), JunkeMailsUri = F("Junk Email"), DeletedItemsUri = F("Deleted Items"),
             NotesUri = F("Notes"), TasksUri = F("Tasks"), CalendarUri = F("Calendar"), ContactsUri = F("Contacts"),
         };
