@@ -42,7 +42,16 @@ public class MailBodyThemeConverter : IValueConverter
             var previous = _lastFile;
             _lastFile = file;
             if (previous != null)
-                try { File.Delete(previous); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                try
+                {
+                    File.Delete(previous);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             return new Uri(file);
         }
         catch (Exception)

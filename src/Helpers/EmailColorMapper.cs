@@ -28,7 +28,8 @@ public class EmailColorMapper
         get => _currentTheme;
         set
         {
-            if (Equals(_currentTheme, value)) return;
+            if (Equals(_currentTheme, value))
+                return;
             _currentTheme = value ?? ThemeVariant.Light;
             _cache.Clear();
         }

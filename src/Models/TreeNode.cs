@@ -4,43 +4,44 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-namespace VelleRen.Models;
-
-/// <summary>
-/// A node of a folder tree: a Notes file (root), a grouping node, or a view or folder of that file.
-/// </summary>
-public partial class TreeNode : ObservableObject
+namespace VelleRen.Models
 {
-    [ObservableProperty]
-    private bool _isChecked;
-
-    public string Name { get; set; } = "";
-    public string File { get; set; } = "";
-    /// <summary>The Notes view name, as NotesDatabase.GetView expects it; empty for roots.</summary>
-    public string EntryIdString { get; set; } = "";
-    public int Count { get; set; }
-    public string IconName { get; set; } = "";
-    public bool HasIcon { get; set; }
-    public bool ShowCount { get; set; }
-    public FolderType Type { get; set; }
-    public ObservableCollection<TreeNode> Nodes { get; } = new();
-
-    /// <summary>The Geometry resource named by IconName.</summary>
-    public Geometry? Icon => Application.Current?.TryFindResource(IconName, out var icon) == true ? icon as Geometry : null;
-
-    public TreeNode()
+    /// <summary>
+    /// A node of a folder tree: a Notes file (root), a grouping node, or a view or folder of that file.
+    /// </summary>
+    public partial class TreeNode : ObservableObject
     {
-    }
+        [ObservableProperty]
+        private bool _isChecked;
 
-    public TreeNode(string name, string file, string entryIdString, int count, string iconName, bool hasIcon, bool showCount, FolderType type = FolderType.Mail)
-    {
-        Name = name;
-        File = file;
-        EntryIdString = entryIdString;
-        Count = count;
-        IconName = iconName;
-        HasIcon = hasIcon;
-        ShowCount = showCount;
-        Type = type;
+        public string Name { get; set; } = "";
+        public string File { get; set; } = "";
+        /// <summary>The Notes view name, as NotesDatabase.GetView expects it; empty for roots.</summary>
+        public string EntryIdString { get; set; } = "";
+        public int Count { get; set; }
+        public string IconName { get; set; } = "";
+        public bool HasIcon { get; set; }
+        public bool ShowCount { get; set; }
+        public FolderType Type { get; set; }
+        public ObservableCollection<TreeNode> Nodes { get; } = new();
+
+        /// <summary>The Geometry resource named by IconName.</summary>
+        public Geometry? Icon => Application.Current?.TryFindResource(IconName, out var icon) == true ? icon as Geometry : null;
+
+        public TreeNode()
+        {
+        }
+
+        public TreeNode(string name, string file, string entryIdString, int count, string iconName, bool hasIcon, bool showCount, FolderType type = FolderType.Mail)
+        {
+            Name = name;
+            File = file;
+            EntryIdString = entryIdString;
+            Count = count;
+            IconName = iconName;
+            HasIcon = hasIcon;
+            ShowCount = showCount;
+            Type = type;
+        }
     }
 }

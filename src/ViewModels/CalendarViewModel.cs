@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Aspose.Email.Mapi;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using VelleRen.Helpers;
 using VelleRen.Models;
 using VelleRen.Services;
@@ -146,15 +145,6 @@ namespace VelleRen.ViewModels
             WeekDays = week;
             IsLoading = false;
         }
-
-        [RelayCommand]
-        private void Previous() => SelectedDate = Date.AddDays(SelectedViewIndex == 1 ? -7 : -1);
-
-        [RelayCommand]
-        private void Next() => SelectedDate = Date.AddDays(SelectedViewIndex == 1 ? 7 : 1);
-
-        [RelayCommand]
-        private void Today() => SelectedDate = DateTime.Today;
 
         partial void OnSelectedNodeChanged(TreeNode? value) => _ = UpdateCalendar();
 

@@ -33,13 +33,9 @@ namespace VelleRen.ViewModels
         [ObservableProperty]
         private TreeNode? _selectedNode;
 
-        /// <summary>Text typed in the search box; contacts whose name, e-mail or company contain it are listed.</summary>
-        [ObservableProperty]
-        private string _filterText = "";
-
         public ObservableCollection<TreeNode> Nodes { get; } = new();
 
-        /// <summary>What the contact list shows: <see cref="Contacts"/> narrowed by <see cref="FilterText"/>.</summary>
+        /// <summary>What the contact list shows.</summary>
         public ObservableCollection<ContactInfo> FilteredContacts { get; } = new();
 
         public ContactViewModel() : this(new NSFDataService())
@@ -117,22 +113,11 @@ namespace VelleRen.ViewModels
         /// <summary>Refills <see cref="FilteredContacts"/> from <see cref="Contacts"/>.</summary>
         public void UpdateContacts()
         {
-            var text = FilterText?.Trim() ?? "";
             FilteredContacts.Clear();
             foreach (var contact in Contacts)
             {
-                if (text.Length == 0
-                    || contact.FullName?.Contains(text, StringComparison.OrdinalIgnoreCase) == true
-                    || contact.Email?.Contains(text, StringComparison.OrdinalIgnoreCase) == true
-                    || contact.Company?.Contains(text, StringComparison.OrdinalIgnoreCase) == true)
-                {
-                    FilteredContacts.Add(contact);
-                }
+                FilteredContacts.Add(contact);
             }
-            if (SelectedContact != null && !FilteredContacts.Contains(SelectedContact))
-                SelectedContact = null;
         }
-
-        partial void OnFilterTextChanged(string value) => UpdateContacts();
     }
 }

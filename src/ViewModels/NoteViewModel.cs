@@ -26,6 +26,10 @@ namespace VelleRen.ViewModels
         [ObservableProperty]
         private ObservableCollection<NoteInfo> _notes = new();
 
+        /// <summary>The note shown whole beside the list.</summary>
+        [ObservableProperty]
+        private NoteInfo? _selectedNote;
+
         public ObservableCollection<TreeNode> Nodes { get; } = new();
 
         public async Task PopulateTree(string nsfPath)

@@ -6,37 +6,38 @@ using Domino;
 using VelleRen.Helpers;
 using VelleRen.Models;
 
-namespace VelleRen.ViewModels;
-
-public class ViewModelBase : ObservableObject
+namespace VelleRen.ViewModels
 {
-    /// <summary>
-    /// Converts every document of the node's Notes view off the UI thread; a document that does
-    /// not convert is skipped, and a view that can't be opened gives an empty list.
-    /// </summary>
-    protected static Task<List<T>> ReadViewAsync<T>(TreeNode node, Func<NSFUtility, NotesDocument, T> convert) => Task.Run(() =>
+    public class ViewModelBase : ObservableObject
     {
-        var list = new List<T>();
-        try
+        /// <summary>
+        /// Converts every document of the node's Notes view off the UI thread; a document that does
+        /// not convert is skipped, and a view that can't be opened gives an empty list.
+        /// </summary>
+        protected static Task<List<T>> ReadViewAsync<T>(TreeNode node, Func<NSFUtility, NotesDocument, T> convert) => Task.Run(() =>
         {
-            var session = new NotesSession();
-            session.Initialize("");
-            var utility = new NSFUtility(session);
-            var view = session.GetDatabase("", node.File, false).GetView(node.EntryIdString);
-            for (var doc = view?.GetFirstDocument(); doc != null; doc = view.GetNextDocument(doc))
+            var list = new List<T>();
+            try
             {
-                try
+                var session = new NotesSession();
+                session.Initialize("");
+                var utility = new NSFUtility(session);
+                var view = session.GetDatabase("", node.File, false).GetView(node.EntryIdString);
+                for (var doc = view?.GetFirstDocument(); doc != null; doc = view.GetNextDocument(doc))
                 {
-                    list.Add(convert(utility, doc));
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        list.Add(convert(utility, doc));
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
-        }
-        catch (Exception)
-        {
-        }
-        return list;
-    });
+            catch (Exception)
+            {
+            }
+            return list;
+        });
+    }
 }

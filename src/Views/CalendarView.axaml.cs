@@ -1,9 +1,6 @@
 using System.Globalization;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 
 namespace VelleRen.Views;
 
@@ -12,30 +9,6 @@ public partial class CalendarView : UserControl
     public CalendarView()
     {
         InitializeComponent();
-    }
-
-    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-        ScrollHoursToMorning();
-    }
-
-    private void ViewTabs_SelectionChanged(object? sender, SelectionChangedEventArgs e) => ScrollHoursToMorning();
-
-    /// <summary>
-    /// Starts the hour grids that have not been scrolled yet at 7 AM (one minute is one pixel),
-    /// where a working day begins.
-    /// </summary>
-    private void ScrollHoursToMorning()
-    {
-        Dispatcher.UIThread.Post(() =>
-        {
-            foreach (var scroll in this.GetVisualDescendants().OfType<ScrollViewer>())
-            {
-                if (scroll.Name == "HoursScroll" && scroll.Offset.Y == 0)
-                    scroll.Offset = new Vector(0, 7 * 60);
-            }
-        }, DispatcherPriority.Loaded);
     }
 }
 

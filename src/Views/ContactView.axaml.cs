@@ -18,7 +18,7 @@ public partial class ContactView : UserControl
 
     private async void AboutButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (VisualRoot is Window mainWindow)
+        if (TopLevel.GetTopLevel(this) is Window mainWindow)
         {
             var aboutWindow = new AboutWindow();
             await aboutWindow.ShowDialog(mainWindow);
@@ -27,7 +27,7 @@ public partial class ContactView : UserControl
 
     private async void OfflineActivationButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (VisualRoot is Window mainWindow)
+        if (TopLevel.GetTopLevel(this) is Window mainWindow)
         {
             var aboutWindow = new OfflineLicenseWindow();
             await aboutWindow.ShowDialog(mainWindow);

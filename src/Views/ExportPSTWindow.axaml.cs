@@ -56,8 +56,10 @@ public partial class ExportPSTWindow : Window
 
     private static string FormatBytes(long bytes)
     {
-        if (bytes >= GB) return $"{bytes / (double)GB:0.##} GB";
-        if (bytes >= MB) return $"{bytes / (double)MB:0.##} MB";
+        if (bytes >= GB)
+            return $"{bytes / (double)GB:0.##} GB";
+        if (bytes >= MB)
+            return $"{bytes / (double)MB:0.##} MB";
         return $"{Math.Max(1, bytes / 1024.0):0.##} KB";
     }
 

@@ -160,7 +160,7 @@ public partial class MailView : UserControl
 
     private async void OfflineActivationButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (VisualRoot is MainWindow mainWindow)
+        if (HostWindow is MainWindow mainWindow)
         {
             OfflineLicenseWindow activate = new OfflineLicenseWindow(mainWindow.tlli);
             await activate.ShowDialog(mainWindow);
@@ -574,6 +574,7 @@ public partial class MailView : UserControl
                             }
                             catch (Exception ex)
                             {
+                                mainViewModel.NsfFilePaths.Remove(nsfFilePath);
                                 await MessageBox.ShowAsync(HostWindow, "Failed to load NSF file: " + ex.Message, "Error");
                             }
                         }

@@ -1,5 +1,6 @@
 // Stand-in for the Notes client's COM type NotesSession, reading databases written as DXL files
-// (see shared/design.md, "The Notes stand-in"). No Notes client or ID file is involved.
+// (one DXL file is one database; its views and folders hold their documents). No Notes client or
+// ID file is involved.
 #nullable enable
 namespace Domino;
 
@@ -11,7 +12,9 @@ public class NotesSession : ISession
     string ISession.UserName => "";
 
     /// <summary>There is no ID file to unlock, so any password (callers pass "") is accepted.</summary>
-    public void Initialize(string pPassword = "") { }
+    public void Initialize(string pPassword = "")
+    {
+    }
 
     /// <summary>Opens the DXL file at <paramref name="pFile"/>; the server "" means a local file. A missing file
     /// throws FileNotFoundException whatever <paramref name="bCreateonfail"/> says: the stand-in creates nothing.</summary>

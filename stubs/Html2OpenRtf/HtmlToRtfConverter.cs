@@ -104,7 +104,8 @@ public static class HtmlToRtfConverter
             char c = html[p];
             if (quote != '\0')
             {
-                if (c == quote) quote = '\0';
+                if (c == quote)
+                    quote = '\0';
             }
             else if (c == '"' || c == '\'')
             {
@@ -159,8 +160,10 @@ public static class HtmlToRtfConverter
                 var text = WebUtility.HtmlDecode(raw.ToString()).Replace("\r\n", "\n").Replace('\r', '\n');
                 foreach (char c in text)
                 {
-                    if (c == '\n') Par();
-                    else Char(c);
+                    if (c == '\n')
+                        Par();
+                    else
+                        Char(c);
                 }
                 return;
             }
@@ -246,10 +249,12 @@ public static class HtmlToRtfConverter
                     return;
                 case "pre":
                     Block();
-                    if (selfClosing) return;
+                    if (selfClosing)
+                        return;
                     if (closing && _pre > 0)
                     {
-                        if (--_pre == 0) _sb.Append(@"\f0 ");
+                        if (--_pre == 0)
+                            _sb.Append(@"\f0 ");
                     }
                     else if (!closing && _pre++ == 0)
                     {
@@ -298,7 +303,8 @@ public static class HtmlToRtfConverter
                 return;
             if (closing)
             {
-                if (depth == 0) return;
+                if (depth == 0)
+                    return;
                 if (--depth == 0)
                 {
                     FlushSpace();
@@ -341,12 +347,24 @@ public static class HtmlToRtfConverter
             _atLineStart = false;
             switch (c)
             {
-                case '\\': _sb.Append(@"\\"); return;
-                case '{': _sb.Append(@"\{"); return;
-                case '}': _sb.Append(@"\}"); return;
-                case '\t': _sb.Append(@"\tab "); return;
-                case '\u00A0': _sb.Append(@"\~"); return;
-                case '\u00AD': _sb.Append(@"\-"); return;
+                case '\\':
+                    _sb.Append(@"\\");
+                    return;
+                case '{':
+                    _sb.Append(@"\{");
+                    return;
+                case '}':
+                    _sb.Append(@"\}");
+                    return;
+                case '\t':
+                    _sb.Append(@"\tab ");
+                    return;
+                case '\u00A0':
+                    _sb.Append(@"\~");
+                    return;
+                case '\u00AD':
+                    _sb.Append(@"\-");
+                    return;
             }
             if (c < 0x20 || c == 0x7F)
                 return; // other control characters have no RTF meaning

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text;
 using Aspose.Email.Storage.Pst;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -59,6 +60,40 @@ public class ExportTests
         {
             using var msg = new MsgReader.Outlook.Storage.Message(file);
             Assert.Equal($"({msg.SentOn:yyyy-MM-dd}) {msg.Subject}.msg", Path.GetFileName(file));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Eml_emlx_html_and_mhtml_exports_read_back_as_the_mail()
+    {
+        foreach (var format in new[] { "eml", "emlx", "html", "mhtml" })
+        {
+            string dest = TestApp.TempDir();
+            var vm = new ExportProgressViewModel(await Tree("Trash"), format, dest, false, null, null, "Subject");
+
+            Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+            var file = Assert.Single(Directory.GetFiles(Path.Combine(dest, "NordeLix", "mail", "Trash")));
+            Assert.Equal("Your parcel is on its way." + format, Path.GetFileName(file));
+            var bytes = File.ReadAllBytes(file);
+            if (format == "html")
+            {
+                var html = Encoding.UTF8.GetString(bytes);
+                Assert.Matches("Subject:.*Your parcel is on its way", html);
+                Assert.Contains("Your parcel <b>4711</b> arrives on Friday.", html);
+                continue;
+            }
+            int start = 0, length = bytes.Length;
+            if (format == "emlx") // a byte-count line, the message, then a property list
+            {
+                start = Array.IndexOf(bytes, (byte)'\n') + 1;
+                length = int.Parse(Encoding.ASCII.GetString(bytes, 0, start - 1));
+            }
+            var mail = MimeMessage.Load(new MemoryStream(bytes, start, length));
+            Assert.Equal(("Your parcel is on its way", "noreply@parcels.example"), (mail.Subject, mail.From.Mailboxes.Single().Address));
+            Assert.Contains("Your parcel <b>4711</b> arrives on Friday.", mail.HtmlBody);
+            if (format == "mhtml")
+                Assert.True(Assert.IsType<TextPart>(Assert.IsType<MultipartRelated>(mail.Body)[0]).IsHtml);
         }
     }
 

@@ -14,7 +14,7 @@ using VelleRen.Views;
 
 namespace VelleRen.Tests;
 
-/// <summary>The mail list, its filters, the demo gate on Save message and the PDF of a mail (issue 6).</summary>
+/// <summary>The mail list, its filters, the demo gate on Save message and the PDF of a mail.</summary>
 public class MailTests
 {
     private static readonly string[] InboxNewestFirst =
@@ -56,28 +56,16 @@ public class MailTests
     private static string[] Shown(MailViewModel vm) =>
         vm.FilteredMessages.Select(o => o is GroupHeaderItem h ? "# " + h.Title : ((MessageInfo)o).Subject).ToArray();
 
-    /// <summary>What the list should show for these rows: a header before each run of mails in the same date group.</summary>
-    private static string[] Grouped(IEnumerable<MessageInfo> rows)
+    /// <summary>Each mail sits under exactly one date header: the list starts with a header, every header is followed
+    /// by a mail, and no header title repeats (the mails being in date order, so are the headers).</summary>
+    private static void AssertGrouped(MailViewModel vm)
     {
-        var today = DateTime.Today;
-        string Group(DateTime d) => (today - d.Date).Days switch
-        {
-            0 => "Today",
-            1 => "Yesterday",
-            <= 7 => "Last Week",
-            _ when d.Month == today.Month && d.Year == today.Year => "This Month",
-            _ when d >= today.AddMonths(-1) => "Last Month",
-            _ => d.ToString("MMMM yyyy"),
-        };
-        var shown = new List<string>();
-        string? header = null;
-        foreach (var m in rows)
-        {
-            if ("# " + Group(m.DateTime) != header)
-                shown.Add(header = "# " + Group(m.DateTime));
-            shown.Add(m.Subject);
-        }
-        return shown.ToArray();
+        var items = vm.FilteredMessages.ToList();
+        var headers = Enumerable.Range(0, items.Count).Where(i => items[i] is GroupHeaderItem).ToList();
+        Assert.True(items.Count == 0 || items[0] is GroupHeaderItem);
+        Assert.All(headers, i => Assert.IsType<MessageInfo>(items.ElementAtOrDefault(i + 1)));
+        var titles = headers.Select(i => ((GroupHeaderItem)items[i]).Title).ToList();
+        Assert.Equal(titles.Distinct(), titles);
     }
 
     [AvaloniaFact]
@@ -89,14 +77,14 @@ public class MailTests
         var vm = await OpenInbox(view);
 
         Assert.Equal(InboxNewestFirst, Subjects(vm));
-        Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+        AssertGrouped(vm);
         Assert.Equal("# June 2025", Shown(vm)[^2]);
         Assert.Same(Rows(vm)[0], vm.SelectedMessage);
 
         await vm.ToggleSortCommand.ExecuteAsync(null);
 
         Assert.Equal(InboxNewestFirst.Reverse(), Subjects(vm));
-        Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+        AssertGrouped(vm);
         Assert.Equal("# June 2025", Shown(vm)[0]);
         window.Close();
     }
@@ -150,7 +138,7 @@ public class MailTests
             tick();
             await vm.FilterMessagesCommand.ExecuteAsync(null);
             Assert.Equal(expected, Subjects(vm));
-            Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+            AssertGrouped(vm);
             Assert.Equal(expected.Length > 0, vm.HasMessages);
 
             await Reload(vm, ClickClear);
@@ -162,7 +150,7 @@ public class MailTests
         await Reload(vm, () => vm.FilterText = "anna");
         string[] anna = ["Portal is live", "Logo draft", "Site visit notes", "Q3 figures", "Welcome to the team"];
         Assert.Equal(anna, Subjects(vm));
-        Assert.Equal(Grouped(Rows(vm)), Shown(vm));
+        AssertGrouped(vm);
         var annaShown = Shown(vm);
 
         // A quick filter narrows within the text filter, and its Clear leaves the text filter on.

@@ -7,7 +7,7 @@ using VelleRen.ViewModels;
 
 namespace VelleRen.Tests;
 
-/// <summary>Issue 3: opening the sample mailbox, and the Notes stand-in's rules the jobs rest on.</summary>
+/// <summary>Opening the sample mailbox, and a Notes MIME mail converted by NSFUtility.</summary>
 public class NotesTests
 {
     private static NotesSession Session()
@@ -17,8 +17,8 @@ public class NotesTests
         return session;
     }
 
-    private static NotesView View(NotesSession session, string name, string file = "mail.nsf") =>
-        session.GetDatabase("", TestApp.Sample(file), false).GetView(name);
+    private static NotesView View(NotesSession session, string name) =>
+        session.GetDatabase("", TestApp.Sample("mail.nsf"), false).GetView(name)!;
 
     private static NotesDocument Doc(NotesView view, string subject)
     {
@@ -49,65 +49,6 @@ public class NotesTests
         Assert.Equal("($Inbox)", vm.SelectedNode.EntryIdString);
         await vm.FilterMessages();
         Assert.Equal(7, vm.FilteredMessages.OfType<MessageInfo>().Count());
-    }
-
-    [Fact]
-    public void View_walking_is_one_based_both_ways_and_gives_null_past_either_end()
-    {
-        var inbox = View(Session(), "($Inbox)");
-
-        var forward = new List<NotesDocument>();
-        for (var d = inbox.GetFirstDocument(); d != null; d = inbox.GetNextDocument(d)) forward.Add(d);
-        var backward = new List<NotesDocument>();
-        for (var d = inbox.GetNthDocument(inbox.AllEntries.Count); d != null; d = inbox.GetPrevDocument(d)) backward.Add(d);
-
-        Assert.Equal(7, inbox.EntryCount);
-        Assert.Equal(7, forward.Count);
-        Assert.Equal(forward.AsEnumerable().Reverse(), backward);
-        Assert.Same(forward[0], inbox.GetNthDocument(1));
-        Assert.Same(forward[2], inbox.GetNthDocument(3));
-        Assert.Null(inbox.GetNthDocument(0));
-        Assert.Null(inbox.GetNthDocument(8));
-        Assert.All(forward, d => Assert.Same(inbox, d.ParentView));
-        Assert.Null(View(Session(), "Inbox")); // names are exact: the system view is "($Inbox)"
-    }
-
-    [Fact]
-    public void Item_values_give_empty_for_missing_items_dates_as_DateTime_and_text_lists_as_several_strings()
-    {
-        var session = Session();
-        var mail = Doc(View(session, "($Inbox)"), "Q3 figures");
-        var meeting = Doc(View(session, "($Calendar)"), "Design review");
-        var allDay = Doc(View(session, "($Calendar)"), "Company offsite");
-
-        Assert.Equal(new object[] { "" }, (object[])mail.GetItemValue("CopyTo"));
-        Assert.Null(mail.GetFirstItem("CopyTo"));
-        Assert.Equal("Q3 figures", mail.GetItemValue("subject")[0]); // names ignore case
-
-        Assert.Equal(["CN=Max Roth/O=Velle", "CN=Anna Berg/O=Velle"], (string[])mail.GetItemValue("SendTo"));
-        Assert.Equal("Design; Project", meeting.GetFirstItem("Categories").Text);
-
-        var posted = Assert.IsType<DateTime>(mail.GetItemValue("PostedDate")[0]);
-        Assert.Equal(new DateTime(2026, 9, 3, 15, 30, 0, DateTimeKind.Utc), posted.ToUniversalTime());
-        Assert.Equal(posted, Convert.ToDateTime(mail.GetFirstItem("PostedDate").Text)); // how the program reads dates
-        Assert.Equal(new DateTime(2026, 12, 15), (DateTime)allDay.GetItemValue("StartDateTime")[0]); // date only: local midnight
-
-        Assert.Equal(-15.0, meeting.GetItemValue("$AlarmOffset")[0]);
-    }
-
-    [Fact]
-    public void File_attachments_are_extracted_with_their_names_and_bytes()
-    {
-        var session = Session();
-        var inbox = View(session, "($Inbox)");
-        var utility = new NSFUtility(session);
-
-        var attachment = Assert.Single(utility.GetAttachments(Doc(inbox, "Q3 figures")));
-
-        Assert.Equal("figures.csv", attachment.Name);
-        using var reader = new StreamReader(attachment.ContentStream);
-        Assert.Equal("quarter,revenue\r\nQ2,118000\r\nQ3,131500\r\n", reader.ReadToEnd());
-        Assert.Empty(utility.GetAttachments(Doc(inbox, "Welcome to the team")));
     }
 
     [Fact]

@@ -116,7 +116,7 @@ public class SearchTests
             var nordeLix = Path.Combine(destination, "NordeLix");
             string[] written = format == "eml"
                 ? Directory.GetFiles(Path.Combine(nordeLix, "Search Result"), "*.eml")
-                    .Select(f => MimeKit.MimeMessage.Load(f).Subject).ToArray()
+                    .Select(f => MimeKit.MimeMessage.Load(f).Subject ?? "").ToArray()
                 : Messages(PersonalStorage.FromFile(Directory.GetFiles(nordeLix, "Search Result_*.pst").Single()));
             Assert.Equal(picked, written.Order());
         }

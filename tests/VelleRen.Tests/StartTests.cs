@@ -17,9 +17,8 @@ public class StartTests
         Assert.True(window.IsDemo);
         Assert.True(App.IsDemo);
         Assert.Same(window, App.TopLevel);
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
-        var contents = tabs.Items.Cast<TabItem>().Select(t => t.Content!.GetType()).ToList();
-        Assert.Equal([typeof(MailView), typeof(CalendarView), typeof(ContactView), typeof(TaskView), typeof(NoteView)], contents);
+        var pages = window.GetVisualDescendants().OfType<UserControl>().Where(v => v.Parent is Panel { Parent: DockPanel });
+        Assert.Equal([typeof(MailView), typeof(CalendarView), typeof(ContactView), typeof(TaskView), typeof(NoteView)], pages.Select(v => v.GetType()));
         window.Close();
     }
 }

@@ -6,7 +6,7 @@ using VelleRen.Views;
 
 namespace VelleRen.Tests;
 
-/// <summary>The Contacts, Calendar, Tasks and Notes tabs on the sample mailbox (issues 9 and 10).</summary>
+/// <summary>The Contacts, Calendar, Tasks and Notes tabs on the sample mailbox.</summary>
 public class ViewTests
 {
     private static readonly string Mail = TestApp.Sample("mail.nsf");

@@ -21,7 +21,8 @@ public abstract class AttachmentBase : IDisposable
     /// <summary>Reads a whole stream, rewinding one left at its end.</summary>
     internal static byte[] ReadAll(Stream s)
     {
-        if (s.CanSeek && s.Position == s.Length) s.Position = 0;
+        if (s.CanSeek && s.Position == s.Length)
+            s.Position = 0;
         using var ms = new MemoryStream();
         s.CopyTo(ms);
         return ms.ToArray();
@@ -30,7 +31,9 @@ public abstract class AttachmentBase : IDisposable
 
 public class Attachment : AttachmentBase
 {
-    internal Attachment() { }
+    internal Attachment()
+    {
+    }
     public Attachment(string fileName)
     {
         Data = File.ReadAllBytes(fileName);
@@ -43,26 +46,51 @@ public class Attachment : AttachmentBase
         Name = name;
         ContentType = new ContentType(MimeKit.MimeTypes.GetMimeType(name ?? "")) { Name = name };
     }
-    public Attachment(Stream contentStream, ContentType contentType) { Data = ReadAll(contentStream); ContentType = contentType; Name = contentType?.Name; }
+    public Attachment(Stream contentStream, ContentType contentType)
+    {
+        Data = ReadAll(contentStream);
+        ContentType = contentType;
+        Name = contentType?.Name;
+    }
     public string Name { get; set; }
     /// <summary>True for a TNEF (winmail.dat) part.</summary>
     public bool IsTnef => ContentType?.MediaType is "application/ms-tnef" or "application/vnd.ms-tnef"
         || string.Equals(Name, "winmail.dat", StringComparison.OrdinalIgnoreCase);
 }
 
-public class AttachmentCollection : List<Attachment> { }
+public class AttachmentCollection : List<Attachment>
+{
+}
 
 public class LinkedResource : AttachmentBase
 {
-    internal LinkedResource() { }
-    public LinkedResource(Stream contentStream) : this(contentStream, "application/octet-stream") { }
-    public LinkedResource(Stream contentStream, string mediaType) { Data = ReadAll(contentStream); ContentType = new ContentType(mediaType); }
-    public LinkedResource(Stream contentStream, ContentType contentType) { Data = ReadAll(contentStream); ContentType = contentType ?? new ContentType(); }
-    public LinkedResource(string fileName) { Data = File.ReadAllBytes(fileName); ContentType = new ContentType(MimeKit.MimeTypes.GetMimeType(fileName)); }
+    internal LinkedResource()
+    {
+    }
+    public LinkedResource(Stream contentStream) : this(contentStream, "application/octet-stream")
+    {
+    }
+    public LinkedResource(Stream contentStream, string mediaType)
+    {
+        Data = ReadAll(contentStream);
+        ContentType = new ContentType(mediaType);
+    }
+    public LinkedResource(Stream contentStream, ContentType contentType)
+    {
+        Data = ReadAll(contentStream);
+        ContentType = contentType ?? new ContentType();
+    }
+    public LinkedResource(string fileName)
+    {
+        Data = File.ReadAllBytes(fileName);
+        ContentType = new ContentType(MimeKit.MimeTypes.GetMimeType(fileName));
+    }
 }
 
 /// <summary>Contains uses reference equality (List default for a class without Equals).</summary>
-public class LinkedResourceCollection : List<LinkedResource> { }
+public class LinkedResourceCollection : List<LinkedResource>
+{
+}
 
 public class AlternateView : AttachmentBase
 {
@@ -74,4 +102,6 @@ public class AlternateView : AttachmentBase
     public static AlternateView CreateAlternateViewFromString(string content) => CreateAlternateViewFromString(content, Encoding.UTF8, "text/plain");
 }
 
-public class AlternateViewCollection : List<AlternateView> { }
+public class AlternateViewCollection : List<AlternateView>
+{
+}

@@ -9,14 +9,18 @@ namespace Aspose.Email;
 /// <summary>Extra headers; Add appends, the indexer gives the values comma-joined.</summary>
 public class HeaderCollection : NameValueCollection
 {
-    public HeaderCollection() : base(StringComparer.OrdinalIgnoreCase) { }
+    public HeaderCollection() : base(StringComparer.OrdinalIgnoreCase)
+    {
+    }
     /// <summary>The last "X-Unsent" value is 1 (the program adds one after loading, so the last one counts).</summary>
     internal bool IsUnsent => GetValues("X-Unsent")?.LastOrDefault()?.Trim() == "1";
 }
 
 public class MailMessage : IDisposable
 {
-    public MailMessage() { }
+    public MailMessage()
+    {
+    }
 
     public string Subject { get; set; } = "";
     public MailAddress From { get; set; }
@@ -44,16 +48,26 @@ public class MailMessage : IDisposable
             return MapiMessage.Load(new MemoryStream(bytes)).ToMailMessage(new MailConversionOptions());
         return FromMimeMessage(MimeMessage.Load(new MemoryStream(bytes)));
     }
-    public static MailMessage Load(string path) { using var fs = File.OpenRead(path); return Load(fs); }
+    public static MailMessage Load(string path)
+    {
+        using var fs = File.OpenRead(path);
+        return Load(fs);
+    }
 
     /// <summary>Writes the message as MIME (EML).</summary>
     public void Save(Stream stream) => ToMimeMessage().WriteTo(stream);
-    public void Save(string path) { using var fs = File.Create(path); Save(fs); }
+    public void Save(string path)
+    {
+        using var fs = File.Create(path);
+        Save(fs);
+    }
 
     public void Dispose()
     {
-        foreach (var a in Attachments) a.Dispose();
-        foreach (var r in LinkedResources) r.Dispose();
+        foreach (var a in Attachments)
+            a.Dispose();
+        foreach (var r in LinkedResources)
+            r.Dispose();
     }
 
     // Headers that the model holds in its own properties or that MimeKit writes itself.
@@ -70,21 +84,30 @@ public class MailMessage : IDisposable
             if (name != null && !Structural.Contains(name))
                 foreach (var v in (Headers.GetValues(name) ?? Array.Empty<string>()).TakeLast(name.Equals("X-Unsent", StringComparison.OrdinalIgnoreCase) ? 1 : int.MaxValue))
                     m.Headers.Add(name, v ?? "");
-        if (From != null && !string.IsNullOrEmpty(From.Address)) m.From.Add(From.ToMimeKit());
-        foreach (var a in To) m.To.Add(a.ToMimeKit());
-        foreach (var a in CC) m.Cc.Add(a.ToMimeKit());
-        foreach (var a in Bcc) m.Bcc.Add(a.ToMimeKit());
-        foreach (var a in ReplyToList) m.ReplyTo.Add(a.ToMimeKit());
+        if (From != null && !string.IsNullOrEmpty(From.Address))
+            m.From.Add(From.ToMimeKit());
+        foreach (var a in To)
+            m.To.Add(a.ToMimeKit());
+        foreach (var a in CC)
+            m.Cc.Add(a.ToMimeKit());
+        foreach (var a in Bcc)
+            m.Bcc.Add(a.ToMimeKit());
+        foreach (var a in ReplyToList)
+            m.ReplyTo.Add(a.ToMimeKit());
         m.Subject = Subject ?? "";
-        if (Date != default) m.Date = new DateTimeOffset(Date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(Date, DateTimeKind.Local) : Date);
-        if (!string.IsNullOrEmpty(MessageId)) m.MessageId = MessageId.Trim('<', '>');
+        if (Date != default)
+            m.Date = new DateTimeOffset(Date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(Date, DateTimeKind.Local) : Date);
+        if (!string.IsNullOrEmpty(MessageId))
+            m.MessageId = MessageId.Trim('<', '>');
 
         var bb = new BodyBuilder { TextBody = body is "" ? null : body, HtmlBody = htmlBody is "" ? null : htmlBody };
         var resources = new List<LinkedResource>(LinkedResources);
         foreach (var view in AlternateViews)
         {
-            if (view.ContentType.MediaType == "text/html") bb.HtmlBody ??= view.Text;
-            else if (view.ContentType.MediaType == "text/plain") bb.TextBody ??= view.Text;
+            if (view.ContentType.MediaType == "text/html")
+                bb.HtmlBody ??= view.Text;
+            else if (view.ContentType.MediaType == "text/plain")
+                bb.TextBody ??= view.Text;
             resources.AddRange(view.LinkedResources);
         }
         int n = 0;
@@ -112,13 +135,19 @@ public class MailMessage : IDisposable
             Body = m.TextBody,
         };
         var from = m.From.Mailboxes.FirstOrDefault() ?? m.Sender;
-        if (from != null) mail.From = MailAddress.FromMimeKit(from);
-        foreach (var a in m.To.Mailboxes) mail.To.Add(MailAddress.FromMimeKit(a));
-        foreach (var a in m.Cc.Mailboxes) mail.CC.Add(MailAddress.FromMimeKit(a));
-        foreach (var a in m.Bcc.Mailboxes) mail.Bcc.Add(MailAddress.FromMimeKit(a));
-        foreach (var a in m.ReplyTo.Mailboxes) mail.ReplyToList.Add(MailAddress.FromMimeKit(a));
+        if (from != null)
+            mail.From = MailAddress.FromMimeKit(from);
+        foreach (var a in m.To.Mailboxes)
+            mail.To.Add(MailAddress.FromMimeKit(a));
+        foreach (var a in m.Cc.Mailboxes)
+            mail.CC.Add(MailAddress.FromMimeKit(a));
+        foreach (var a in m.Bcc.Mailboxes)
+            mail.Bcc.Add(MailAddress.FromMimeKit(a));
+        foreach (var a in m.ReplyTo.Mailboxes)
+            mail.ReplyToList.Add(MailAddress.FromMimeKit(a));
         foreach (var h in m.Headers)
-            if (!Structural.Contains(h.Field)) mail.Headers.Add(h.Field, h.Value);
+            if (!Structural.Contains(h.Field))
+                mail.Headers.Add(h.Field, h.Value);
 
         string html = mail.HtmlBody ?? "";
         bool bodyTextSeen = false, bodyHtmlSeen = false;
@@ -126,7 +155,10 @@ public class MailMessage : IDisposable
         {
             if (entity is TextPart tp && !tp.IsAttachment && (tp.IsPlain && !bodyTextSeen || tp.IsHtml && !bodyHtmlSeen))
             {
-                if (tp.IsPlain) bodyTextSeen = true; else bodyHtmlSeen = true;
+                if (tp.IsPlain)
+                    bodyTextSeen = true;
+                else
+                    bodyHtmlSeen = true;
                 continue;
             }
             byte[] data;
@@ -145,7 +177,8 @@ public class MailMessage : IDisposable
                 data = ms.ToArray();
                 name = entity.ContentDisposition?.FileName ?? entity.ContentType.Name ?? (mp.Message?.Subject ?? "message") + ".eml";
             }
-            else continue;
+            else
+                continue;
             var ct = Mime.ContentType.FromMimeKit(entity.ContentType);
             string cid = entity.ContentId;
             if (!string.IsNullOrEmpty(cid) && html.Contains("cid:" + cid, StringComparison.OrdinalIgnoreCase))

@@ -31,14 +31,18 @@ public class SaveOptions
 
 public class HtmlSaveOptions : SaveOptions
 {
-    public HtmlSaveOptions() : base(SaveKind.Html) { }
+    public HtmlSaveOptions() : base(SaveKind.Html)
+    {
+    }
     public HtmlFormatOptions HtmlFormatOptions { get; set; } = HtmlFormatOptions.WriteHeader;
     public ResourceRenderingMode ResourceRenderingMode { get; set; } = ResourceRenderingMode.DataURI;
 }
 
 public class MhtSaveOptions : SaveOptions
 {
-    public MhtSaveOptions() : base(SaveKind.Mht) { }
+    public MhtSaveOptions() : base(SaveKind.Mht)
+    {
+    }
     public MhtFormatOptions MhtFormatOptions { get; set; } = MhtFormatOptions.WriteHeader;
     public bool PreserveOriginalDate { get; set; } = true;
     public bool SaveAttachments { get; set; }

@@ -2,4 +2,6 @@
 // returns (the message itself, or a MapiContact/MapiCalendar/MapiTask/MapiNote) and PST folders accept.
 namespace Aspose.Email.Mapi;
 
-public interface IMapiMessageItem { }
+public interface IMapiMessageItem
+{
+}

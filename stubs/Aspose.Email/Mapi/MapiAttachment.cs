@@ -6,7 +6,12 @@ namespace Aspose.Email.Mapi;
 
 public class MapiAttachment
 {
-    public MapiAttachment(string name, byte[] content) { LongFileName = name; DisplayName = name; Content = content ?? Array.Empty<byte>(); }
+    public MapiAttachment(string name, byte[] content)
+    {
+        LongFileName = name;
+        DisplayName = name;
+        Content = content ?? Array.Empty<byte>();
+    }
     public string DisplayName { get; set; }
     public string LongFileName { get; set; }
     public byte[] Content { get; set; }

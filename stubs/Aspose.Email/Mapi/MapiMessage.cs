@@ -9,7 +9,9 @@ namespace Aspose.Email.Mapi;
 
 public partial class MapiMessage : IMapiMessageItem, IDisposable
 {
-    public MapiMessage() { }
+    public MapiMessage()
+    {
+    }
     // MsgReader decodes RTF/ANSI .msg content with Windows code pages.
     static MapiMessage() => System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
@@ -41,7 +43,9 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
     /// <summary>The item a loaded .msg holds (MapiContact, MapiCalendar, MapiTask, MapiNote), else this message.</summary>
     public IMapiMessageItem ToMapiMessageItem() => item ?? this;
 
-    public void Dispose() { }
+    public void Dispose()
+    {
+    }
 
     public static MapiMessage FromMailMessage(MailMessage mail)
     {
@@ -58,9 +62,12 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
         };
         if (string.IsNullOrEmpty(m.Body) && !string.IsNullOrEmpty(m.BodyHtml))
             m.Body = HtmlToText(m.BodyHtml);
-        foreach (var a in mail.To) m.Recipients.Add(a.Address, a.DisplayName, MapiRecipientType.MAPI_TO);
-        foreach (var a in mail.CC) m.Recipients.Add(a.Address, a.DisplayName, MapiRecipientType.MAPI_CC);
-        foreach (var a in mail.Bcc) m.Recipients.Add(a.Address, a.DisplayName, MapiRecipientType.MAPI_BCC);
+        foreach (var a in mail.To)
+            m.Recipients.Add(a.Address, a.DisplayName, MapiRecipientType.MAPI_TO);
+        foreach (var a in mail.CC)
+            m.Recipients.Add(a.Address, a.DisplayName, MapiRecipientType.MAPI_CC);
+        foreach (var a in mail.Bcc)
+            m.Recipients.Add(a.Address, a.DisplayName, MapiRecipientType.MAPI_BCC);
         m.Headers.Add(mail.Headers);
         foreach (var a in mail.Attachments)
             m.Attachments.Add(new MapiAttachment(a.Name ?? "attachment", a.Data) { ContentId = a.ContentId, MimeTag = a.ContentType?.MediaType });
@@ -71,7 +78,8 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
             m.Attachments.Add(new MapiAttachment(name, r.Data) { ContentId = r.ContentId, MimeTag = r.ContentType?.MediaType, IsInline = true });
         }
         m.Flags = mail.Headers.IsUnsent ? MapiMessageFlags.MSGFLAG_UNSENT : MapiMessageFlags.MSGFLAG_READ;
-        if (m.Attachments.Any(a => !a.IsInline)) m.Flags |= MapiMessageFlags.MSGFLAG_HASATTACH;
+        if (m.Attachments.Any(a => !a.IsInline))
+            m.Flags |= MapiMessageFlags.MSGFLAG_HASATTACH;
         return m;
     }
 
@@ -98,7 +106,8 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
             MessageId = InternetMessageId,
         };
         mail.Headers.Add(Headers);
-        if (Flags.HasFlag(MapiMessageFlags.MSGFLAG_UNSENT) && mail.Headers["X-Unsent"] == null) mail.Headers.Add("X-Unsent", "1");
+        if (Flags.HasFlag(MapiMessageFlags.MSGFLAG_UNSENT) && mail.Headers["X-Unsent"] == null)
+            mail.Headers.Add("X-Unsent", "1");
         foreach (var r in Recipients)
         {
             var list = r.RecipientType switch { MapiRecipientType.MAPI_CC => mail.CC, MapiRecipientType.MAPI_BCC => mail.Bcc, _ => mail.To };
@@ -121,13 +130,18 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
     /// <summary>True when the bytes start with the OLE compound file signature D0 CF 11 E0 (an Outlook .msg).</summary>
     internal static bool IsOle(byte[] b) => b.Length >= 4 && b[0] == 0xD0 && b[1] == 0xCF && b[2] == 0x11 && b[3] == 0xE0;
 
-    public static MapiMessage Load(string path) { using var fs = File.OpenRead(path); return Load(fs); }
+    public static MapiMessage Load(string path)
+    {
+        using var fs = File.OpenRead(path);
+        return Load(fs);
+    }
 
     /// <summary>Reads an Outlook .msg (MsgReader). A stream left at its end is rewound; MIME input is accepted too.</summary>
     public static MapiMessage Load(Stream stream)
     {
         byte[] bytes = AttachmentBase.ReadAll(stream);
-        if (!IsOle(bytes)) return FromMailMessage(MailMessage.Load(new MemoryStream(bytes)));
+        if (!IsOle(bytes))
+            return FromMailMessage(MailMessage.Load(new MemoryStream(bytes)));
         using var msg = new OutlookStorage.Message(new MemoryStream(bytes), FileAccess.Read, false);
         var m = FromMsg(msg);
         m.item = MapiItemReader.Read(msg);
@@ -148,7 +162,8 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
             MessageClass = msg.GetMapiProperty("001A") as string ?? "IPM.Note",
             InternetMessageId = msg.GetMapiProperty("1035") as string,
         };
-        if (string.IsNullOrEmpty(m.SenderName)) m.SenderName = m.SenderEmailAddress;
+        if (string.IsNullOrEmpty(m.SenderName))
+            m.SenderName = m.SenderEmailAddress;
         foreach (var r in msg.Recipients)
         {
             var type = r.Type switch { MsgReader.Outlook.RecipientType.Cc => MapiRecipientType.MAPI_CC, MsgReader.Outlook.RecipientType.Bcc => MapiRecipientType.MAPI_BCC, _ => MapiRecipientType.MAPI_TO };
@@ -171,9 +186,12 @@ public partial class MapiMessage : IMapiMessageItem, IDisposable
             {
                 var headers = MimeKit.HeaderList.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(msg.TransportMessageHeaders.TrimEnd() + "\r\n\r\n")));
                 foreach (var h in headers)
-                    if (!MailMessage.IsStructural(h.Field)) m.Headers.Add(h.Field, h.Value);
+                    if (!MailMessage.IsStructural(h.Field))
+                        m.Headers.Add(h.Field, h.Value);
             }
-            catch (FormatException) { }
+            catch (FormatException)
+            {
+            }
         }
         m.Flags = msg.GetMapiProperty("0E07") is int f ? (MapiMessageFlags)f
             : (m.Headers.IsUnsent ? MapiMessageFlags.MSGFLAG_UNSENT : MapiMessageFlags.MSGFLAG_READ)

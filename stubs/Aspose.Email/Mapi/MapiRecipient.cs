@@ -9,7 +9,11 @@ public enum MapiRecipientType { MAPI_ORIG = 0, MAPI_TO = 1, MAPI_CC = 2, MAPI_BC
 public class MapiRecipient
 {
     public MapiRecipient(string emailAddress, string displayName, MapiRecipientType recipientType)
-    { EmailAddress = emailAddress ?? ""; DisplayName = displayName ?? ""; RecipientType = recipientType; }
+    {
+        EmailAddress = emailAddress ?? "";
+        DisplayName = displayName ?? "";
+        RecipientType = recipientType;
+    }
     public string EmailAddress { get; set; }
     public string DisplayName { get; set; }
     public MapiRecipientType RecipientType { get; set; }

@@ -6,10 +6,13 @@ public enum TransferEncoding { QuotedPrintable, Base64, SevenBit, EightBit, Bina
 /// <summary>A media type with parameters. Equal when the media type and parameters match (case-insensitive); ToString gives the bare media type.</summary>
 public sealed class ContentType : IEquatable<ContentType>
 {
-    public ContentType() : this("application/octet-stream") { }
+    public ContentType() : this("application/octet-stream")
+    {
+    }
     public ContentType(string contentType)
     {
-        if (!MimeKit.ContentType.TryParse(contentType ?? "", out var ct)) ct = new MimeKit.ContentType("application", "octet-stream");
+        if (!MimeKit.ContentType.TryParse(contentType ?? "", out var ct))
+            ct = new MimeKit.ContentType("application", "octet-stream");
         MediaType = ct.MimeType.ToLowerInvariant();
         Name = ct.Name;
         CharSet = ct.Charset;
@@ -28,8 +31,10 @@ public sealed class ContentType : IEquatable<ContentType>
     internal MimeKit.ContentType ToMimeKit()
     {
         var ct = MimeKit.ContentType.Parse(MediaType);
-        if (!string.IsNullOrEmpty(Name)) ct.Name = Name;
-        if (!string.IsNullOrEmpty(CharSet)) ct.Charset = CharSet;
+        if (!string.IsNullOrEmpty(Name))
+            ct.Name = Name;
+        if (!string.IsNullOrEmpty(CharSet))
+            ct.Charset = CharSet;
         return ct;
     }
 }

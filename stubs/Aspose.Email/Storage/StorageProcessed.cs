@@ -11,7 +11,11 @@ public enum StorageProcessedType
 public class StorageProcessedEventArgs : EventArgs
 {
     public StorageProcessedEventArgs(string fileName, StorageProcessedType type, long partIndex)
-    { FileName = fileName; Type = type; PartIndex = partIndex; }
+    {
+        FileName = fileName;
+        Type = type;
+        PartIndex = partIndex;
+    }
     /// <summary>Full path of the part.</summary>
     public string FileName { get; }
     public StorageProcessedType Type { get; }

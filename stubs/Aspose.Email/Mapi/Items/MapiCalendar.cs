@@ -28,11 +28,17 @@ public sealed class MapiCalendarEventRecurrence
 
 public sealed class MapiCalendar : IMapiMessageItem
 {
-    public MapiCalendar() { }
+    public MapiCalendar()
+    {
+    }
 
     public MapiCalendar(string location, string summary, string description, DateTime startDate, DateTime endDate)
     {
-        Location = location; Subject = summary; Body = description; StartDate = startDate; EndDate = endDate;
+        Location = location;
+        Subject = summary;
+        Body = description;
+        StartDate = startDate;
+        EndDate = endDate;
     }
 
     public MapiCalendar(string location, string summary, string description, DateTime startDate, DateTime endDate,
@@ -73,8 +79,13 @@ public sealed class MapiCalendar : IMapiMessageItem
 
     public void Save(Stream stream, AppointmentSaveFormat format)
     {
-        if (format == AppointmentSaveFormat.Msg) SaveMsg(stream);
-        else { var b = new UTF8Encoding(false).GetBytes(ToIcs()); stream.Write(b, 0, b.Length); }
+        if (format == AppointmentSaveFormat.Msg)
+            SaveMsg(stream);
+        else
+        {
+            var b = new UTF8Encoding(false).GetBytes(ToIcs());
+            stream.Write(b, 0, b.Length);
+        }
     }
 
     private static DateTime Local(DateTime d) => d.Kind == DateTimeKind.Utc ? d.ToLocalTime() : d;
@@ -101,8 +112,10 @@ public sealed class MapiCalendar : IMapiMessageItem
             ev.DtStart = new CalDateTime(MsgItems.Utc(StartDate), CalDateTime.UtcTzId, true);
             ev.DtEnd = new CalDateTime(MsgItems.Utc(EndDate < StartDate ? StartDate : EndDate), CalDateTime.UtcTzId, true);
         }
-        foreach (var c in Categories.Values) ev.Categories.Add(c);
-        if (!string.IsNullOrWhiteSpace(Organizer)) ev.Organizer = new Organizer { Value = MailTo(Organizer) };
+        foreach (var c in Categories.Values)
+            ev.Categories.Add(c);
+        if (!string.IsNullOrWhiteSpace(Organizer))
+            ev.Organizer = new Organizer { Value = MailTo(Organizer) };
         foreach (var r in Attendees.Where(r => !string.IsNullOrWhiteSpace(r.EmailAddress)))
             ev.Attendees.Add(new Attendee
             {
@@ -113,7 +126,8 @@ public sealed class MapiCalendar : IMapiMessageItem
         if (ReminderSet)
         {
             var alarm = new Alarm { Action = "DISPLAY", Description = Subject ?? "Reminder", Trigger = new Trigger(Duration.FromMinutes(-ReminderDelta)) };
-            if (!string.IsNullOrEmpty(ReminderFileParameter)) alarm.AddProperty("X-SOUND", ReminderFileParameter);
+            if (!string.IsNullOrEmpty(ReminderFileParameter))
+                alarm.AddProperty("X-SOUND", ReminderFileParameter);
             ev.Alarms.Add(alarm);
         }
         if (Recurrence?.RecurrencePattern is { } p)

@@ -113,8 +113,13 @@ public sealed class MapiContact : IMapiMessageItem
 
     public void Save(Stream stream, ContactSaveFormat format)
     {
-        if (format == ContactSaveFormat.Msg) SaveMsg(stream);
-        else { var b = new UTF8Encoding(false).GetBytes(ToVCard()); stream.Write(b, 0, b.Length); }
+        if (format == ContactSaveFormat.Msg)
+            SaveMsg(stream);
+        else
+        {
+            var b = new UTF8Encoding(false).GetBytes(ToVCard());
+            stream.Write(b, 0, b.Length);
+        }
     }
 
     internal string Subject => NameInfo.DisplayName ?? string.Join(" ", new[] { NameInfo.GivenName, NameInfo.Surname }.Where(s => !string.IsNullOrEmpty(s)));
@@ -126,7 +131,8 @@ public sealed class MapiContact : IMapiMessageItem
         var sb = new StringBuilder();
         void Line(string name, string value, bool raw = false)
         {
-            if (string.IsNullOrEmpty(value) || raw && value.Replace(";", "").Length == 0) return;
+            if (string.IsNullOrEmpty(value) || raw && value.Replace(";", "").Length == 0)
+                return;
             Fold(sb, name + ":" + (raw ? value : Esc(value)));
         }
         static string Esc(string v) => v.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\\n").Replace("\n", "\\n").Replace("\r", "\\n");
@@ -160,8 +166,10 @@ public sealed class MapiContact : IMapiMessageItem
         Line("TEL;TYPE=HOME,FAX", e.HomeFax.FaxNumber);
         string def = e.DefaultEmailAddress.EmailAddress;
         var emails = new[] { e.Email1, e.Email2, e.Email3 }.Select(x => x.EmailAddress).Where(x => !string.IsNullOrEmpty(x)).ToList();
-        if (!string.IsNullOrEmpty(def) && !emails.Contains(def)) emails.Insert(0, def);
-        foreach (var m in emails) Line(m == def || string.IsNullOrEmpty(def) && m == emails[0] ? "EMAIL;TYPE=INTERNET,PREF" : "EMAIL;TYPE=INTERNET", m);
+        if (!string.IsNullOrEmpty(def) && !emails.Contains(def))
+            emails.Insert(0, def);
+        foreach (var m in emails)
+            Line(m == def || string.IsNullOrEmpty(def) && m == emails[0] ? "EMAIL;TYPE=INTERNET,PREF" : "EMAIL;TYPE=INTERNET", m);
         static string Adr(MapiContactPhysicalAddress a) => a.IsEmpty ? null :
             ";;" + string.Join(";", new[] { a.Street, a.City, a.StateOrProvince, a.PostalCode, a.Country }.Select(s => Esc(s ?? "")));
         Line("ADR;TYPE=WORK", Adr(PhysicalAddresses.WorkAddress), raw: true);
@@ -182,7 +190,11 @@ public sealed class MapiContact : IMapiMessageItem
         foreach (var ch in line)
         {
             int size = char.IsHighSurrogate(ch) ? 4 : char.IsLowSurrogate(ch) ? 0 : ch < 0x80 ? 1 : ch < 0x800 ? 2 : 3;
-            if (octets + size > 75) { sb.Append("\r\n "); octets = 1; }
+            if (octets + size > 75)
+            {
+                sb.Append("\r\n ");
+                octets = 1;
+            }
             sb.Append(ch);
             octets += size;
         }
@@ -193,21 +205,53 @@ public sealed class MapiContact : IMapiMessageItem
 
     private void SaveMsg(Stream stream)
     {
-        var n = NameInfo; var p = ProfessionalInfo; var i = PersonalInfo; var t = Telephones; var e = ElectronicAddresses;
-        var wa = PhysicalAddresses.WorkAddress; var ha = PhysicalAddresses.HomeAddress;
+        var n = NameInfo;
+        var p = ProfessionalInfo;
+        var i = PersonalInfo;
+        var t = Telephones;
+        var e = ElectronicAddresses;
+        var wa = PhysicalAddresses.WorkAddress;
+        var ha = PhysicalAddresses.HomeAddress;
         static Address Mail(MapiContactElectronicAddress a) =>
             string.IsNullOrEmpty(a.EmailAddress) ? null : new Address(a.EmailAddress, a.DisplayName ?? a.EmailAddress, MsgKit.Enums.AddressType.Smtp);
         var c = new Contact(MsgItems.NoSender, Subject ?? "", false, false)
         {
-            GivenName = n.GivenName, MiddleName = n.MiddleName, SurName = n.Surname, NickName = n.Nickname,
-            Title = p.Title, DepartmentName = p.DepartmentName, ManagerName = p.ManagerName,
-            SpouseName = i.SpouseName, PersonalHomePage = i.PersonalHomePage,
-            PrimaryTelephoneNumber = t.PrimaryTelephoneNumber, MobileTelephoneNumber = t.MobileTelephoneNumber,
+            GivenName = n.GivenName,
+            MiddleName = n.MiddleName,
+            SurName = n.Surname,
+            NickName = n.Nickname,
+            Title = p.Title,
+            DepartmentName = p.DepartmentName,
+            ManagerName = p.ManagerName,
+            SpouseName = i.SpouseName,
+            PersonalHomePage = i.PersonalHomePage,
+            PrimaryTelephoneNumber = t.PrimaryTelephoneNumber,
+            MobileTelephoneNumber = t.MobileTelephoneNumber,
             PagerTelephoneNumber = t.PagerTelephoneNumber,
-            Email1 = Mail(e.Email1), Email2 = Mail(e.Email2), Email3 = Mail(e.Email3),
-            BirthDay = MsgItems.UtcOrNull(Events.Birthday), WeddingAnniversary = MsgItems.UtcOrNull(Events.WeddingAnniversary),
-            Business = new ContactBusiness { Street = wa.Street, City = wa.City, State = wa.StateOrProvince, PostalCode = wa.PostalCode, Country = wa.Country, HomePage = i.BusinessHomePage, FaxNumber = e.BusinessFax.FaxNumber },
-            Home = new ContactHome { Street = ha.Street, City = ha.City, State = ha.StateOrProvince, PostalCode = ha.PostalCode, Country = ha.Country, FaxNumber = e.HomeFax.FaxNumber },
+            Email1 = Mail(e.Email1),
+            Email2 = Mail(e.Email2),
+            Email3 = Mail(e.Email3),
+            BirthDay = MsgItems.UtcOrNull(Events.Birthday),
+            WeddingAnniversary = MsgItems.UtcOrNull(Events.WeddingAnniversary),
+            Business = new ContactBusiness
+            {
+                Street = wa.Street,
+                City = wa.City,
+                State = wa.StateOrProvince,
+                PostalCode = wa.PostalCode,
+                Country = wa.Country,
+                HomePage = i.BusinessHomePage,
+                FaxNumber = e.BusinessFax.FaxNumber
+            },
+            Home = new ContactHome
+            {
+                Street = ha.Street,
+                City = ha.City,
+                State = ha.StateOrProvince,
+                PostalCode = ha.PostalCode,
+                Country = ha.Country,
+                FaxNumber = e.HomeFax.FaxNumber
+            },
             BodyText = Body,
             IconIndex = MessageIconIndex.Contact,
         };
@@ -222,7 +266,8 @@ public sealed class MapiContact : IMapiMessageItem
         MsgItems.Set(c, PropertyTags.PR_ASSISTANT_TELEPHONE_NUMBER_W, t.AssistantTelephoneNumber);
         MsgItems.Set(c, MsgItems.Notes, MsgItems.PsetStandIn, PropertyType.PT_UNICODE, i.Notes);
         MsgItems.Set(c, MsgItems.DefaultEmail, MsgItems.PsetStandIn, PropertyType.PT_UNICODE, e.DefaultEmailAddress.EmailAddress);
-        if (e.UseAutocomplete) MsgItems.Set(c, MsgItems.Autocomplete, MsgItems.PsetStandIn, PropertyType.PT_BOOLEAN, true);
+        if (e.UseAutocomplete)
+            MsgItems.Set(c, MsgItems.Autocomplete, MsgItems.PsetStandIn, PropertyType.PT_BOOLEAN, true);
         MsgItems.AddAttachments(c, Attachments);
         MsgItems.Save(c, stream, MsgItems.ItemFlags(Attachments, 0), strings: new (ushort, string)[] { (0x3A45, n.DisplayNamePrefix), (0x3A5C, ha.StateOrProvince) }); // prefix, home state
     }

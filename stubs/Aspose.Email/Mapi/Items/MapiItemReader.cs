@@ -11,10 +11,14 @@ internal static class MapiItemReader
         _ = msg.Type; // MsgReader fills msg.Task / msg.Appointment / msg.Contact only once the type is known
         string cls = msg.GetMapiProperty("001A") as string ?? "";
         bool Is(string c) => cls.Equals(c, StringComparison.OrdinalIgnoreCase) || cls.StartsWith(c + ".", StringComparison.OrdinalIgnoreCase);
-        if (Is("IPM.Contact")) return Contact(msg);
-        if (Is("IPM.Appointment")) return Calendar(msg);
-        if (Is("IPM.Task")) return Task(msg);
-        if (Is("IPM.StickyNote")) return Note(msg);
+        if (Is("IPM.Contact"))
+            return Contact(msg);
+        if (Is("IPM.Appointment"))
+            return Calendar(msg);
+        if (Is("IPM.Task"))
+            return Task(msg);
+        if (Is("IPM.StickyNote"))
+            return Note(msg);
         return null;
     }
 

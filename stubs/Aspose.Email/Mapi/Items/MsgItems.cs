@@ -22,13 +22,19 @@ public sealed class MapiCategoryCollection : IEnumerable<string>
     public string this[int index]
     {
         get => index < items.Count ? items[index] : null;
-        set { while (items.Count <= index) items.Add(null); items[index] = value; }
+        set
+        {
+            while (items.Count <= index)
+                items.Add(null);
+            items[index] = value;
+        }
     }
     public static implicit operator MapiCategoryCollection(string[] values) => From(values);
     internal static MapiCategoryCollection From(IEnumerable<string> values)
     {
         var c = new MapiCategoryCollection();
-        if (values != null) c.items.AddRange(values);
+        if (values != null)
+            c.items.AddRange(values);
         return c;
     }
     internal string[] Values => items.Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
@@ -59,13 +65,15 @@ internal static class MsgItems
 
     internal static void Set(Message m, ushort id, Guid set, PropertyType type, object value)
     {
-        if (value == null || value is string s && s.Length == 0) return;
+        if (value == null || value is string s && s.Length == 0)
+            return;
         m.AddProperty(new NamedPropertyTag(id, "0x" + id.ToString("X4"), set, type), value);
     }
 
     internal static void Set(Message m, PropertyTags.PropertyTag tag, string value)
     {
-        if (!string.IsNullOrEmpty(value)) m.AddProperty(tag, value, PropertyFlags.PROPATTR_READABLE | PropertyFlags.PROPATTR_WRITABLE);
+        if (!string.IsNullOrEmpty(value))
+            m.AddProperty(tag, value, PropertyFlags.PROPATTR_READABLE | PropertyFlags.PROPATTR_WRITABLE);
     }
 
     internal static void SetCategories(Message m, MapiCategoryCollection categories) =>
@@ -95,10 +103,18 @@ internal static class MsgItems
         using var ms = new MemoryStream();
         switch (e) // MsgKit's Save is redeclared (not overridden) per item type
         {
-            case Contact c: c.Save(ms); break;
-            case Appointment a: a.Save(ms); break;
-            case MsgKit.Task t: t.Save(ms); break;
-            default: e.Save(ms); break;
+            case Contact c:
+                c.Save(ms);
+                break;
+            case Appointment a:
+                a.Save(ms);
+                break;
+            case MsgKit.Task t:
+                t.Save(ms);
+                break;
+            default:
+                e.Save(ms);
+                break;
         }
         e.Dispose();
         ms.Position = 0;
@@ -106,10 +122,13 @@ internal static class MsgItems
         {
             var props = new Props(root);
             props.SetFixed(0x0E070003, (long)flags);
-            if (created is DateTime c) props.SetFixed(0x30070040, Utc(c).ToFileTimeUtc());
-            if (messageClass != null) props.SetString(0x001A, messageClass);
+            if (created is DateTime c)
+                props.SetFixed(0x30070040, Utc(c).ToFileTimeUtc());
+            if (messageClass != null)
+                props.SetString(0x001A, messageClass);
             foreach (var (id, value) in strings)
-                if (!string.IsNullOrEmpty(value)) props.SetString(id, value);
+                if (!string.IsNullOrEmpty(value))
+                    props.SetString(id, value);
             props.Write();
         }
         ms.Position = 0;
@@ -132,13 +151,20 @@ internal static class MsgItems
             var all = new byte[s.Length];
             s.ReadExactly(all);
             header = all[..32];
-            for (int i = 32; i + 16 <= all.Length; i += 16) entries.Add(all[i..(i + 16)]);
+            for (int i = 32; i + 16 <= all.Length; i += 16)
+                entries.Add(all[i..(i + 16)]);
         }
 
         internal void SetFixed(uint tag, long value)
         {
             var e = entries.Find(x => BitConverter.ToUInt32(x, 0) == tag);
-            if (e == null) { e = new byte[16]; BitConverter.TryWriteBytes(e.AsSpan(0), tag); BitConverter.TryWriteBytes(e.AsSpan(4), 6); entries.Add(e); }
+            if (e == null)
+            {
+                e = new byte[16];
+                BitConverter.TryWriteBytes(e.AsSpan(0), tag);
+                BitConverter.TryWriteBytes(e.AsSpan(4), 6);
+                entries.Add(e);
+            }
             BitConverter.TryWriteBytes(e.AsSpan(8), value);
         }
 
@@ -148,10 +174,12 @@ internal static class MsgItems
             entries.RemoveAll(x => BitConverter.ToUInt32(x, 0) >> 16 == id); // also drops an 8-bit (001E) twin
             var bytes = System.Text.Encoding.Unicode.GetBytes(value);
             string stream = "__substg1.0_" + tag.ToString("X8");
-            if (root.ContainsEntry(stream)) root.Delete(stream);
+            if (root.ContainsEntry(stream))
+                root.Delete(stream);
             foreach (var old in root.EnumerateEntries().Where(x => x.Name.StartsWith("__substg1.0_" + id.ToString("X4"))).Select(x => x.Name).ToList())
                 root.Delete(old);
-            using (var s = root.CreateStream(stream)) s.Write(bytes);
+            using (var s = root.CreateStream(stream))
+                s.Write(bytes);
             SetFixed(tag, bytes.Length + 2);
         }
 
@@ -160,7 +188,8 @@ internal static class MsgItems
             using var s = root.OpenStream(Name);
             s.SetLength(0);
             s.Write(header);
-            foreach (var e in entries) s.Write(e);
+            foreach (var e in entries)
+                s.Write(e);
         }
     }
 }

@@ -18,7 +18,9 @@ public abstract class MboxStorageWriter : IDisposable
     /// <summary>Creates (or empties) the file at <paramref name="path"/>. The file is always closed on Dispose;
     /// <paramref name="leaveOpen"/> only matters for a caller's stream.</summary>
     protected MboxStorageWriter(string path, bool leaveOpen)
-        : this(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read), false) { }
+        : this(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read), false)
+    {
+    }
 
     protected MboxStorageWriter(Stream stream, bool leaveOpen)
     {
@@ -35,7 +37,8 @@ public abstract class MboxStorageWriter : IDisposable
         message.ToMimeMessage().WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Unix }, mime);
         var date = message.Date == default ? DateTime.UtcNow : message.Date.ToUniversalTime();
         string sender = message.From?.Address;
-        if (string.IsNullOrWhiteSpace(sender) || sender.Any(char.IsWhiteSpace)) sender = "MAILER-DAEMON";
+        if (string.IsNullOrWhiteSpace(sender) || sender.Any(char.IsWhiteSpace))
+            sender = "MAILER-DAEMON";
         string fromLine = string.Format(CultureInfo.InvariantCulture, "From {0} {1:ddd MMM} {2,2} {1:HH:mm:ss yyyy}\n", sender, date, date.Day);
         var output = new MemoryStream();
         output.Write(Encoding.ASCII.GetBytes(fromLine));
@@ -44,23 +47,32 @@ public abstract class MboxStorageWriter : IDisposable
         {
             int end = bytes.IndexOf((byte)'\n');
             var line = end < 0 ? bytes : bytes[..end];
-            if (NeedsQuote(line)) output.WriteByte((byte)'>');
+            if (NeedsQuote(line))
+                output.WriteByte((byte)'>');
             output.Write(line);
             output.WriteByte((byte)'\n');
             bytes = end < 0 ? default : bytes[(end + 1)..];
         }
         output.WriteByte((byte)'\n');
-        lock (gate) { ObjectDisposedException.ThrowIf(disposed, this); output.Position = 0; output.CopyTo(stream); stream.Flush(); }
+        lock (gate)
+        {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            output.Position = 0;
+            output.CopyTo(stream);
+            stream.Flush();
+        }
     }
 
     public void Dispose()
     {
         lock (gate)
         {
-            if (disposed) return;
+            if (disposed)
+                return;
             disposed = true;
             stream.Flush();
-            if (!leaveOpen) stream.Dispose();
+            if (!leaveOpen)
+                stream.Dispose();
         }
         GC.SuppressFinalize(this);
     }
@@ -68,7 +80,9 @@ public abstract class MboxStorageWriter : IDisposable
 
 public class MboxrdStorageWriter : MboxStorageWriter
 {
-    public MboxrdStorageWriter(string path, bool leaveOpen = false) : base(path, leaveOpen) { }
+    public MboxrdStorageWriter(string path, bool leaveOpen = false) : base(path, leaveOpen)
+    {
+    }
 
     protected override bool NeedsQuote(ReadOnlySpan<byte> line) => line.TrimStart((byte)'>').StartsWith("From "u8);
 }

@@ -16,7 +16,11 @@ public sealed class FolderInfo
 
     internal FolderInfo(PersonalStorage store, FolderInfo parent, string displayName, string containerClass, string segment)
     {
-        Store = store; Parent = parent; DisplayName = displayName; ContainerClass = containerClass; Segment = segment;
+        Store = store;
+        Parent = parent;
+        DisplayName = displayName;
+        ContainerClass = containerClass;
+        Segment = segment;
     }
 
     public string DisplayName { get; }

@@ -49,10 +49,19 @@ public sealed class MessageStore
 /// password settings are kept here and not applied.</summary>
 public sealed class PersonalStorageCreateParams
 {
-    public PersonalStorageCreateParams(string path, FileFormatVersion version) { Path = path; Version = version; }
+    public PersonalStorageCreateParams(string path, FileFormatVersion version)
+    {
+        Path = path;
+        Version = version;
+    }
 
     public PersonalStorageCreateParams(string path, FileFormatVersion version, bool passwordProtection, string password, bool changePassword)
-        : this(path, version) { PasswordProtection = passwordProtection; Password = password; ChangePassword = changePassword; }
+        : this(path, version)
+    {
+        PasswordProtection = passwordProtection;
+        Password = password;
+        ChangePassword = changePassword;
+    }
 
     public string Path { get; }
     public FileFormatVersion Version { get; }

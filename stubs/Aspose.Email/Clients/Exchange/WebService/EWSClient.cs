@@ -68,16 +68,33 @@ internal sealed class LocalMailboxClient : IEWSClient
         Directory.CreateDirectory(root);
         MailboxInfo = new ExchangeMailboxInfo
         {
-            RootUri = root, InboxUri = F("Inbox"), DraftsUri = F("Drafts"), OutboxUri = F("Outbox"),
-            SentItemsUri = F("Sent Items"), JunkeMailsUri = F("Junk Email"), DeletedItemsUri = F("Deleted Items"),
-            NotesUri = F("Notes"), TasksUri = F("Tasks"), CalendarUri = F("Calendar"), ContactsUri = F("Contacts"),
+            RootUri = root,
+            InboxUri = F("Inbox"),
+            DraftsUri = F("Drafts"),
+            OutboxUri = F("Outbox"),
+            SentItemsUri = F("Sent Items"),
+            JunkeMailsUri = F("Junk Email"),
+            DeletedItemsUri = F("Deleted Items"),
+            NotesUri = F("Notes"),
+            TasksUri = F("Tasks"),
+            CalendarUri = F("Calendar"),
+            ContactsUri = F("Contacts"),
         };
         var m = MailboxInfo;
         wellKnown = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["root"] = root, ["msgfolderroot"] = root, ["inbox"] = m.InboxUri, ["drafts"] = m.DraftsUri, ["outbox"] = m.OutboxUri,
-            ["sentitems"] = m.SentItemsUri, ["junkemail"] = m.JunkeMailsUri, ["deleteditems"] = m.DeletedItemsUri, ["notes"] = m.NotesUri,
-            ["tasks"] = m.TasksUri, ["calendar"] = m.CalendarUri, ["contacts"] = m.ContactsUri,
+            ["root"] = root,
+            ["msgfolderroot"] = root,
+            ["inbox"] = m.InboxUri,
+            ["drafts"] = m.DraftsUri,
+            ["outbox"] = m.OutboxUri,
+            ["sentitems"] = m.SentItemsUri,
+            ["junkemail"] = m.JunkeMailsUri,
+            ["deleteditems"] = m.DeletedItemsUri,
+            ["notes"] = m.NotesUri,
+            ["tasks"] = m.TasksUri,
+            ["calendar"] = m.CalendarUri,
+            ["contacts"] = m.ContactsUri,
             ["archivemsgfolderroot"] = Path.Combine(root, ArchiveFolder), // exists only once someone makes <root>/Archive
         };
     }
@@ -89,10 +106,19 @@ internal sealed class LocalMailboxClient : IEWSClient
     /// <summary>The full path of an existing folder inside the mailbox, else null.</summary>
     private string Resolve(string uri)
     {
-        if (string.IsNullOrWhiteSpace(uri)) return null;
-        if (wellKnown.TryGetValue(uri, out var known)) uri = known;
+        if (string.IsNullOrWhiteSpace(uri))
+            return null;
+        if (wellKnown.TryGetValue(uri, out var known))
+            uri = known;
         string full;
-        try { full = Path.GetFullPath(uri); } catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
+        try
+        {
+            full = Path.GetFullPath(uri);
+        }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            return null;
+        }
         bool inside = full == root || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         return inside && Directory.Exists(full) ? full : null;
     }
@@ -134,17 +160,27 @@ internal sealed class LocalMailboxClient : IEWSClient
     private static string Write(string folder, string title, string fallback, string extension, Action<Stream> save)
     {
         string name = PersonalStorage.SafeName(title, fallback);
-        if (name.Length > 60) name = name[..60].TrimEnd(' ', '.');
+        if (name.Length > 60)
+            name = name[..60].TrimEnd(' ', '.');
         for (int n = 1; ; n++)
         {
             string path = Path.Combine(folder, (n == 1 ? name : $"{name} ({n})") + extension);
             FileStream fs;
-            try { fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write); }
-            catch (IOException) when (File.Exists(path)) { continue; }
-            using (fs) save(fs);
+            try
+            {
+                fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
+            }
+            catch (IOException) when (File.Exists(path))
+            {
+                continue;
+            }
+            using (fs)
+                save(fs);
             return path;
         }
     }
 
-    public void Dispose() { }
+    public void Dispose()
+    {
+    }
 }
