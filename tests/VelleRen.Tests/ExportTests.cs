@@ -25,7 +25,12 @@ public class ExportTests
         var root = await NSFHelper.PopulateTreeAsync(path, await service.GetExportFoldersAsync(path));
         root.Nodes.Add(await NSFHelper.PopulateUserFoldersAsync(path, await service.GetUserFoldersAsync(path)));
         root.Nodes.Add(await NSFHelper.PopulateToDosFoldersAsync(path, await service.GetTaskFoldersAsync(path, true)));
-        void Tick(TreeNode n) { n.IsChecked = ticked.Contains(n.Name); foreach (var c in n.Nodes) Tick(c); }
+        void Tick(TreeNode n)
+        {
+            n.IsChecked = ticked.Contains(n.Name);
+            foreach (var c in n.Nodes)
+                Tick(c);
+        }
         Tick(root);
         return [root];
     }

@@ -83,7 +83,11 @@ public class SearchTests
 
         Assert.Equal(["Your parcel is on its way"], await Subjects(nodes, ["Drafts", "Trash"], s => s.IsReadChecked = true));
         Assert.Equal(["Holiday rota"], await Subjects(nodes, ["Drafts", "Trash"], s => s.IsUnreadChecked = true));
-        Assert.Empty(await Subjects(nodes, MailFolders, s => { s.IsReadChecked = true; s.IsUnreadChecked = true; }));
+        Assert.Empty(await Subjects(nodes, MailFolders, s =>
+        {
+            s.IsReadChecked = true;
+            s.IsUnreadChecked = true;
+        }));
         // Inline images count too: the filter takes any attachment of the converted message.
         Assert.Equal(["Logo draft", "Portal is live", "Q3 figures", "Site visit notes"],
             await Subjects(nodes, ["Inbox", "Sent"], s => s.IsHasAttachmentChecked = true));
