@@ -107,6 +107,7 @@ namespace VelleRen.Helpers
                     // resource, so the two must stay in step.
                     foreach (NotesCIDImage item in list)
                     {
+                        List<XmlAttribute> pictureAttributes = item.Attributes.Cast<XmlAttribute>().ToList();
                         item.XmlNode.RemoveAll();
                         XmlNode xmlNode2 = xmlDocument.CreateElement("img");
                         XmlAttribute styleAttribute = xmlDocument.CreateAttribute("style");
@@ -115,9 +116,9 @@ namespace VelleRen.Helpers
                         XmlAttribute attribute = xmlDocument.CreateAttribute("src");
                         attribute.Value = "cid:" + item.CID;
                         xmlNode2.Attributes.Append(attribute);
-                        // Attributes are appended from the collection captured before RemoveAll,
+                        // Attributes are appended from the list captured before RemoveAll,
                         // which lets the new <img> carry the picture's size attributes.
-                        foreach (XmlAttribute cItemAttribute in item.Attributes)
+                        foreach (XmlAttribute cItemAttribute in pictureAttributes)
                         {
                             xmlNode2.Attributes.Append(cItemAttribute);
                         }

@@ -80,16 +80,17 @@ public partial class NSFUtility
 			{
 				mapiCalendar = new MapiCalendar("", "", "Appointment", DateTime.Now, DateTime.Now);
 			}
-			bool result = false;
-			// The reminder is on only when $Alarm parses as a boolean true. Any other value,
-			// including an empty one, leaves it off.
-			mapiCalendar.ReminderSet = Boolean.TryParse(DisplayString(Mail.GetItemValue("$Alarm")), out result) && result;
+			// The reminder is on only when $Alarm holds 1, the number Notes stores for it. Any other
+			// value, including an empty one, leaves it off.
+			mapiCalendar.ReminderSet = DisplayString(Mail.GetItemValue("$Alarm")) == "1";
 			if (mapiCalendar.ReminderSet)
 			{
 				try
 				{
-					// If the offset does not parse, the sound parameter is not set either.
-					mapiCalendar.ReminderDelta = Int32.Parse(Convert.ToString(DisplayString(Mail.GetItemValue("$AlarmOffset"))));
+					// $AlarmOffset counts minutes from the start (-15 is 15 minutes before it), while
+					// ReminderDelta counts minutes before the start, so the sign is turned. If the
+					// offset does not parse, the sound parameter is not set either.
+					mapiCalendar.ReminderDelta = -Int32.Parse(Convert.ToString(DisplayString(Mail.GetItemValue("$AlarmOffset"))));
 					mapiCalendar.ReminderFileParameter = Convert.ToString(DisplayString(Mail.GetItemValue("$AlarmSound")));
 				}
 				catch (Exception)
@@ -144,6 +145,7 @@ public partial class NSFUtility
 			}
 			catch (Exception)
 			{
+				mapiCalendar.StartDate = default(DateTime);
 			}
 			try
 			{

@@ -504,9 +504,7 @@ namespace VelleRen.Helpers
                 if (startD.HasValue) task.StartDate = startD.Value;
             }
                 
-            // Item names are matched with case-sensitive ==, so this method reacts only to
-            // "DueDateTime" and ignores the "DUEDATETIME" spelling that ToMapiTaskItem handles.
-            if (item.Name == "DueDateTime")
+            if (item.Name == "DUEDATETIME")
             {
                 DateTime? dueD = ParseNotesDateValues(item.Values) ?? ParseNotesDate(item.Text);
                 if (dueD.HasValue) task.DueDate = dueD.Value;

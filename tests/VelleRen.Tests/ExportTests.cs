@@ -74,32 +74,52 @@ public class ExportTests
         foreach (var format in new[] { "eml", "emlx", "html", "mhtml" })
         {
             string dest = TestApp.TempDir();
-            var vm = new ExportProgressViewModel(await Tree("Trash"), format, dest, false, null, null, "Subject");
+            var vm = new ExportProgressViewModel(await Tree("Trash", "Inbox"), format, dest, false, null, null, "Subject");
 
             Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
 
             var file = Assert.Single(Directory.GetFiles(Path.Combine(dest, "NordeLix", "mail", "Trash")));
             Assert.Equal("Your parcel is on its way." + format, Path.GetFileName(file));
-            var bytes = File.ReadAllBytes(file);
             if (format == "html")
             {
-                var html = Encoding.UTF8.GetString(bytes);
+                var html = File.ReadAllText(file);
                 Assert.Matches("Subject:.*Your parcel is on its way", html);
                 Assert.Contains("Your parcel <b>4711</b> arrives on Friday.", html);
                 continue;
             }
+            var mail = Read(file, format);
+            Assert.Equal(("Your parcel is on its way", "noreply@parcels.example"), (mail.Subject, mail.From.Mailboxes.Single().Address));
+            Assert.Contains("Your parcel <b>4711</b> arrives on Friday.", mail.HtmlBody);
+            if (format == "mhtml")
+            {
+                Assert.True(Assert.IsType<TextPart>(Assert.IsType<MultipartRelated>(mail.Body)[0]).IsHtml);
+            }
+            else
+            {
+                AssertFiguresAttachment(Read(Path.Combine(dest, "NordeLix", "mail", "Inbox", "Q3 figures." + format), format));
+            }
+        }
+
+        static MimeMessage Read(string file, string format)
+        {
+            var bytes = File.ReadAllBytes(file);
             int start = 0, length = bytes.Length;
             if (format == "emlx") // a byte-count line, the message, then a property list
             {
                 start = Array.IndexOf(bytes, (byte)'\n') + 1;
                 length = int.Parse(Encoding.ASCII.GetString(bytes, 0, start - 1));
             }
-            var mail = MimeMessage.Load(new MemoryStream(bytes, start, length));
-            Assert.Equal(("Your parcel is on its way", "noreply@parcels.example"), (mail.Subject, mail.From.Mailboxes.Single().Address));
-            Assert.Contains("Your parcel <b>4711</b> arrives on Friday.", mail.HtmlBody);
-            if (format == "mhtml")
-                Assert.True(Assert.IsType<TextPart>(Assert.IsType<MultipartRelated>(mail.Body)[0]).IsHtml);
+            return MimeMessage.Load(new MemoryStream(bytes, start, length));
         }
+    }
+
+    /// <summary>The CRLF text file attached to "Q3 figures" comes back byte for byte.</summary>
+    private static void AssertFiguresAttachment(MimeMessage mail)
+    {
+        var part = Assert.IsAssignableFrom<MimePart>(Assert.Single(mail.Attachments));
+        using var content = new MemoryStream();
+        part.Content.DecodeTo(content);
+        Assert.Equal(("figures.csv", "quarter,revenue\r\nQ2,118000\r\nQ3,131500\r\n"), (part.FileName, Encoding.UTF8.GetString(content.ToArray())));
     }
 
     [AvaloniaFact]
@@ -140,7 +160,14 @@ public class ExportTests
         var parser = new MimeParser(stream, MimeFormat.Mbox);
         var subjects = new List<string>();
         while (!parser.IsEndOfStream)
-            subjects.Add(parser.ParseMessage().Subject);
+        {
+            var mail = parser.ParseMessage();
+            subjects.Add(mail.Subject);
+            if (mail.Subject == "Q3 figures")
+            {
+                AssertFiguresAttachment(mail);
+            }
+        }
         Assert.Equal(7 + 2 + 1, subjects.Count);
         Assert.Contains("Q3 figures", subjects);
         Assert.Contains("Re: Lunch tomorrow?", subjects);
@@ -167,7 +194,7 @@ public class ExportTests
     }
 
     [AvaloniaFact]
-    public async Task Calendar_only_writes_an_icalendar_file_per_entry()
+    public async Task Calendar_only_writes_an_icalendar_file_per_entry_with_its_reminder_and_series_instance()
     {
         string dest = TestApp.TempDir();
         var vm = new ExportProgressViewModel(await Tree("Calendar"), "ics", dest, false, null, null, "Subject");
@@ -181,6 +208,15 @@ public class ExportTests
         Assert.Equal("Dentist", entry.Summary);
         Assert.Equal(new DateTime(2026, 12, 15, 10, 0, 0, DateTimeKind.Utc), entry.DtStart!.AsUtc);
         Assert.Equal(new DateTime(2026, 12, 15, 11, 0, 0, DateTimeKind.Utc), entry.DtEnd!.AsUtc);
+        Assert.Empty(entry.Alarms);
+        var review = Ical.Net.Calendar.Load(File.ReadAllText(files.Single(f => Path.GetFileName(f) == "Design review.ics"))).Events.Single();
+        Assert.Equal(Ical.Net.DataTypes.Duration.FromMinutes(-15), Assert.Single(review.Alarms).Trigger!.Duration);
+        var standUps = files.Where(f => Path.GetFileName(f).StartsWith("Team stand-up"))
+            .Select(f => Ical.Net.Calendar.Load(File.ReadAllText(f)).Events.Single())
+            .Select(e => (e.DtStart!.AsUtc, e.DtEnd!.AsUtc))
+            .Order();
+        Assert.Equal([7, 14, 21], standUps.Select(s => s.Item1.Day));
+        Assert.All(standUps, s => Assert.Equal((new TimeSpan(9, 30, 0), new TimeSpan(9, 45, 0)), (s.Item1.TimeOfDay, s.Item2.TimeOfDay)));
     }
 
     [AvaloniaFact]

@@ -66,6 +66,7 @@ public class MessageFormatTests
         var picture = Assert.Single(portal.Attachments);
         Assert.True(picture.IsInline);
         Assert.Contains("cid:" + picture.ContentId, portal.BodyHtml);
+        Assert.Matches("<img [^>]*width=\"16px\" height=\"16px\"", portal.BodyHtml);
 
         Assert.True(Convert("($Drafts)", "Holiday rota").Flags.HasFlag(MapiMessageFlags.MSGFLAG_UNSENT));
     }

@@ -117,7 +117,10 @@ public class MailMessage : IDisposable
             part.ContentId = string.IsNullOrEmpty(r.ContentId) ? MimeKit.Utils.MimeUtils.GenerateMessageId() : r.ContentId.Trim('<', '>');
         }
         foreach (var a in Attachments)
-            bb.Attachments.Add(string.IsNullOrEmpty(a.Name) ? "attachment" : a.Name, a.Data, a.ContentType.ToMimeKit());
+        {
+            if (bb.Attachments.Add(string.IsNullOrEmpty(a.Name) ? "attachment" : a.Name, a.Data, a.ContentType.ToMimeKit()) is MimePart part)
+                part.ContentTransferEncoding = Enum.TryParse(a.TransferEncoding.ToString(), out ContentEncoding encoding) ? encoding : ContentEncoding.Default;
+        }
         m.Body = bb.ToMessageBody();
         return m;
     }
