@@ -28,6 +28,15 @@ namespace VelleRen.Models
         /// <summary>The Geometry resource named by IconName.</summary>
         public Geometry? Icon => Application.Current?.TryFindResource(IconName, out var icon) == true ? icon as Geometry : null;
 
+        /// <summary>A tick or untick on this node goes to every node below it.</summary>
+        partial void OnIsCheckedChanged(bool value)
+        {
+            foreach (TreeNode node in Nodes)
+            {
+                node.IsChecked = value;
+            }
+        }
+
         public TreeNode()
         {
         }

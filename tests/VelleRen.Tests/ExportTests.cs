@@ -233,6 +233,21 @@ public class ExportTests
     }
 
     [AvaloniaFact]
+    public async Task Ticking_only_the_database_root_exports_the_mails_of_its_folders()
+    {
+        string dest = TestApp.TempDir();
+        var tree = await Tree();
+        tree[0].IsChecked = true;
+        var vm = new ExportProgressViewModel(tree, "eml", dest, false, null, null, "Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        string mail = Path.Combine(dest, "NordeLix", "mail");
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(mail, "Inbox"), "*.eml"));
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(mail, "Sent"), "*.eml"));
+    }
+
+    [AvaloniaFact]
     public async Task Abort_confirmed_at_once_stops_the_export_with_the_cancel_result()
     {
         string dest = TestApp.TempDir();
