@@ -161,7 +161,7 @@ public static class NSFHelper
                     return FolderType.Calendar;
                 else if (folderName == "($Alarms)" || folderName.Contains("To do's"))
                     return FolderType.Task;
-                else if (folderName.Contains("note"))
+                else if (folderName.Contains("note", StringComparison.OrdinalIgnoreCase))
                     return FolderType.Note;
                 else
                     return FolderType.Mail; // Default for unclassified folders
@@ -305,6 +305,10 @@ public static class NSFHelper
                         }
                         itemsList.Add(mapiCalendarItem);
                     }
+                    catch (Exception ex)
+                    {
+                        // A document that fails to convert is left out; the rest are still read.
+                    }
                     finally
                     {
                         // This sits in the finally block, so the loop advances even when one
@@ -316,11 +320,11 @@ public static class NSFHelper
             }
             catch (Exception ex)
             {
-                // Handle any unexpected errors
+                // A session, database or view that cannot be read fails the task, so the caller
+                // can tell and read it again.
+                throw;
             }
 
-            // If an error occurs, the items collected before the failure are returned, not an
-            // exception.
             return calendarItems;
         }).ConfigureAwait(false); // Configure to not capture UI context and benefit off potential deadlocks
     }
@@ -413,7 +417,7 @@ public static class NSFHelper
         // Inject dark theme styles into <head> (apply !important to styles if needed)
         html = Regex.Replace(
             html,
-            "(?i)<head[^>]*>",
+            @"(?i)<head\b[^>]*>",
             match => $"{match.Value}<style>body, table, td, tr, div {{ background-color: {backgroundColor} !important; color: {foregroundColor} !important; border-color: {borderColor} !important; }} p, span, a, h1, h2, h3, h4, h5, h6 {{ color: {foregroundColor} !important; background-color: transparent !important; }}</style>",
             RegexOptions.Compiled
         );
@@ -471,7 +475,7 @@ public static class NSFHelper
     {
         return await Task.Run(() =>
         {
-            Aspose.Email.MailMessage message = mapiMessage.ToMailMessage(new Aspose.Email.Mapi.MailConversionOptions { ConvertAsTnef = false });
+            using Aspose.Email.MailMessage message = mapiMessage.ToMailMessage(new Aspose.Email.Mapi.MailConversionOptions { ConvertAsTnef = false });
             // Retrieve inline images from the resource collection
 
             // Replace the Content-ID references in the HTML body with Base64 strings

@@ -67,8 +67,8 @@ public static class ThemeHelper
         else if (hasHtml && !hasBody)
         {
             return Regex.Replace(html,
-                $@"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)",
-                "$1<body>") + "</body>";
+                $@"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)(.*?)(\s*</html>|$)",
+                "$1<body>$2</body>$3", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
         return html;
@@ -78,7 +78,7 @@ public static class ThemeHelper
     {
         var pattern = isBackground
             ? $@"(background(?:-color)?\s*:\s*)({oldColor})"
-            : $@"(color\s*:\s*)({oldColor})";
+            : $@"(?<!background-)(color\s*:\s*)({oldColor})";
 
         return Regex.Replace(html,
             pattern,
@@ -101,10 +101,10 @@ public static class ThemeHelper
                 }}
             </style>";
 
-        if (Regex.IsMatch(html, "<head[^>]*>", RegexOptions.IgnoreCase))
+        if (Regex.IsMatch(html, @"<head\b[^>]*>", RegexOptions.IgnoreCase))
         {
             return Regex.Replace(html,
-                @"(<head[^>]*>)",
+                @"(<head\b[^>]*>)",
                 $"$1{styleTag}",
                 RegexOptions.IgnoreCase);
         }
@@ -122,15 +122,15 @@ public static class ThemeHelper
             m =>
             {
                 var attributes = m.Groups[1].Value;
-                if (!attributes.Contains("style"))
+                if (!Regex.IsMatch(attributes, @"(?<![\w-])style\s*=", RegexOptions.IgnoreCase))
                 {
                     attributes += $" style=\"color: {foregroundColor} !important;\"";
                 }
                 else
                 {
                     attributes = Regex.Replace(attributes,
-                        @"(style\s*=\s*""[^""]*)("")",
-                        $"$1; color: {foregroundColor} !important;$2");
+                        @"((?<![\w-])style\s*=\s*([""'])(?:(?!\2).)*)(\2)",
+                        $"$1; color: {foregroundColor} !important;$3", RegexOptions.IgnoreCase);
                 }
                 return $"<a {attributes}>";
             },

@@ -17,10 +17,11 @@ namespace VelleRen.Tests;
 /// <summary>The export job through ProgressWindow's own export code, on the sample mailbox (demo mode).</summary>
 public class ExportTests
 {
-    /// <summary>The export tree as ExportWindowViewModel builds it, with the named folders ticked.</summary>
-    private static async Task<ObservableCollection<TreeNode>> Tree(params string[] ticked)
+    /// <summary>The export tree of the sample mailbox as ExportWindowViewModel builds it, with the named folders ticked.</summary>
+    private static Task<ObservableCollection<TreeNode>> Tree(params string[] ticked) => TreeOf(TestApp.Sample("mail.nsf"), ticked);
+
+    private static async Task<ObservableCollection<TreeNode>> TreeOf(string path, params string[] ticked)
     {
-        string path = TestApp.Sample("mail.nsf");
         var service = new NSFDataService();
         var root = await NSFHelper.PopulateTreeAsync(path, await service.GetExportFoldersAsync(path));
         root.Nodes.Add(await NSFHelper.PopulateUserFoldersAsync(path, await service.GetUserFoldersAsync(path)));
@@ -146,6 +147,24 @@ public class ExportTests
         Assert.Equal(7 + 2 + 1, items);
 
         static int Count(FolderInfo f) => f.ContentCount + f.GetSubFolders().Sum(Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Separate_pst_puts_a_Notes_folder_in_the_notes_folder_as_notes()
+    {
+        string dest = TestApp.TempDir();
+        string file = Path.Combine(TestApp.TempDir(), "mail.nsf");
+        File.WriteAllText(file, File.ReadAllText(TestApp.Sample("mail.nsf")).Replace("</database>",
+            "<folder name=\"Notes\"><document form=\"Document\"><item name=\"Form\"><text>Document</text></item><item name=\"Subject\"><text>Parking</text></item></document></folder></database>"));
+        var vm = new ExportProgressViewModel(await TreeOf(file, "Notes"), "pst", dest, false, null, null, "Subject") { IsSeparatePst = true };
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        using var pst = PersonalStorage.FromFile(Directory.GetFiles(Path.Combine(dest, "NordeLix"), "*.pst").Single());
+        var notes = pst.GetPredefinedFolder(StandardIpmFolder.Notes);
+        Assert.NotNull(notes);
+        var note = Assert.Single(notes.EnumerateMapiMessages());
+        Assert.Equal(("Parking", "IPM.StickyNote"), (note.Subject, note.MessageClass));
     }
 
     [AvaloniaFact]

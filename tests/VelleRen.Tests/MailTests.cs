@@ -14,7 +14,7 @@ using VelleRen.Views;
 
 namespace VelleRen.Tests;
 
-/// <summary>The mail list, its filters, the demo gate on Save message and the PDF of a mail.</summary>
+/// <summary>The mail list, its filters, the demo gate on Save message, the PDF of a mail and its dark theme.</summary>
 public class MailTests
 {
     private static readonly string[] InboxNewestFirst =
@@ -203,5 +203,15 @@ public class MailTests
         await pdftotext.WaitForExitAsync(TestContext.Current.CancellationToken);
         Assert.Equal("Site visit notes", message.Subject);
         Assert.Contains("Site visit notes", text);
+    }
+
+    [Fact]
+    public void Dark_theme_keeps_background_colours_as_backgrounds()
+    {
+        var html = ThemeHelper.ConvertToDarkTheme(
+            "<p style=\"background-color: #333333; color: #000000\">Hi</p><div style=\"background-color: #ffffff\">x</div>", "#222222", "#e0e0e0");
+
+        Assert.Contains("<p style=\"background-color: #333333; color: #e0e0e0\">Hi</p>", html);
+        Assert.Contains("<div style=\"background-color: #222222\">x</div>", html);
     }
 }

@@ -55,8 +55,14 @@ public class ViewTests
     [AvaloniaFact]
     public async Task Calendar_day_puts_overlapping_appointments_side_by_side_and_the_all_day_event_apart()
     {
+        // The sample mailbox with an appointment that has no dates, and so cannot be converted,
+        // first in its calendar view.
+        var file = Path.Combine(TestApp.TempDir(), "mail.nsf");
+        const string calendar = "<view name=\"($Calendar)\" created=\"2024-03-01T09:00:00\">";
+        File.WriteAllText(file, File.ReadAllText(Mail).Replace(calendar, calendar +
+            "<document form=\"Appointment\"><item name=\"Form\"><text>Appointment</text></item><item name=\"Subject\"><text>Undated</text></item></document>"));
         var vm = new CalendarViewModel();
-        await vm.PopulateTree(Mail);
+        await vm.PopulateTree(file);
         vm.SelectedDate = new DateTime(2026, 12, 15);
         await Until(() => !vm.IsLoading);
 
