@@ -113,7 +113,7 @@ public partial class NSFUtility
 			}
 			try
 			{
-				mapiCalendar.Categories = (string[])Mail.GetItemValue("Categories");
+				mapiCalendar.Categories = Array.ConvertAll((object[])Mail.GetItemValue("Categories"), Convert.ToString);
 			}
 			catch (Exception)
 			{

@@ -20,7 +20,6 @@ namespace VelleRen.Helpers
             Aspose.Email.Mapi.MapiRecipientCollection Hashlist = new Aspose.Email.Mapi.MapiRecipientCollection();
             string OrganizerAddr;
             string AppType;
-            bool cValue;
 
 
 
@@ -111,18 +110,19 @@ namespace VelleRen.Helpers
             }
 
 
-            cValue = false;
-            // The reminder is on only when $Alarm parses as a boolean true. TryParse leaves cValue
-            // false on failure, so the && short-circuit keeps it off.
-            apptcalendar.ReminderSet = bool.TryParse(DisplayString(Mail.GetItemValue("$Alarm")), out cValue) && cValue;
+            // The reminder is on only when $Alarm holds 1, the number Notes stores for it. Any other
+            // value, including an empty one, leaves it off.
+            apptcalendar.ReminderSet = DisplayString(Mail.GetItemValue("$Alarm")) == "1";
 
             if (apptcalendar.ReminderSet == true)
             {
                 try
                 {
-                    // If the offset fails to parse, the exception skips the sound file too, but
+                    // $AlarmOffset counts minutes from the start (-15 is 15 minutes before it), while
+                    // ReminderDelta counts minutes before the start, so the sign is turned. If the
+                    // offset fails to parse, the exception skips the sound file too, but
                     // ReminderSet stays true.
-                    apptcalendar.ReminderDelta = Convert.ToInt32(Int32.Parse(DisplayString(Mail.GetItemValue("$AlarmOffset"))));
+                    apptcalendar.ReminderDelta = -Convert.ToInt32(Int32.Parse(DisplayString(Mail.GetItemValue("$AlarmOffset"))));
 
                     apptcalendar.ReminderFileParameter = (DisplayString(Mail.GetItemValue("$AlarmSound")));
                 }
@@ -153,7 +153,7 @@ namespace VelleRen.Helpers
 
             try
             {
-                apptcalendar.Categories = (string[])(Mail.GetItemValue("Categories"));
+                apptcalendar.Categories = Array.ConvertAll((object[])Mail.GetItemValue("Categories"), Convert.ToString);
             }
             catch (Exception
                 )
@@ -195,6 +195,7 @@ namespace VelleRen.Helpers
             catch (Exception
                 )
             {
+                apptcalendar.StartDate = default(DateTime);
             }
 
             try
@@ -287,6 +288,7 @@ namespace VelleRen.Helpers
             // Saving as MSG and loading it back turns the calendar into a MapiMessage whose sender
             // address can be set.
             apptcalendar.Save(Converter, Aspose.Email.Calendar.AppointmentSaveFormat.Msg);
+            Converter.Position = 0;
             MapiMessage MC = Aspose.Email.Mapi.MapiMessage.Load(Converter);
             MC.SenderEmailAddress = OrganizerAddr;
             return MC;

@@ -98,17 +98,18 @@ public partial class NSFUtility
             }
         }
 
-        var isReminderSet = false;
-        // The reminder is on only when $Alarm parses as a boolean and is true; an empty or
-        // unparsable value leaves it off.
-        mapiCalendar.ReminderSet = bool.TryParse(DisplayString(Mail.GetItemValue("$Alarm")), out isReminderSet) && isReminderSet;
+        // The reminder is on only when $Alarm holds 1, the number Notes stores for it; an empty or
+        // other value leaves it off.
+        mapiCalendar.ReminderSet = DisplayString(Mail.GetItemValue("$Alarm")) == "1";
 
         if (mapiCalendar.ReminderSet)
             try
             {
-                // If $AlarmOffset does not parse, the sound is not set either, because both share
+                // $AlarmOffset counts minutes from the start (-15 is 15 minutes before it), while
+                // ReminderDelta counts minutes before the start, so the sign is turned. If
+                // $AlarmOffset does not parse, the sound is not set either, because both share
                 // one try block.
-                mapiCalendar.ReminderDelta = int.Parse(DisplayString(Mail.GetItemValue("$AlarmOffset")));
+                mapiCalendar.ReminderDelta = -int.Parse(DisplayString(Mail.GetItemValue("$AlarmOffset")));
                 mapiCalendar.ReminderFileParameter = DisplayString(Mail.GetItemValue("$AlarmSound"));
             }
             catch (Exception ex)

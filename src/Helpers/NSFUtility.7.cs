@@ -40,7 +40,7 @@ namespace VelleRen.Helpers
         private string ConvertUrlsToLinks(string msg)
         {
             
-            string regex = @"((www\.|(http|https|ftp|news|file)+\:\/\/)[&#95;.a-z0-9-]+\.[a-z0-9\/&#95;:@=.+?,##%&~-]*[^.|\'|\# |!|\(|?|,| |>|<|;|\)])";
+            string regex = @"((www\.|(http|https|ftp|news|file)+\:\/\/)[_.a-z0-9-]+\.[a-z0-9\/_:@=.+?,##%&~-]*[^.|\'|\# |!|\(|?|,| |>|<|;|\)])";
 
             
             Regex r = new Regex(regex, RegexOptions.IgnoreCase);
@@ -282,7 +282,7 @@ namespace VelleRen.Helpers
             }
             if (item.Name == "Category")
                                          {
-                            note.Categories[1] = DisplayString(item.Values);
+                            note.Categories[0] = DisplayString(item.Values);
             }
            
             } //end of for loop
@@ -345,7 +345,7 @@ namespace VelleRen.Helpers
             }
             if (item.Name == "Category")
                                          {
-                            note.Categories[1] = DisplayString(item.Values);
+                            note.Categories[0] = DisplayString(item.Values);
             }
            
             } //end of for loop

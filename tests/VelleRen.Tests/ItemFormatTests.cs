@@ -4,7 +4,7 @@ using VelleRen.Helpers;
 
 namespace VelleRen.Tests;
 
-/// <summary>Tasks and notes converted by NSFUtility and saved as Outlook messages.</summary>
+/// <summary>Calendar entries, tasks and notes converted by NSFUtility and saved as Outlook messages.</summary>
 public class ItemFormatTests
 {
     private readonly NotesSession session = new();
@@ -16,13 +16,15 @@ public class ItemFormatTests
         utility = new NSFUtility(session);
     }
 
-    private NotesDocument Doc(string view, string title, string file = "mail.nsf")
+    private NotesDocument Doc(string view, string title, string file = "mail.nsf") =>
+        Docs(view, title, file).FirstOrDefault() ?? throw new InvalidOperationException($"No '{title}' in {view}");
+
+    private IEnumerable<NotesDocument> Docs(string view, string title, string file = "mail.nsf")
     {
         var v = session.GetDatabase("", TestApp.Sample(file), false).GetView(view);
         for (var doc = v.GetFirstDocument(); doc != null; doc = v.GetNextDocument(doc))
             if ((doc.GetFirstItem("Subject") ?? doc.GetFirstItem("FullName"))?.Text == title)
-                return doc;
-        throw new InvalidOperationException($"No '{title}' in {view}");
+                yield return doc;
     }
 
     private static T RoundTrip<T>(Action<Stream> save) where T : class
@@ -52,5 +54,22 @@ public class ItemFormatTests
         Assert.Equal(("Ideas for the offsite", "Boat tour\r\nWorkshop on the portal"), (n.Subject, n.Body));
         Assert.Equal(Utc(2026, 12, 1, 17), n.CreationDate.ToUniversalTime());
         Assert.Contains("Work", n.Categories);
+    }
+
+    [Fact]
+    public void Calendar_entries_convert_with_their_reminder_and_series_dates()
+    {
+        var review = Assert.IsType<MapiCalendar>(utility.ToMapiCalendar(Doc("($Calendar)", "Design review")).ToMapiMessageItem());
+        Assert.Equal((true, 15), (review.ReminderSet, review.ReminderDelta));
+        var standUps = Docs("($Calendar)", "Team stand-up")
+            .Select(d => Assert.IsType<MapiCalendar>(utility.ToMapiCalendar(d).ToMapiMessageItem()))
+            .Select(c => (c.StartDate.ToUniversalTime(), c.EndDate.ToUniversalTime()))
+            .Order()
+            .ToList();
+        Assert.Equal([Utc(2026, 12, 7, 9, 30), Utc(2026, 12, 14, 9, 30), Utc(2026, 12, 21, 9, 30)], standUps.Select(s => s.Item1));
+        Assert.All(standUps, s => Assert.Equal(TimeSpan.FromMinutes(15), s.Item2 - s.Item1));
+
+        var entry = utility.ToCalendar(Doc("($Calendar)", "Design review"));
+        Assert.Equal((true, 15), (entry.ReminderSet, entry.ReminderDelta));
     }
 }

@@ -13,7 +13,7 @@ namespace Aspose.Email.Mapi;
 /// <summary>The .msg flavours (only named by an alias in the program).</summary>
 public enum MapiFileFormat { Msg, Oft }
 
-/// <summary>Categories of an item. Writing past the end grows the list (the program writes [0] and [1] on new items);
+/// <summary>Categories of an item. Writing past the end grows the list (the program writes [0] on new items);
 /// a string[] converts to it, so <c>item.Categories = array</c> works too. Null and empty entries are not saved.</summary>
 public sealed class MapiCategoryCollection : IEnumerable<string>
 {
