@@ -596,7 +596,7 @@ namespace VelleRen.Helpers
                 if (startD.HasValue) task.StartDate = startD.Value;
             }
                 
-            if (item.Name == "DueDateTime")
+            if (item.Name == "DUEDATETIME")
             {
                 DateTime? dueD = ParseNotesDateValues(item.Values) ?? ParseNotesDate(item.Text);
                 if (dueD.HasValue) task.DueDate = dueD.Value;

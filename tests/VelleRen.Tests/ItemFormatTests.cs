@@ -48,6 +48,7 @@ public class ItemFormatTests
         Assert.Equal(["Work"], t.Categories);
         Assert.Equal((task.StartDate.ToUniversalTime(), task.DueDate.ToUniversalTime()), (t.StartDate.ToUniversalTime(), t.DueDate.ToUniversalTime()));
         Assert.Equal(new DateTime(2026, 12, 18), task.DueDate.ToLocalTime());
+        Assert.Equal(task.DueDate, utility.ToMapiETask(Doc("($To do's)", "Submit expense report")).DueDate);
         Assert.Equal(Utc(2026, 12, 4, 18, 20), RoundTrip<MapiTask>(s => done.Save(s, TaskSaveFormat.Msg)).DateCompleted.ToUniversalTime());
 
         var n = RoundTrip<MapiNote>(s => note.Save(s, NoteSaveFormat.Msg));
