@@ -26,9 +26,9 @@ namespace VelleRen
     {
         /// <summary>
         /// Writes every checked file into one new PST in the chosen directory, one root folder per
-        /// source file. When splitting is on, it then splits that PST into parts and removes the
-        /// combined file. Cancellation is passed on to the caller, while any other per-file error
-        /// is logged and the next file is tried.
+        /// source file. When splitting is on, it then splits that PST into parts and, once the split
+        /// has succeeded, removes the combined file. Cancellation is passed on to the caller, while
+        /// any other per-file error is logged and the next file is tried.
         /// </summary>
         private async Task ExportSinglePstFile(string NordeLixDir, ExportProgressViewModel viewModel, CancellationToken token)
         {
@@ -144,12 +144,13 @@ namespace VelleRen
                     }
                     catch (Exception ex)
                     {
-                        // A failed split is only logged. The combined PST is still deleted below,
-                        // because that step depends only on the checkbox.
+                        // A failed split is logged and the combined PST is kept, so no export is
+                        // lost.
                         using (StreamWriter sw = new StreamWriter(LogFilePath, true))
                         {
                             sw.WriteLine($"{DateTime.Now} :: Error splitting final PST -> {ex.Message}");
                         }
+                        return;
                     }
                 }
             }
@@ -195,7 +196,7 @@ namespace VelleRen
                             viewModel.ProgressValue = 0;
                             viewModel.ExportCompleted = "[ Exporting Items Inside : " + folderName + " ]";
                         });
-                        using (StreamWriter sw = new StreamWriter(LogFilePath, true, Encoding.GetEncoding("Unicode")))
+                        using (StreamWriter sw = new StreamWriter(LogFilePath, true))
                         {
                            await sw.WriteLineAsync(DateTime.Now.ToString() + ":: [ Scanning Folder Items : " + folderName + " ] : " + "Ex : " + viewToExport?.EntryCount);
                         }
@@ -252,7 +253,7 @@ namespace VelleRen
                                 // A document that fails to convert or add is counted and logged,
                                 // and the loop goes on with the next one.
                                 failed++;
-                                using (StreamWriter sw = new StreamWriter(LogFilePath, true, Encoding.GetEncoding("Unicode")))
+                                using (StreamWriter sw = new StreamWriter(LogFilePath, true))
                                 {
                                     await sw.WriteLineAsync(DateTime.Now.ToString() + "::  Node : " + node.Name + ", File : " + node.File + " Index : " + count.ToString() + ", Error : " + ex.Message);
                                 }
@@ -265,7 +266,7 @@ namespace VelleRen
                                 Message = viewToExport.GetNextDocument(Message);
                             }
                         }
-                        using (StreamWriter sw = new StreamWriter(LogFilePath, true, Encoding.GetEncoding("Unicode")))
+                        using (StreamWriter sw = new StreamWriter(LogFilePath, true))
                         {
                             // The counts are per folder and do not include subfolders, since each
                             // recursive call keeps its own.
@@ -399,8 +400,12 @@ namespace VelleRen
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                        {
+                            sw.WriteLine(DateTime.Now.ToString() + " :: " + ex.Message);
+                        }
                     }
                 }
             }
@@ -439,9 +444,12 @@ namespace VelleRen
                         }
                         await InPA.ShowDialog(this);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                        {
+                            sw.WriteLine(DateTime.Now.ToString() + " :: " + ex.Message);
+                        }
                     }
 
                 }
@@ -554,9 +562,10 @@ namespace VelleRen
                                     {
                                         MapiCalendar = await Task.Run(() => nSFUtility.ToMapiCalendarItem(Message));
                                         MemoryStream memoryStreamIn = new MemoryStream();
-                                        // Appointments go through MSG and contacts through vCard,
-                                        // because AppendMessage takes a MailMessage.
+                                        // Appointments, contacts and notes go through MSG, because
+                                        // AppendMessage takes a MailMessage.
                                         MapiCalendar.Save(memoryStreamIn, Aspose.Email.Calendar.AppointmentSaveFormat.Msg);
+                                        memoryStreamIn.Position = 0;
                                         Msg = Aspose.Email.MailMessage.Load(memoryStreamIn);
                                     }
                                     // ----- Contact -------
@@ -564,7 +573,8 @@ namespace VelleRen
                                     {
                                         MapiContact MapiContact = await Task.Run(() => nSFUtility.ToMapiContactItem(Message));
                                         MemoryStream memoryStreamIn = new MemoryStream();
-                                        MapiContact.Save(memoryStreamIn, ContactSaveFormat.VCard);
+                                        MapiContact.Save(memoryStreamIn, ContactSaveFormat.Msg);
+                                        memoryStreamIn.Position = 0;
                                         Msg = Aspose.Email.MailMessage.Load(memoryStreamIn);
                                     }
                                     // ----- Note ---------
@@ -573,6 +583,7 @@ namespace VelleRen
                                         MapiNote MapiNote = await Task.Run(() => nSFUtility.ToMapiNoteItem(Message));
                                         MemoryStream memoryStreamIn = new MemoryStream();
                                         MapiNote.Save(memoryStreamIn, NoteSaveFormat.Msg);
+                                        memoryStreamIn.Position = 0;
                                         Msg = Aspose.Email.MailMessage.Load(memoryStreamIn);
                                     }
                                     // ----- Task ----------
@@ -685,9 +696,12 @@ namespace VelleRen
                             return;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                        {
+                            sw.WriteLine(DateTime.Now.ToString() + " :: " + ex.Message);
+                        }
                     }
                 }
                 else

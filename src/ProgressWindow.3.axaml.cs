@@ -42,8 +42,8 @@ namespace VelleRen
             if (dataContext is ExportProgressViewModel viewModel)
             {
                 string folderName = Node.Name;
-                // Starts as an empty folder info. If every lookup below throws, the exceptions are
-                // swallowed and later appends use this empty folder's Uri.
+                // Starts as an empty folder info. If the lookup below throws, the error is logged and
+                // this node and its children are skipped.
                 ExchangeFolderInfo folder = new ExchangeFolderInfo();
                 try
                 {
@@ -120,7 +120,11 @@ namespace VelleRen
                 }
                 catch (Exception ex)
                 {
-
+                    using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                    {
+                        sw.WriteLine(DateTime.Now.ToString() + "::  Folder : " + folderName + ", Error : " + ex.Message);
+                    }
+                    return;
                 }
                 try
                 {
@@ -255,7 +259,10 @@ namespace VelleRen
                 }
                 catch (Exception ex)
                 {
-                    
+                    using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                    {
+                        sw.WriteLine(DateTime.Now.ToString() + "::  Folder : " + folderName + ", Error : " + ex.Message);
+                    }
                 }
             }
 
@@ -341,7 +348,10 @@ namespace VelleRen
                 }
                 catch (Exception ex)
                 {
-
+                    using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                    {
+                        sw.WriteLine(DateTime.Now.ToString() + "::  Folder : " + folderName + ", Error : " + ex.Message);
+                    }
                 }
             }
 
@@ -778,18 +788,27 @@ namespace VelleRen
                             viewModel.CurrentFolderName = "[ Exporting : " + meta.Subject + " ]");
 
                         // The naming convention and format are passed on as they are, so file
-                        // naming is decided inside ExportMessage.
-                        await ExportMessage(doc, exportFolder,viewModel.ExportFormat,viewModel.NamingConvention);
-
-                        msgCount++;
+                        // naming is decided inside ExportMessage. A document that fails is logged
+                        // and counted, and the loop goes on with the next one.
+                        try
+                        {
+                            await ExportMessage(doc, exportFolder,viewModel.ExportFormat,viewModel.NamingConvention);
+                            msgCount++;
+                        }
+                        catch (Exception ex)
+                        {
+                            failed++;
+                            using (var sw = new StreamWriter(LogFilePath, true))
+                                sw.WriteLine(DateTime.Now + "::  Message: " + meta.Subject + ", Error : " + ex.Message);
+                        }
                         await Dispatcher.UIThread.InvokeAsync(() => viewModel.ProgressValue++);
                     }
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
-                    // The try wraps the whole loop, so the first failure other than a cancellation
-                    // ends the export. At most one failure is counted.
+                    // A failure outside a single document's export, other than a cancellation,
+                    // ends the export.
                     failed++;
                     using (var sw = new StreamWriter(LogFilePath, true))
                         sw.WriteLine(DateTime.Now + "::  ExportEmails, Error : " + ex.Message);

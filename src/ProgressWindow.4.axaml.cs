@@ -69,8 +69,21 @@ public partial class ProgressWindow : Window
                         // Checked once before each message, so a message already being written is
                         // finished before cancellation takes effect.
                         token.ThrowIfCancellationRequested();
-                        writer.WriteMessage(msg.ToMailMessage(new Aspose.Email.Mapi.MailConversionOptions { ConvertAsTnef = false }));
-                        msgCount++;
+                        // A message that fails to convert or write is logged and counted, and the
+                        // loop goes on with the next one.
+                        try
+                        {
+                            writer.WriteMessage(msg.ToMailMessage(new Aspose.Email.Mapi.MailConversionOptions { ConvertAsTnef = false }));
+                            msgCount++;
+                        }
+                        catch (Exception ex)
+                        {
+                            failed++;
+                            using (StreamWriter sw = new StreamWriter(LogFilePath, true))
+                            {
+                                sw.WriteLine(DateTime.Now.ToString() + "::  Message: " + msg.Subject + ", Error : " + ex.Message);
+                            }
+                        }
                         // Awaited, so each next message waits until the UI has applied this
                         // update. The bound properties are changed only on the UI thread.
                         await Dispatcher.UIThread.InvokeAsync(() =>
@@ -91,8 +104,8 @@ public partial class ProgressWindow : Window
         }
         catch (Exception ex)
         {
-            // Any exception ends the whole loop, so failed is at most 1 and the remaining messages
-            // are not attempted.
+            // An error outside a single message, such as creating the file, ends the export and
+            // counts as one failure.
             failed++;
             using (StreamWriter sw = new StreamWriter(LogFilePath, true))
             {

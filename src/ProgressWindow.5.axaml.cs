@@ -240,6 +240,9 @@ namespace VelleRen
                 {
                     if (conversionOptions.SplittingOptions > 0)
                     {
+                        // The split runs on this reopened instance, so its part events are hooked
+                        // here.
+                        dstPST.StorageProcessed += OnStorageProcessed;
                         long sizeInBytes = 0;
                         long totalParts;
                         string splitOutputDir;
@@ -292,9 +295,9 @@ namespace VelleRen
                             {
                                 var splitOut = splitOutputDir;
 
-                                // The merge looks for the parts beside ExportPath when that path
-                                // is set, even if SplitFilePath sent them elsewhere.
-                                if (!string.IsNullOrEmpty(conversionOptions.ExportPath))
+                                // Without a SplitFilePath the parts are beside ExportPath, so the
+                                // merge looks for them there.
+                                if (string.IsNullOrEmpty(conversionOptions.SplitFilePath) && !string.IsNullOrEmpty(conversionOptions.ExportPath))
                                     splitOut = Directory.GetParent(conversionOptions.ExportPath).FullName;
                                 // The merge base name is the source file name inside that
                                 // directory.
@@ -306,8 +309,12 @@ namespace VelleRen
                             // or not a merge was done.
                             return;
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            using (StreamWriter streamWriter = new StreamWriter(this.LogFilePath, true))
+                            {
+                                streamWriter.WriteLine($"{DateTime.Now} :: Error splitting {Path.GetFileName(exportFilePath)} -> {ex.Message}");
+                            }
                         }
                     }
                 }
@@ -396,7 +403,7 @@ namespace VelleRen
                     {
                         var splitOut = splitOutputDir;
 
-                        if (!string.IsNullOrEmpty(conversionOptions.ExportPath))
+                        if (string.IsNullOrEmpty(conversionOptions.SplitFilePath) && !string.IsNullOrEmpty(conversionOptions.ExportPath))
                             splitOut = Directory.GetParent(conversionOptions.ExportPath).FullName;
 
                         // The base name for the merge is taken from the source file, as in the
@@ -408,8 +415,12 @@ namespace VelleRen
                     }
                     return;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    using (StreamWriter streamWriter = new StreamWriter(this.LogFilePath, true))
+                    {
+                        streamWriter.WriteLine($"{DateTime.Now} :: Error splitting {Path.GetFileName(exportFilePath)} -> {ex.Message}");
+                    }
                 }
             }
         }

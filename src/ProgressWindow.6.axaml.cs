@@ -54,7 +54,7 @@ public partial class ProgressWindow : Window
             }
             else
             {
-                folderInfo = dstFolder.AddSubFolder(folderName, dstFolder.ContainerClass ?? "IPF.Note");
+                folderInfo = dstFolder.AddSubFolder(folderName, string.IsNullOrEmpty(dstFolder.ContainerClass) ? "IPF.Note" : dstFolder.ContainerClass);
             }
 
         }

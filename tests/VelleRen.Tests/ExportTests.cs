@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Text;
+using Aspose.Email.Clients.Exchange.WebService;
 using Aspose.Email.Storage.Pst;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -245,6 +246,27 @@ public class ExportTests
         string mail = Path.Combine(dest, "NordeLix", "mail");
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(mail, "Inbox"), "*.eml"));
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(mail, "Sent"), "*.eml"));
+    }
+
+    [AvaloniaFact]
+    public async Task Exchange_upload_under_an_archive_name_writes_each_ticked_folder_with_its_mails_appointments_and_contacts()
+    {
+        string mailbox = TestApp.TempDir();
+        Environment.SetEnvironmentVariable(EWSClient.RootVariable, mailbox);
+        var vm = new ExportProgressViewModel(await Tree("Inbox", "Calendar", "Contacts"), "LiveServer", TestApp.TempDir(), false, null, null, "Subject")
+        {
+            IsPrimaryChecked = true,
+            ArchiveName = "From Notes",
+            Client = EWSClient.GetEWSClient("https://mail.velle.example/EWS/Exchange.asmx", "anna.berg@velle.example", "secret"),
+        };
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        string mail = Path.Combine(mailbox, "From Notes", "mail");
+        string[] Subjects(string folder) => Directory.GetFiles(Path.Combine(mail, folder)).Select(f => MimeMessage.Load(f).Subject).Order().ToArray();
+        Assert.Equal(7, Subjects("Inbox").Length);
+        Assert.Contains("Dentist", Subjects("Calendar"));
+        Assert.Equal(["Anna Berg", "Lena Fischer"], Subjects("Contacts"));
     }
 
     [AvaloniaFact]

@@ -126,6 +126,31 @@ public class SearchTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Exporting_results_to_one_mbox_goes_on_past_a_malformed_message()
+    {
+        var nodes = await OpenSample();
+        var found = (await Search(nodes, ["Inbox"], _ => { })).Where(m => m.Subject is "Site visit notes" or "Welcome to the team").ToList();
+        var malformed = new Aspose.Email.Mapi.MapiMessage { Subject = "Attachment lost" };
+        malformed.Attachments.Add(new Aspose.Email.Mapi.MapiAttachment("report.pdf", []) { Content = null });
+        var destination = TestApp.TempDir();
+        var progress = new ExportProgressViewModel(found.Select(m => m.Message).Prepend(malformed).ToList(), "SingleMBOX", destination, "Subject");
+        var window = new ProgressWindow { DataContext = progress };
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Show();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+        var nordeLix = Path.Combine(destination, "NordeLix");
+        using var stream = File.OpenRead(Directory.GetFiles(nordeLix, "Search Result_*.mbox").Single());
+        var parser = new MimeKit.MimeParser(stream, MimeKit.MimeFormat.Mbox);
+        var subjects = new List<string>();
+        while (!parser.IsEndOfStream)
+            subjects.Add(parser.ParseMessage().Subject);
+        Assert.Equal(["Site visit notes", "Welcome to the team"], subjects.Order());
+        Assert.Contains(File.ReadAllLines(Directory.GetFiles(nordeLix, "*.log").Single()), l => l.EndsWith("Exported Successfuly = 2, Failed = 1"));
+    }
+
     private static string[] Messages(PersonalStorage pst)
     {
         using (pst)
