@@ -123,14 +123,14 @@ namespace VelleRen
                     DataContext = progressViewModel
                 };
                 await progressWindow.ShowDialog(this);
-                // An Error result is reported as a user cancel, and any other non-Ok result shows
-                // the window's Error text.
+                // An Error result shows the window's Error text, and any other non-Ok result is
+                // reported as a user cancel.
                 if(progressWindow.Result == Enums.DialogResult.Ok)
                     await MessageBox.ShowAsync(this, "Your data has been exported successfully at the specified location inside the folder named 'NordeLix'.", "Success");
                 else if (progressWindow.Result == Enums.DialogResult.Error)
-                    await MessageBox.ShowAsync(this, "Process cancelled by user.", "Message");
+                    await MessageBox.ShowAsync(this, progressWindow.Error, "Error");
                 else
-                        await MessageBox.ShowAsync(this, progressWindow.Error, "Error");
+                        await MessageBox.ShowAsync(this, "Process cancelled by user.", "Message");
             }
         }
 

@@ -85,8 +85,8 @@ namespace VelleRen
 
         /// <summary>
         /// Creates a fresh token source and log file for every run, sends the work to one exporter
-        /// by ExportFormat, then records the outcome in Result. Only OperationCanceledException is
-        /// caught here, and IsRunning is reset and the window closed after either outcome.
+        /// by ExportFormat, then records the outcome in Result: Ok, Cancel for a cancelled run, or
+        /// Error with its message in Error. IsRunning is reset and the window closed after each.
         /// </summary>
         private async Task ExportDataAsync(ExportProgressViewModel viewModel)
         {
@@ -150,8 +150,12 @@ namespace VelleRen
                 {
                     writer.WriteLine($@"{DateTime.Now}:: [ Cancelled By User! ]");
                 }
-                // A cancelled run is reported as Error. The cancel button has already set Error to
-                // "Cancelled by the User!".
+                // The cancel button has already set Error to "Cancelled by the User!".
+                Result = DialogResult.Cancel;
+            }
+            catch (Exception ex)
+            {
+                Error = ex.Message;
                 Result = DialogResult.Error;
             }
 

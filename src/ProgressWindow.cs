@@ -58,7 +58,7 @@ namespace VelleRen
                         {
                             // The conversion runs off the UI thread. Disposing msg after writing
                             // releases the converted message.
-                            using var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message));
+                            using var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message), token);
 
                             // With the filter on, a message is kept only when both dates are set
                             // and its delivery date falls within them, inclusive of both days. If
@@ -164,7 +164,7 @@ namespace VelleRen
 
                     try
                     {
-                        var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message));
+                        using var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message), token);
 
                         // Same rule as the per-folder export: with the filter on and either date
                         // unset, nothing is written and every message counts as skipped.

@@ -260,10 +260,59 @@ public class ExportTests
             Click(confirm.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "OkButton"));
         });
 
-        Assert.Equal(DialogResult.Error, window.Result);
+        Assert.Equal(DialogResult.Cancel, window.Result);
         Assert.Equal("Cancelled by the User!", window.Error);
         string nordeLix = Path.Combine(dest, "NordeLix");
         Assert.EndsWith("[ Cancelled By User! ]", File.ReadAllLines(Directory.GetFiles(nordeLix, "*.log").Single()).Last());
         Assert.Empty(Directory.GetFiles(nordeLix, "*.eml", SearchOption.AllDirectories));
+    }
+
+    [AvaloniaFact]
+    public async Task Abort_while_a_folder_goes_to_mbox_stops_at_the_next_message()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("Inbox"), "SeparateMBOX", dest, false, null, null, "Subject");
+        bool aborted = false;
+
+        var window = await Run(vm, w => vm.PropertyChanged += (_, e) =>
+        {
+            if (aborted || e.PropertyName != nameof(vm.CurrentFolderName) || !vm.CurrentFolderName.StartsWith("Inbox/"))
+                return;
+            aborted = true;
+            Click(w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Abort")));
+            var confirm = w.OwnedWindows.OfType<Views.MessageBox>().Single();
+            Click(confirm.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "OkButton"));
+        });
+
+        Assert.Equal(DialogResult.Cancel, window.Result);
+        var lines = File.ReadLines(Path.Combine(dest, "NordeLix", "mail_MBOX_Export", "Inbox.mbox"));
+        Assert.InRange(lines.Count(l => l.StartsWith("From ")), 1, 2);
+    }
+
+    [AvaloniaFact]
+    public async Task Separate_mbox_reaches_a_ticked_folder_under_unticked_ones()
+    {
+        string dest = TestApp.TempDir();
+        var vm = new ExportProgressViewModel(await Tree("2024"), "SeparateMBOX", dest, false, null, null, "Subject");
+
+        Assert.Equal(DialogResult.Ok, (await Run(vm)).Result);
+
+        var file = Assert.Single(Directory.GetFiles(Path.Combine(dest, "NordeLix", "mail_MBOX_Export"), "*.mbox", SearchOption.AllDirectories));
+        Assert.EndsWith(Path.Combine("Projects.sbd", "2024.mbox"), file);
+    }
+
+    [AvaloniaFact]
+    public async Task A_database_that_fails_to_open_ends_the_export_with_its_error()
+    {
+        string dest = TestApp.TempDir();
+        var tree = await Tree("Inbox");
+        tree[0].File = Path.Combine(TestApp.TempDir(), "moved.nsf");
+        var vm = new ExportProgressViewModel(tree, "eml", dest, false, null, null, "Subject");
+
+        var window = await Run(vm);
+
+        Assert.Equal(DialogResult.Error, window.Result);
+        Assert.Contains("moved.nsf", window.Error);
+        Assert.False(vm.IsRunning);
     }
 }
