@@ -288,13 +288,13 @@ namespace VelleRen
                                         message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.eml"), ".eml"), Aspose.Email.SaveOptions.DefaultEml);
                                         break;
                                     case "html":
-                                        message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.html"), ".html"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
+                                        message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.html"), ".html"), new Aspose.Email.HtmlSaveOptions());
                                         break;
                                     case "txt":
-                                        message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.txt"), ".txt"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
+                                        File.WriteAllText(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.txt"), ".txt"), message.Body);
                                         break;
                                     case "pdf":
-                                        message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.pdf"), ".pdf"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
+                                        await PdfHelper.SaveAsPdfAsync(message, AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.pdf"), ".pdf"), true, false);
                                         break;
                                     case "docx":
                                         message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.docx"), ".docx"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
@@ -303,7 +303,8 @@ namespace VelleRen
                                         message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.doc"), ".doc"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
                                         break;
                                     case "mbox":
-                                        message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.mbox"), ".mbox"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
+                                        using (var mbox = new Aspose.Email.Storage.Mbox.MboxrdStorageWriter(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.mbox"), ".mbox"), false))
+                                            mbox.WriteMessage(message.ToMailMessage(new Aspose.Email.Mapi.MailConversionOptions()));
                                         break;
                                     case "tiff":
                                         message.Save(AppendFileNumberIfExists(Path.Combine(folderPath, $"{subject}.tiff"), ".tiff"), Aspose.Email.SaveOptions.DefaultMsgUnicode);
@@ -650,8 +651,9 @@ namespace VelleRen
         /// <summary>
         /// For each checked database, STEP 1 builds a single Unicode PST named
         /// "&lt;database&gt;_&lt;yyMMdd_HHmmss&gt;.pst". When splitting is on, STEP 2 writes
-        /// size-limited parts from that PST into their own folder and then deletes the full PST.
-        /// Errors are logged for each database and the remaining databases still run.
+        /// size-limited parts from that PST into their own folder and then deletes the full PST,
+        /// which a failed split keeps. Errors are logged for each database and the remaining
+        /// databases still run.
         /// </summary>
         private async Task ExportSeparatePstFile(string NordeLixDir, ExportProgressViewModel viewModel, CancellationToken token)
         {
@@ -759,18 +761,19 @@ namespace VelleRen
                                 }
                                 catch (Exception splitEx)
                                 {
-                                    // Log or handle any splitting errors
+                                    // Log any splitting errors and keep the full PST
                                     using (var writer = new StreamWriter(LogFilePath, true))
                                     {
                                         writer.WriteLine($"{DateTime.Now} :: Error splitting {node.File} -> {splitEx.Message}");
                                     }
+                                    continue;
                                 }
                             }
                         }
                         // The full PST can only be deleted after the using blocks have disposed
-                        // it, because the stream was opened with FileShare.None. It is deleted
-                        // even when the split failed. If the delete fails, the error is skipped
-                        // and the next database is processed.
+                        // it, because the stream was opened with FileShare.None. A failed split
+                        // has gone on to the next database above, so its PST is kept. If the
+                        // delete fails, the error is skipped and the next database is processed.
                         if (viewModel.IsSplitPSTChecked)
                         {
                             try

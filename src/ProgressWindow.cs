@@ -246,11 +246,11 @@ namespace VelleRen
                 viewModel.ProgressMaximum = viewModel.Messages.Count;
             }, DispatcherPriority.Background);
 
-            // The try wraps the whole loop, so the first failing message ends the export of all
-            // remaining results, and failed can never exceed one.
-            try
+            // The try wraps each result, so a failing message is counted and logged and the
+            // export goes on with the remaining results.
+            foreach (var message in viewModel.Messages)
             {
-                foreach (var message in viewModel.Messages)
+                try
                 {
                     token.ThrowIfCancellationRequested();
                     await ExportMessage(message, exportFolder, viewModel.ExportFormat, viewModel.NamingConvention);
@@ -261,18 +261,18 @@ namespace VelleRen
                         viewModel.ProgressValue++;
                     }, DispatcherPriority.Background);
                 }
-            }
-            catch (OperationCanceledException)
-            {
-                // Rethrown so the general catch below does not count a cancel as a failure or log
-                // it.
-                throw;
-            }
-            catch (Exception ex)
-            {
-                failed++;
-                using var sws = new StreamWriter(LogFilePath, true);
-                sws.WriteLine(DateTime.Now.ToString() + "::  File : " + ", Error : " + ex.Message);
+                catch (OperationCanceledException)
+                {
+                    // Rethrown so the general catch below does not count a cancel as a failure
+                    // or log it.
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    failed++;
+                    using var sws = new StreamWriter(LogFilePath, true);
+                    sws.WriteLine(DateTime.Now.ToString() + "::  File : " + ", Error : " + ex.Message);
+                }
             }
             using var log = new StreamWriter(LogFilePath, true);
             log.WriteLine(DateTime.Now.ToString() + "::  Folder : "+ "Search Result" + ", Items: " + "Exported Successfuly = " + msgCount + ", Failed = " + failed);
