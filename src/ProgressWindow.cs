@@ -58,7 +58,7 @@ namespace VelleRen
                         {
                             // The conversion runs off the UI thread. Disposing msg after writing
                             // releases the converted message.
-                            using var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message));
+                            using var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message), token);
 
                             // With the filter on, a message is kept only when both dates are set
                             // and its delivery date falls within them, inclusive of both days. If
@@ -164,7 +164,7 @@ namespace VelleRen
 
                     try
                     {
-                        var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message));
+                        using var msg = await Task.Run(() => nSFUtility.ToMapiMessage(Message), token);
 
                         // Same rule as the per-folder export: with the filter on and either date
                         // unset, nothing is written and every message counts as skipped.
@@ -246,11 +246,11 @@ namespace VelleRen
                 viewModel.ProgressMaximum = viewModel.Messages.Count;
             }, DispatcherPriority.Background);
 
-            // The try wraps the whole loop, so the first failing message ends the export of all
-            // remaining results, and failed can never exceed one.
-            try
+            // The try wraps each result, so a failing message is counted and logged and the
+            // export goes on with the remaining results.
+            foreach (var message in viewModel.Messages)
             {
-                foreach (var message in viewModel.Messages)
+                try
                 {
                     token.ThrowIfCancellationRequested();
                     await ExportMessage(message, exportFolder, viewModel.ExportFormat, viewModel.NamingConvention);
@@ -261,18 +261,18 @@ namespace VelleRen
                         viewModel.ProgressValue++;
                     }, DispatcherPriority.Background);
                 }
-            }
-            catch (OperationCanceledException)
-            {
-                // Rethrown so the general catch below does not count a cancel as a failure or log
-                // it.
-                throw;
-            }
-            catch (Exception ex)
-            {
-                failed++;
-                using var sws = new StreamWriter(LogFilePath, true);
-                sws.WriteLine(DateTime.Now.ToString() + "::  File : " + ", Error : " + ex.Message);
+                catch (OperationCanceledException)
+                {
+                    // Rethrown so the general catch below does not count a cancel as a failure
+                    // or log it.
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    failed++;
+                    using var sws = new StreamWriter(LogFilePath, true);
+                    sws.WriteLine(DateTime.Now.ToString() + "::  File : " + ", Error : " + ex.Message);
+                }
             }
             using var log = new StreamWriter(LogFilePath, true);
             log.WriteLine(DateTime.Now.ToString() + "::  Folder : "+ "Search Result" + ", Items: " + "Exported Successfuly = " + msgCount + ", Failed = " + failed);
