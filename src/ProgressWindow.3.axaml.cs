@@ -708,9 +708,9 @@ namespace VelleRen
                 {
                     sw.WriteLine(DateTime.Now + ":: [ Cancelled By User! ]");
                 }
-                // A cancellation is reported as Error. Other exceptions are only logged and leave
-                // Result unchanged.
-                this.Result = DialogResult.Error;
+                // A cancellation is reported as Cancel, and any other exception as Error with its
+                // message.
+                this.Result = DialogResult.Cancel;
             }
             catch (Exception ex)
             {
@@ -718,6 +718,8 @@ namespace VelleRen
                 {
                     sw.WriteLine(DateTime.Now + "::  File : " + "" + ", Error : " + ex.Message);
                 }
+                this.Error = ex.Message;
+                this.Result = DialogResult.Error;
             }
 
             // Runs after every outcome, so the window always closes and IsRunning is reset.

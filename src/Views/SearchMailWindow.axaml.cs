@@ -79,9 +79,9 @@ public partial class SearchMailWindow : Window
         if (progressWindow.Result == DialogResult.Ok)
             await MessageBox.ShowAsync(this, "Your data has been exported successfully at the specified location inside the folder named 'NordeLix'.", "Success");
         else if (progressWindow.Result == DialogResult.Error)
-            await MessageBox.ShowAsync(this, "Process cancelled by user.", "Message");
-        else
             await MessageBox.ShowAsync(this, progressWindow.Error, "Error");
+        else
+            await MessageBox.ShowAsync(this, "Process cancelled by user.", "Message");
     }
 
     private void Border_PointerPressed(object? sender, PointerPressedEventArgs e)
