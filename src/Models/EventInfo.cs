@@ -24,7 +24,7 @@ namespace VelleRen.Models
 
             return new EventInfo
             {
-                Subject = calendar.Subject.Contains("Birthday") ? " 🎂 " + calendar.Subject : calendar.Subject,
+                Subject = calendar.Subject?.Contains("Birthday") == true ? " 🎂 " + calendar.Subject : calendar.Subject,
                 Date = calendar.StartDate,
                 Color = Helpers.ColorHelper.GetRandomColor(),
             };
@@ -33,7 +33,7 @@ namespace VelleRen.Models
         {
             return new EventInfo
             {
-                Subject = calendar.Subject.Contains("Birthday") ? " 🎂 " + calendar.Subject : calendar.Subject,
+                Subject = calendar.Subject?.Contains("Birthday") == true ? " 🎂 " + calendar.Subject : calendar.Subject,
                 Date = calendar.StartDate,
                 Color = Helpers.ColorHelper.GetRandomColor(),
             };

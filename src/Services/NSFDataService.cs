@@ -21,7 +21,7 @@ namespace VelleRen.Services
         /// Names used as substrings to skip views that hold settings, groupings or catch-all lists
         /// rather than exportable items.
         /// </summary>
-        private ImmutableHashSet<string> TFolders = ImmutableHashSet.Create(
+        internal static ImmutableHashSet<string> TFolders = ImmutableHashSet.Create(
             "Birthdays & Anniversaries", "Contacts E-Mail", "Adva_nced", "Adva_nced\\International MIME Settings",
             "Adva_nced\\Accounts", "Adva_nced\\Locations", "Adva_nced\\Certificates", "Adva_nced\\Connections", "By Category", "Groups", "($All)");
 
@@ -133,8 +133,8 @@ namespace VelleRen.Services
                     Folders.Add(new NotesFolderInfo { Name = vw.Name, EntryCount = (int)vw.EntryCount });
                 }
             }
-            // The personal address book is looked up beside the mailbox file, and every one of its
-            // views is added after the mailbox's own ($Contacts) view.
+            // The personal address book is looked up beside the mailbox file, and each of its views
+            // but the excluded ones is added after the mailbox's own ($Contacts) view.
             string nsfFolderPath = Path.GetDirectoryName(nsfFilePath);
             string contactsFile = Path.Combine(nsfFolderPath, "names.nsf");
             if (File.Exists(contactsFile))
@@ -142,7 +142,10 @@ namespace VelleRen.Services
                 object[]? views = notesSession.GetDatabase("", contactsFile).Views as object[];
                 foreach (NotesView vw in views)
                 {
-                    Folders.Add(new NotesFolderInfo { Name = vw.Name, EntryCount = (int)vw.EntryCount });
+                    if (!TFolders.Any(f => vw.Name.Contains(f)))
+                    {
+                        Folders.Add(new NotesFolderInfo { Name = vw.Name, EntryCount = (int)vw.EntryCount });
+                    }
                 }
             }
 

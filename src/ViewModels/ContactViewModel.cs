@@ -13,8 +13,9 @@ namespace VelleRen.ViewModels
 {
     /// <summary>
     /// Contacts tab: one root per opened mailbox holding its ($Contacts) view and, under a
-    /// "names" node, every view of the names.nsf found beside it. ContactView's handlers load the
-    /// selected folder into <see cref="Contacts"/> and call <see cref="UpdateContacts"/>.
+    /// "names" node, the views of the names.nsf found beside it that hold contacts. ContactView's
+    /// handlers load the selected folder into <see cref="Contacts"/> and call
+    /// <see cref="UpdateContacts"/>.
     /// </summary>
     public partial class ContactViewModel : ViewModelBase
     {
@@ -52,10 +53,10 @@ namespace VelleRen.ViewModels
             var namesPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(nsfPath)) ?? "", "names.nsf");
             var openedIsNames = string.Equals(Path.GetFullPath(nsfPath), Path.GetFullPath(namesPath), StringComparison.OrdinalIgnoreCase);
 
-            // GetContactFoldersAsync gives the file's own ($Contacts) view first, then every view
-            // of names.nsf beside it, all in one list with no file attached. The names.nsf part is
-            // its tail, as long as names.nsf has views; those nodes must carry names.nsf as their
-            // file, or selecting them opens the mailbox instead.
+            // GetContactFoldersAsync gives the file's own ($Contacts) view first, then the views of
+            // names.nsf beside it that its exclusion set keeps, all in one list with no file
+            // attached. The names.nsf part is its tail, as long as names.nsf has such views; those
+            // nodes must carry names.nsf as their file, or selecting them opens the mailbox instead.
             var (mailFolders, namesFolders) = await Task.Run(async () =>
             {
                 var all = (await _nsfDataService.GetContactFoldersAsync(nsfPath)).ToList();
@@ -107,7 +108,7 @@ namespace VelleRen.ViewModels
             var session = new Domino.NotesSession();
             session.Initialize("");
             var db = session.GetDatabase("", nsfPath, false);
-            return db.Views is object[] views ? views.Length : 0;
+            return db.Views is object[] views ? views.Cast<Domino.NotesView>().Count(v => !NSFDataService.TFolders.Any(f => v.Name.Contains(f))) : 0;
         }
 
         /// <summary>Refills <see cref="FilteredContacts"/> from <see cref="Contacts"/>.</summary>

@@ -90,6 +90,7 @@ namespace VelleRen.ViewModels
         [RelayCommand]
         public async Task SearchCommand()
         {
+            string failure = "";
             try
             {
                 // A fresh token source on each search means a Stop from an earlier run does not
@@ -122,10 +123,15 @@ namespace VelleRen.ViewModels
             {
                 // Normal cancellation, ignore
             }
-            // This runs after both normal completion and cancellation, so a stopped search still
-            // reports how many messages it found so far.
+            catch (Exception ex)
+            {
+                // A file that cannot be opened ends the search; the count line tells why.
+                failure = " " + ex.Message;
+            }
+            // This runs after normal completion, cancellation and failure, so a stopped search
+            // still reports how many messages it found so far.
             IsLoading = false;
-            ItemsCount = $"{FilteredMessages.Count} Messages Found.";
+            ItemsCount = $"{FilteredMessages.Count} Messages Found.{failure}";
         }
 
         /// <summary>
@@ -178,6 +184,11 @@ namespace VelleRen.ViewModels
                                     count++;
                                 }
                             }
+                            catch (Exception)
+                            {
+                                // A message that cannot be converted or matched is skipped; the
+                                // rest of the folder is still searched.
+                            }
                             finally
                             {
                                 // Advancing in finally moves the cursor past a message even when
@@ -190,7 +201,7 @@ namespace VelleRen.ViewModels
                     catch (OperationCanceledException) { throw; }
                     catch (Exception)
                     {
-                        // ignore per-item failures
+                        // ignore a folder that cannot be opened
                     }
                 }
             }

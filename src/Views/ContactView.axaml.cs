@@ -9,6 +9,9 @@ namespace VelleRen.Views;
 
 public partial class ContactView : UserControl
 {
+    /// <summary>Counts folder loads; a load stops once a newer selection has started its own.</summary>
+    private int _load;
+
     public ContactView()
     {
         InitializeComponent();
@@ -60,6 +63,7 @@ public partial class ContactView : UserControl
         {
             // Everything from the previous folder is cleared first, so a folder with no entry id
             // or no documents ends with empty lists.
+            int load = ++_load;
             viewModel.IsLoading = true;
             viewModel.Contacts.Clear();
             viewModel.FilteredContacts.Clear();
@@ -78,7 +82,7 @@ public partial class ContactView : UserControl
 
                 Domino.NotesDocument Message = folder.GetFirstDocument();
 
-                while (Message != null)
+                while (Message != null && load == _load)
                 {
                     try
                     {
@@ -89,8 +93,13 @@ public partial class ContactView : UserControl
                         {
                             // Each contact is added on the UI thread at background priority, so
                             // rows appear one by one while input stays responsive.
-                            viewModel.Contacts.Add(ContactInfo.FromMapiMessage(contact));
+                            if (load == _load)
+                                viewModel.Contacts.Add(ContactInfo.FromMapiMessage(contact));
                         }, Avalonia.Threading.DispatcherPriority.Background);
+                    }
+                    catch (Exception)
+                    {
+                        // A document that cannot be read as a contact is left out of the list.
                     }
                     finally
                     {
@@ -99,6 +108,8 @@ public partial class ContactView : UserControl
                         Message = folder.GetNextDocument(Message);
                     }
                 }
+                if (load != _load)
+                    return;
                 // Sorting happens once, after every document has been converted, so the list fills
                 // in load order and only reorders at the end. Assigning a new collection replaces
                 // the instance; bindings see it only if the view model raises a change for

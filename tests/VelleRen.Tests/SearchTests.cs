@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Aspose.Email.Storage.Pst;
 using Avalonia.Headless.XUnit;
+using VelleRen.Helpers;
 using VelleRen.Helpers.Enums;
 using VelleRen.Models;
 using VelleRen.Services;
@@ -91,6 +92,22 @@ public class SearchTests
         // Inline images count too: the filter takes any attachment of the converted message.
         Assert.Equal(["Logo draft", "Portal is live", "Q3 figures", "Site visit notes"],
             await Subjects(nodes, ["Inbox", "Sent"], s => s.IsHasAttachmentChecked = true));
+    }
+
+    [AvaloniaFact]
+    public async Task A_search_in_a_mailbox_gone_since_it_was_opened_ends_and_says_why()
+    {
+        var file = Path.Combine(TestApp.TempDir(), "mail.nsf");
+        File.Copy(TestApp.Sample("mail.nsf"), file);
+        var nodes = new ObservableCollection<TreeNode> { await NSFHelper.PopulateTreeAsync(file, await new NSFDataService().GetEmailFoldersAsync(file)) };
+        File.Delete(file);
+        var search = new SearchMailViewModel(nodes);
+
+        await search.SearchCommandCommand.ExecuteAsync(null);
+
+        Assert.False(search.IsLoading);
+        Assert.StartsWith("0 Messages Found. ", search.ItemsCount);
+        Assert.Contains("mail.nsf", search.ItemsCount);
     }
 
     [AvaloniaFact]

@@ -37,12 +37,19 @@ public class ViewTests
         }
 
         await vm.PopulateTree(Mail);
+        // names.nsf's Groups view holds no contacts and is not offered.
+        Assert.Equal(["Contacts", "Contacts\\Suppliers"], Flat(vm.Nodes).Where(n => n.File == TestApp.Sample("names.nsf") && n.EntryIdString != "").Select(n => n.EntryIdString));
 
-        Assert.Equal(new object[]
+        object[] mailContacts =
         {
             ("Anna Berg", "Velle", "Design lead", "anna.berg@velle.example", "+49 40 555 0102", "+49 170 555 0102", (string?)null),
             ("Lena Fischer", "Partner GmbH", "Consultant", "lena.fischer@example.org", "+49 30 555 0177", "+49 171 555 0177", "+49 30 555 0178"),
-        }, await Load("mail.nsf", "($Contacts)"));
+        };
+        Assert.Equal(mailContacts, await Load("mail.nsf", "($Contacts)"));
+        // A folder chosen while another still loads shows its own contacts only.
+        tree.SelectedItem = Flat(vm.Nodes).Single(n => n.EntryIdString == "Contacts");
+        Assert.Equal(mailContacts, await Load("mail.nsf", "($Contacts)"));
+        // Eva Brandt's two attachments of one name cannot be written to a contact; the others still load.
         Assert.Equal(new object[]
         {
             ("Anna Berg", "Velle", "Design lead", "anna.berg@velle.example", "+49 40 555 0102", "+49 170 555 0102", (string?)null),
