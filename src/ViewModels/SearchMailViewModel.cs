@@ -127,6 +127,7 @@ namespace VelleRen.ViewModels
             {
                 // A file that cannot be opened ends the search; the count line tells why.
                 failure = " " + ex.Message;
+                IsCountVisible = true;
             }
             // This runs after normal completion, cancellation and failure, so a stopped search
             // still reports how many messages it found so far.

@@ -106,6 +106,7 @@ public class SearchTests
         await search.SearchCommandCommand.ExecuteAsync(null);
 
         Assert.False(search.IsLoading);
+        Assert.True(search.IsCountVisible);
         Assert.StartsWith("0 Messages Found. ", search.ItemsCount);
         Assert.Contains("mail.nsf", search.ItemsCount);
     }
