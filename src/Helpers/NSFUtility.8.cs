@@ -66,16 +66,18 @@ public partial class NSFUtility
 
     private static string NormalizeMimeHeaders(string headers)
     {
-        if (string.IsNullOrEmpty(headers))
+        // Quoted-printable and base64 content is written as stored, its bytes still in the charset
+        // its header names, so those headers are left as they are.
+        if (string.IsNullOrEmpty(headers) || Regex.IsMatch(headers, @"(?im)^Content-Transfer-Encoding:\s*(quoted-printable|base64)"))
         {
             return headers;
         }
-        // Every charset value, quoted or bare, is rewritten to utf-8 and keeps its original quote
-        // style; charset="iso-8859-1" becomes charset="utf-8".
+        // Every charset value, quoted or bare, is rewritten to utf-8 and keeps its original quotes,
+        // which stay in place around it; charset="iso-8859-1" becomes charset="utf-8".
         return Regex.Replace(
             headers,
             @"(?i)(charset\s*=\s*)([""']?)[^;\s""']+",
-            match => match.Groups[1].Value + match.Groups[2].Value + "utf-8" + match.Groups[2].Value);
+            match => match.Groups[1].Value + match.Groups[2].Value + "utf-8");
     }
 
     private string FinalizeHtmlBody(string body)

@@ -24,26 +24,24 @@ namespace VelleRen.Helpers
         {
             Encoding enc = Encoding.GetEncoding(encoding);
 
-            // Pairs of quoted-printable escapes such as "=C3=A9" are decoded together as two bytes
-            // in the given encoding, so two-byte sequences turn into one character instead of two
-            // stray bytes.
-            Regex unicode = new Regex("=[0-9A-F][0-9A-F]=[0-9A-F][0-9A-F]");
+            // Runs of quoted-printable escapes such as "=C3=A9" or "=E2=80=9C" are decoded together
+            // as bytes in the given encoding, so multi-byte sequences turn into one character
+            // instead of stray bytes.
+            Regex unicode = new Regex("(=[0-9A-F][0-9A-F]){2,}");
             Match match1 = unicode.Match(str);
             string[] sp1;
-            // The two-byte buffer is reused for every pair; GetString always reads both bytes.
-            byte[] by = new byte[2];
+            byte[] by;
             while (match1.Success)
             {
-                sp1 = match1.Value.Split('=');
-                by[0] = (byte)Convert.ToInt32(sp1[1], 16);
-                by[1] = (byte)Convert.ToInt32(sp1[2], 16);
+                sp1 = match1.Value.Split('=', StringSplitOptions.RemoveEmptyEntries);
+                by = Array.ConvertAll(sp1, hex => (byte)Convert.ToInt32(hex, 16));
 
                 string unicodeStr = enc.GetString(by);
-                // Replace swaps every copy of the matched pair at once, so later matches of the
-                // same pair find nothing left to change.
+                // Replace swaps every copy of the matched run at once; the next run is looked for
+                // in the changed text, so a longer run holding such a copy is still found.
                 str = str.Replace(match1.Value, unicodeStr);
 
-                match1 = match1.NextMatch();
+                match1 = unicode.Match(str);
             }
             //replacing left Ã character that aspos can not handle
             str = str.Replace("=C3", " à");
@@ -319,8 +317,7 @@ namespace VelleRen.Helpers
 
         /// <summary>
         /// Writes one top-level MIME entity as text: headers, a blank line, its content, every
-        /// descendant, then the closing boundary. Any failure is swallowed, so output may stop
-        /// partway.
+        /// descendant, then the closing boundary. A failure is passed on to the caller.
         /// </summary>
         private void GetMIME(StreamWriter writer, Domino.NotesMIMEEntity mimeEntity)
         {
@@ -358,6 +355,7 @@ namespace VelleRen.Helpers
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
         /// <summary>
@@ -382,29 +380,13 @@ namespace VelleRen.Helpers
                 writer.WriteLine();
 
                 writer.Write(NormalizeUnicode(mimeEntity.ContentAsText));
-                
-                if (content_Type.StartsWith("multipart"))
-                {
-                    preamble = mimeEntity.Preamble;
-                    Domino.NotesMIMEEntity childEntry = mimeEntity.GetFirstChildEntity();
-                    // Children are written only when the entity has a preamble.
-                    while (childEntry != null && preamble != null)
-                    {
-                        try
-                        {
-                            GetMimeChild(writer, childEntry);
-                            childEntry = childEntry.GetNextEntity(Domino.SEARCH_PATH.SEARCH_DEPTH);
-                        }
-                        catch (Exception ex)
-                        {
-                        }
-                    }
-                }
+                // The children of a multipart are written by the depth-first walk in GetMIME.
                 writer.Write(mimeEntity.BoundaryEnd);
                 
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -427,12 +409,8 @@ namespace VelleRen.Helpers
                         // text.
                         return GetMapiMessage(Mail);
                     }
-                    // A depth-first walk from the root reaches children already written by
-                    // GetMIME, so nested parts can be written more than once.
-                    for (; entity != null; entity = entity.GetNextEntity(Domino.SEARCH_PATH.SEARCH_DEPTH))
-                    {                        
-                        GetMIME(writer, entity);
-                    }                                       
+                    // GetMIME writes the root together with every entity below it.
+                    GetMIME(writer, entity);
                     // The stream is rewound so Load reads from the start of what was written;
                     // Flush in GetMIME has already pushed the text into it.
                     msgStream.Position = 0;
@@ -582,6 +560,7 @@ namespace VelleRen.Helpers
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
             }
             return mapiMessage;

@@ -9,15 +9,25 @@ namespace VelleRen.Tests;
 public class MessageFormatTests
 {
     /// <summary>The sample mail of that subject in that view, converted as the program converts it.</summary>
-    private static MapiMessage Convert(string view, string subject)
+    private static MapiMessage Convert(string view, string subject, string? file = null)
     {
         var session = new NotesSession();
         session.Initialize("");
-        var v = session.GetDatabase("", TestApp.Sample("mail.nsf"), false).GetView(view);
+        var v = session.GetDatabase("", file ?? TestApp.Sample("mail.nsf"), false).GetView(view);
         for (var doc = v.GetFirstDocument(); doc != null; doc = v.GetNextDocument(doc))
             if (doc.GetFirstItem("Subject")?.Text == subject)
                 return new NSFUtility(session).ToMapiMessage(doc);
         throw new InvalidOperationException($"No '{subject}' in {view}");
+    }
+
+    /// <summary>A mail whose Body is that MIME text, in a database of its own, converted as the program converts it.</summary>
+    private static MapiMessage ConvertMime(string mime)
+    {
+        var file = Path.Combine(TestApp.TempDir(), "mime.nsf");
+        File.WriteAllText(file, "<database xmlns='http://www.lotus.com/dxl'><view name='($Inbox)'><document form='Memo'>" +
+            "<item name='Subject'><text>MIME</text></item><item name='Body'><rawitemdata type='25'>" +
+            System.Convert.ToBase64String(Encoding.UTF8.GetBytes(mime.ReplaceLineEndings("\r\n"))) + "</rawitemdata></item></document></view></database>");
+        return Convert("($Inbox)", "MIME", file);
     }
 
     private static DateTime Utc(int y, int mo, int d, int h, int mi) => new(y, mo, d, h, mi, 0, DateTimeKind.Utc);
@@ -69,5 +79,65 @@ public class MessageFormatTests
         Assert.Matches("<img [^>]*width=\"16px\" height=\"16px\"", portal.BodyHtml);
 
         Assert.True(Convert("($Drafts)", "Holiday rota").Flags.HasFlag(MapiMessageFlags.MSGFLAG_UNSENT));
+    }
+
+    [Fact]
+    public void MIME_mail_with_quoted_charsets_keeps_its_parts_and_quoted_printable_Latin_1_text()
+    {
+        var mail = ConvertMime("""
+            MIME-Version: 1.0
+            Subject: MIME
+            Content-Type: multipart/alternative; charset="utf-8"; boundary="alt"
+
+            --alt
+            Content-Type: text/plain; charset="iso-8859-1"
+            Content-Transfer-Encoding: quoted-printable
+
+            Caf=E9 at noon?
+            --alt
+            Content-Type: text/html; charset="utf-8"
+
+            <p>Café at noon?</p>
+            --alt--
+            """);
+
+        Assert.Equal("Café at noon?", mail.Body.Trim());
+        Assert.Equal("<p>Café at noon?</p>", mail.BodyHtml.Trim());
+    }
+
+    [Fact]
+    public void MIME_mail_whose_related_part_ends_in_a_binary_part_converts_each_part_once()
+    {
+        var mail = ConvertMime("""
+            MIME-Version: 1.0
+            Subject: MIME
+            Content-Type: multipart/mixed; boundary="mix"
+
+            --mix
+            Content-Type: multipart/related; boundary="rel"
+
+            This is a multi-part message in MIME format.
+            --rel
+            Content-Type: text/html; charset=utf-8
+
+            <p>Plan attached: <img src="cid:dot@x.example"></p>
+            --rel
+            Content-Type: image/png
+            Content-ID: <dot@x.example>
+            Content-Transfer-Encoding: base64
+
+            iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGOQ96sEAAF2AOe2j1NWAAAAAElFTkSuQmCC
+            --rel
+            Content-Type: text/plain; name="plan.txt"
+            Content-Disposition: attachment; filename="plan.txt"
+            Content-Transfer-Encoding: binary
+
+            Plan
+            --rel--
+            --mix--
+            """);
+
+        Assert.Equal("<p>Plan attached: <img src=\"cid:dot@x.example\"></p>", mail.BodyHtml.Trim());
+        Assert.Equal("dot@x.example", Assert.Single(mail.Attachments).ContentId);
     }
 }
