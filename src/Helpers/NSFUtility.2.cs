@@ -116,6 +116,7 @@ namespace VelleRen.Helpers
                         XmlAttribute attribute = xmlDocument.CreateAttribute("src");
                         attribute.Value = "cid:" + item.CID;
                         xmlNode2.Attributes.Append(attribute);
+                        xmlNode2.Attributes.Append(styleAttribute);
                         // Attributes are appended from the list captured before RemoveAll,
                         // which lets the new <img> carry the picture's size attributes.
                         foreach (XmlAttribute cItemAttribute in pictureAttributes)
@@ -524,7 +525,7 @@ namespace VelleRen.Helpers
             {
                 // A second assignment to Nickname, so AltFullNameSort overrides the ShortName
                 // value set earlier whenever that item exists.
-                contactItem.NameInfo.Nickname = Mail.GetFirstItem("AltFullNameSort")?.Text ?? "";
+                contactItem.NameInfo.Nickname = Mail.GetFirstItem("AltFullNameSort")?.Text ?? contactItem.NameInfo.Nickname;
             }
             catch (Exception) { }
 
@@ -592,13 +593,13 @@ namespace VelleRen.Helpers
 
             try
             {
-                contactItem.ElectronicAddresses.DefaultEmailAddress.EmailAddress = Mail.GetFirstItem("miscPhone1")?.Text ?? "";
+                contactItem.ElectronicAddresses.DefaultEmailAddress.EmailAddress = Mail.GetFirstItem("MailAddress")?.Text ?? "";
             }
             catch (Exception) { }
 
             try
             {
-                contactItem.ElectronicAddresses.Email1.EmailAddress = Mail.GetFirstItem("miscPhone1")?.Text ?? "";
+                contactItem.ElectronicAddresses.Email1.EmailAddress = Mail.GetFirstItem("MailAddress")?.Text ?? "";
             }
             catch (Exception) { }
 
@@ -632,9 +633,9 @@ namespace VelleRen.Helpers
             }
             catch (Exception) { }
 
-            // Unlike GetAttachments, this loop has no try block, so an extraction or read failure
+            // Unlike GetAttachments, this loop has no catch, so an extraction or read failure
             // propagates to the caller. It adds each file under its stored name and deletes the
-            // temp copy right after reading it.
+            // temp copy right after reading it, or after the failure.
             if (Mail.HasEmbedded)
             {
                 object[] Items = Mail.Items;
@@ -650,9 +651,15 @@ namespace VelleRen.Helpers
                         {
                             NotesEmbeddedObject attachment = Mail.GetAttachment(files[j].ToString());
                             string tempFile = System.IO.Path.GetTempPath() + System.IO.Path.GetFileName(attachment.Name);
-                            attachment.ExtractFile(tempFile);
-                            contactItem.Attachments.Add(attachment.Name, File.ReadAllBytes(tempFile));
-                            File.Delete(tempFile);
+                            try
+                            {
+                                attachment.ExtractFile(tempFile);
+                                contactItem.Attachments.Add(attachment.Name, File.ReadAllBytes(tempFile));
+                            }
+                            finally
+                            {
+                                File.Delete(tempFile);
+                            }
                         }
                     }
                 }

@@ -147,10 +147,9 @@ namespace VelleRen.Helpers
             catch (Exception) { }
             try
             {
-                // With no Birthday item, Convert.ToDateTime(null) gives DateTime.MinValue rather
-                // than throwing. That means Birthday is still set, to the minimum date. Text that
-                // cannot be parsed throws instead, and the field is skipped.
-                ToMapiContact.Events.Birthday = Convert.ToDateTime((Mail.GetFirstItem("Birthday")?.Text));
+                // With no Birthday item, Convert.ToDateTime("") throws, as text that cannot be
+                // parsed does, and the field is left unset.
+                ToMapiContact.Events.Birthday = Convert.ToDateTime((Mail.GetFirstItem("Birthday")?.Text) ?? "");
             }
             catch (Exception) { }
             try
@@ -165,18 +164,17 @@ namespace VelleRen.Helpers
             catch (Exception) { }
             try
             {
-                // This follows the same rule as Birthday: a missing Anniversary item yields
-                // DateTime.MinValue, and unparseable text leaves the field unset.
-                ToMapiContact.Events.WeddingAnniversary = Convert.ToDateTime((Mail.GetFirstItem("Anniversary"))?.Text);
+                // This follows the same rule as Birthday: a missing Anniversary item or
+                // unparseable text leaves the field unset.
+                ToMapiContact.Events.WeddingAnniversary = Convert.ToDateTime((Mail.GetFirstItem("Anniversary"))?.Text ?? "");
             }
             catch (Exception) { }
             try
             {
                 // This runs after the ShortName copy above and overwrites Nickname whenever the
-                // AltFullNameSort item exists. If that item is absent, the null-conditional yields
-                // null, so Nickname is still assigned null. Moving either block changes which
-                // value wins.
-                ToMapiContact.NameInfo.Nickname = (Mail.GetFirstItem("AltFullNameSort"))?.Text;
+                // AltFullNameSort item exists. If that item is absent, the ShortName value is
+                // kept. Moving either block changes which value wins.
+                ToMapiContact.NameInfo.Nickname = (Mail.GetFirstItem("AltFullNameSort"))?.Text ?? ToMapiContact.NameInfo.Nickname;
             }
             catch (Exception) { }
             try
@@ -229,12 +227,12 @@ namespace VelleRen.Helpers
                 // DefaultEmailAddress and Email1 are both filled from the same item, so they
                 // always carry the same text. Item names are looked up here with exactly the
                 // casing written.
-                ToMapiContact.ElectronicAddresses.DefaultEmailAddress.EmailAddress = (Mail.GetFirstItem("miscPhone1"))?.Text;
+                ToMapiContact.ElectronicAddresses.DefaultEmailAddress.EmailAddress = (Mail.GetFirstItem("MailAddress"))?.Text;
             }
             catch (Exception) { }
             try
             {
-                ToMapiContact.ElectronicAddresses.Email1.EmailAddress = (Mail.GetFirstItem("miscPhone1"))?.Text;
+                ToMapiContact.ElectronicAddresses.Email1.EmailAddress = (Mail.GetFirstItem("MailAddress"))?.Text;
             }
             catch (Exception) { }
             try
@@ -264,7 +262,7 @@ namespace VelleRen.Helpers
             }
             catch (Exception) { }
             // Embedded files are copied only when the document reports embedded content. Unlike
-            // the fields above, this loop has no try block, so any failure in it propagates to the
+            // the fields above, this loop has no catch, so any failure in it propagates to the
             // caller.
             if (Mail.HasEmbedded)
             {
@@ -285,13 +283,19 @@ namespace VelleRen.Helpers
                             // after the other. This works only because each copy is read and
                             // deleted before the next one is extracted.
                             string tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(attachment.Name));
-                            attachment.ExtractFile(tempFile);
-                            // The bytes are read fully into memory before the temp file is
-                            // deleted, so the contact keeps no reference to the file on disk.
-                            ToMapiContact.Attachments.Add(attachment.Name, System.IO.File.ReadAllBytes(tempFile));
-                            // If the extract or the read above throws, this delete is skipped and
-                            // the temp file stays behind.
-                            System.IO.File.Delete(tempFile);
+                            try
+                            {
+                                attachment.ExtractFile(tempFile);
+                                // The bytes are read fully into memory before the temp file is
+                                // deleted, so the contact keeps no reference to the file on disk.
+                                ToMapiContact.Attachments.Add(attachment.Name, System.IO.File.ReadAllBytes(tempFile));
+                            }
+                            finally
+                            {
+                                // The delete runs even when the extract or the read throws, so no
+                                // temp file stays behind.
+                                System.IO.File.Delete(tempFile);
+                            }
                         }
                     }
 

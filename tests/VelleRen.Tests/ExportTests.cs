@@ -190,7 +190,7 @@ public class ExportTests
         Assert.Contains("VERSION:3.0", lines);
         Assert.Contains("N:Berg;Anna;;;", lines);
         Assert.Contains("FN:Anna Berg", lines);
-        Assert.Contains(lines, l => l.StartsWith("EMAIL") && l.EndsWith(":anna.berg@velle.example"));
+        Assert.Contains("EMAIL;TYPE=INTERNET,PREF:anna.berg@velle.example", lines);
     }
 
     [AvaloniaFact]
