@@ -162,11 +162,6 @@ namespace VelleRen.ViewModels
                                 localList.Add((msg, idx));
                                 loaded++;
                             }
-
-                            // idx counts every document scanned, not only the ones that pass the
-                            // filter, so the returned index is where the next page resumes
-                            // scanning.
-                            if (sortDescending) idx--; else idx++;
                         }
                         catch (Exception)
                         {
@@ -174,8 +169,12 @@ namespace VelleRen.ViewModels
                         }
                         finally
                         {
-                            // Advancing in finally means a document that throws during conversion
-                            // is still stepped past, instead of being retried forever.
+                            // idx counts every document scanned, not only the ones that pass the
+                            // filter, so the returned index is where the next page resumes
+                            // scanning. Advancing both in finally means a document that throws
+                            // during conversion is still stepped past, instead of being retried
+                            // forever, and idx stays on the same document as nDoc.
+                            if (sortDescending) idx--; else idx++;
                             nDoc = sortDescending ? nView.GetPrevDocument(nDoc) : nView.GetNextDocument(nDoc);
                         }
                     }
@@ -362,11 +361,12 @@ namespace VelleRen.ViewModels
         public async Task ClearFiltersCommand(object sender)
         {
             FilterText = "";
-            FilterRead = false;
-            FilterUnread = false;
-            FilterHasAttachments = false;
-            FilteredMessages.Clear();
-            await LoadMoreCommand();
+            IsReadChecked = false;
+            IsUnreadChecked = false;
+            IsHasAttachmentsChecked = false;
+            // FilterMessages reloads from page 1 with a fresh group label, as the quick filters'
+            // Clear does.
+            await FilterMessages();
         }
 
         [RelayCommand]
@@ -458,9 +458,9 @@ namespace VelleRen.ViewModels
 
                 if (SelectedMessage != null)
                 {
-                    // Reassigning Body to itself raises a change notification so the web view
-                    // re-renders the body with the theme converter.
-                    SelectedMessage.Body = SelectedMessage.Body;
+                    // Raising a change of SelectedMessage, which the web view's source is bound
+                    // to, makes it re-render the body with the theme converter.
+                    OnPropertyChanged(nameof(SelectedMessage));
                 }
             });
         }

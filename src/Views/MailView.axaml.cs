@@ -81,7 +81,7 @@ public partial class MailView : UserControl
             if (result.Count > 0)
             {
                 foreach (var file in result)
-                    await OpenFile(Uri.UnescapeDataString(file.Path.AbsolutePath));
+                    await OpenFile(file.Path.LocalPath);
             }
         }
     }
@@ -333,7 +333,10 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(HostWindow, ex.Message, "Error");
+        }
     }
 
     private async void SaveMessage_Click(object? sender, RoutedEventArgs e)
@@ -420,9 +423,9 @@ public partial class MailView : UserControl
                         await using (var stream = await file.OpenWriteAsync())
                         {
                             // The save format comes from the extension in the name the user
-                            // picked, not from the chosen filter; an extension not listed below,
-                            // or none, saves as EML.
-                            var ext = System.IO.Path.GetExtension(file.Name).TrimStart('.');
+                            // picked, in any case, not from the chosen filter; an extension not
+                            // listed below, or none, saves as EML.
+                            var ext = System.IO.Path.GetExtension(file.Name).TrimStart('.').ToLowerInvariant();
                             switch (ext)
                             {
                                 case "pdf":
@@ -503,7 +506,10 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(HostWindow, ex.Message, "Error");
+        }
     }
 
     private async void PrintMessage_Click(object? sender, RoutedEventArgs e)

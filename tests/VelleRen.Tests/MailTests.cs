@@ -162,6 +162,15 @@ public class MailTests
 
         await Reload(vm, () => vm.FilterText = "");
         Assert.Equal(all, Shown(vm));
+
+        // Clear filters clears the quick filters too and lists the folder from its start again, also after a page read
+        // oldest first.
+        await vm.ToggleSortCommand.ExecuteAsync(null);
+        vm.IsHasAttachmentsChecked = true;
+        await vm.FilterMessagesCommand.ExecuteAsync(null);
+        await vm.ClearFiltersCommandCommand.ExecuteAsync(null);
+        Assert.Equal(InboxNewestFirst.Reverse(), Subjects(vm));
+        AssertGrouped(vm);
         window.Close();
     }
 
