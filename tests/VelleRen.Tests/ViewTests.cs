@@ -28,17 +28,26 @@ public class ViewTests
         var window = new Window { Content = view, DataContext = vm };
         window.Show();
         var tree = view.FindControl<TreeView>("ContactsFolderTree")!;
+        // The sample mailbox beside a names.nsf whose Contacts view also holds Eva Brandt, whose
+        // two attachments of one name cannot be written to a contact.
+        var dir = TestApp.TempDir();
+        File.Copy(Mail, Path.Combine(dir, "mail.nsf"));
+        const string contacts = "<view name=\"Contacts\" created=\"2024-03-01T09:00:00\">";
+        File.WriteAllText(Path.Combine(dir, "names.nsf"), File.ReadAllText(TestApp.Sample("names.nsf")).Replace(contacts, contacts +
+            "<document form=\"Person\"><item name=\"Form\"><text>Person</text></item><item name=\"FullName\"><text>Eva Brandt</text></item>" +
+            "<item name=\"$FILE\"><object><file name=\"card.txt\"><filedata>RnJvbnQ=</filedata></file></object></item>" +
+            "<item name=\"$FILE\"><object><file name=\"card.txt\"><filedata>QmFjaw==</filedata></file></object></item></document>"));
 
         async Task<object[]> Load(string file, string viewName)
         {
-            tree.SelectedItem = Flat(vm.Nodes).Single(n => n.EntryIdString == viewName && n.File == TestApp.Sample(file));
+            tree.SelectedItem = Flat(vm.Nodes).Single(n => n.EntryIdString == viewName && n.File == Path.Combine(dir, file));
             await Until(() => !vm.IsLoading);
             return vm.FilteredContacts.Select(c => (object)(c.FullName, c.Company, c.Title, c.Email, c.Business, c.Mobile, c.Home)).ToArray();
         }
 
-        await vm.PopulateTree(Mail);
+        await vm.PopulateTree(Path.Combine(dir, "mail.nsf"));
         // names.nsf's Groups view holds no contacts and is not offered.
-        Assert.Equal(["Contacts", "Contacts\\Suppliers"], Flat(vm.Nodes).Where(n => n.File == TestApp.Sample("names.nsf") && n.EntryIdString != "").Select(n => n.EntryIdString));
+        Assert.Equal(["Contacts", "Contacts\\Suppliers"], Flat(vm.Nodes).Where(n => n.File == Path.Combine(dir, "names.nsf") && n.EntryIdString != "").Select(n => n.EntryIdString));
 
         object[] mailContacts =
         {
@@ -49,7 +58,7 @@ public class ViewTests
         // A folder chosen while another still loads shows its own contacts only.
         tree.SelectedItem = Flat(vm.Nodes).Single(n => n.EntryIdString == "Contacts");
         Assert.Equal(mailContacts, await Load("mail.nsf", "($Contacts)"));
-        // Eva Brandt's two attachments of one name cannot be written to a contact; the others still load.
+        // Eva Brandt cannot be converted; the others still load.
         Assert.Equal(new object[]
         {
             ("Anna Berg", "Velle", "Design lead", "anna.berg@velle.example", "+49 40 555 0102", "+49 170 555 0102", (string?)null),
