@@ -38,7 +38,7 @@ public class ExportTests
     }
 
     /// <summary>Opens the progress window on the view model, as ExportWindow does, and waits until it closes.</summary>
-    private static async Task<ProgressWindow> Run(ExportProgressViewModel viewModel, Action<ProgressWindow>? whenShown = null)
+    internal static async Task<ProgressWindow> Run(ExportProgressViewModel viewModel, Action<ProgressWindow>? whenShown = null)
     {
         App.IsDemo = true;
         var window = new ProgressWindow { DataContext = viewModel };

@@ -128,12 +128,7 @@ public class SearchTests
             {
                 AllEntriesFlat = chosen.Select(m => m.ToEntry()).ToList()
             };
-            var window = new ProgressWindow { DataContext = progress };
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.TrySetResult();
-            window.Show();
-            await closed.Task.WaitAsync(TimeSpan.FromSeconds(60));
-            Assert.Equal(DialogResult.Ok, window.Result);
+            Assert.Equal(DialogResult.Ok, (await ExportTests.Run(progress)).Result);
 
             var nordeLix = Path.Combine(destination, "NordeLix");
             string[] written = format == "eml"
@@ -153,11 +148,7 @@ public class SearchTests
         malformed.Attachments.Add(new Aspose.Email.Mapi.MapiAttachment("report.pdf", []) { Content = null });
         var destination = TestApp.TempDir();
         var progress = new ExportProgressViewModel(found.Select(m => m.Message).Prepend(malformed).ToList(), "SingleMBOX", destination, "Subject");
-        var window = new ProgressWindow { DataContext = progress };
-        var closed = new TaskCompletionSource();
-        window.Closed += (_, _) => closed.TrySetResult();
-        window.Show();
-        await closed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        await ExportTests.Run(progress);
 
         var nordeLix = Path.Combine(destination, "NordeLix");
         using var stream = File.OpenRead(Directory.GetFiles(nordeLix, "Search Result_*.mbox").Single());
